@@ -1,0 +1,900 @@
+using System;
+using System.Globalization;
+using Xamarin.Forms;
+using DradaVia.OvaGraphApi.Enums;
+
+namespace DradaVia.OvaGraphMobile
+{
+	internal static class TimedIntDisplayModel
+	{
+		public static OvaGraphApi.Models.TimedIntValue FromDisplayValue(string displayValue)
+		{
+			//parts 0 is integer value
+			//parts 1 is time - if it exists
+			int value = Int32.MinValue;
+			DateTime time = DateTime.MinValue;
+			var parts = displayValue?.Split('@');
+			// Int32.MinValue marks "no value" throughout this file, so typing that exact number
+			// reads back as empty. Surrounding spaces are tolerated by TryParse, so "12 @ 7:15"
+			// parses.
+			if (parts == null || parts.Length < 1 || !Int32.TryParse(parts[0], out value))
+				value = Int32.MinValue;
+			// The time part is parsed by prefixing today's short date, so a parsed time always
+			// carries today's date, whatever day the reading belongs to. Both halves are parsed
+			// with the current culture; "98.6 @ 7:15 AM" gives a value and a time for today at
+			// 7:15.
+			if (parts == null || parts.Length < 2 || !DateTime.TryParse(DateTime.Now.ToString("d") + " " + parts[1], null, DateTimeStyles.AssumeLocal, out time))
+				time = DateTime.MinValue;
+			// Null is returned only when both halves fail; one good half still yields an object
+			// with the other left at its sentinel (Int32.MinValue or DateTime.MinValue).
+			if (value == Int32.MinValue && time == DateTime.MinValue)
+				return null;
+			return new OvaGraphApi.Models.TimedIntValue
+			{
+				Value = value,
+				Time = time
+			};
+		}
+
+		public static string ToDisplayValue(OvaGraphApi.Models.TimedIntValue value)
+		{
+			System.Text.StringBuilder tb = new System.Text.StringBuilder();
+			// The sentinel check keeps an unset value from printing; the time is appended only
+			// when a number is present, so a time on its own is never shown and is lost on the
+			// next parse.
+			if (value != null && value.Value > Int32.MinValue)
+			{
+				tb.AppendFormat("{0}", value.Value);
+				if (value.Time > DateTime.MinValue)
+					tb.AppendFormat(" @ {0:t}", value.Time);
+			}
+			return tb.ToString();
+		}
+	}
+
+	internal class BBTPlusTimeDisplayModel
+	{
+		public static OvaGraphApi.Models.TimedDoubleValue FromDisplayValue(string displayValue)
+		{
+			//parts 0 is decimal value
+			//parts 1 is time - if it exists
+			double value = Double.NaN;
+			DateTime time = DateTime.MinValue;
+			var parts = displayValue?.Split('@');
+			// NaN marks "no temperature"; the text is parsed in the current culture, so a comma
+			// decimal separator works only where the culture uses one.
+			if (parts == null || parts.Length < 1 || !Double.TryParse(parts[0], out value))
+				value = Double.NaN;
+			if (parts == null || parts.Length < 2 || !DateTime.TryParse(DateTime.Now.ToString("d") + " " + parts[1], null, DateTimeStyles.AssumeLocal, out time))
+				time = DateTime.MinValue;
+			if (Double.IsNaN(value) && time == DateTime.MinValue)
+				return null;
+			return new OvaGraphApi.Models.TimedDoubleValue
+			{
+				Value = OvaGraphApi.Utility.TemperatureUtility.ConvertToTempTypeIfNecessary(value, TempType.Celsius),
+				Time = time
+			};
+		}
+
+		public static string ToDisplayValue(OvaGraphApi.Models.TimedDoubleValue value, TemperatureUnits tempType)
+		{
+			System.Text.StringBuilder tb = new System.Text.StringBuilder();
+			if (value != null && !Double.IsNaN(value.Value))
+			{
+				// Stored values are converted to the chosen unit only for display; F2 rounds to
+				// two places, so 36.555 shows as "36.56" and a round trip can shift the stored
+				// value slightly.
+				double tempTypeConvertedValue = OvaGraphApi.Utility.TemperatureUtility.ConvertToTempTypeIfNecessary(value.Value, tempType.ToTempType());
+				tb.AppendFormat("{0:F2}", tempTypeConvertedValue);
+				if (value.Time > DateTime.MinValue)
+					tb.AppendFormat(" @ {0:t}", value.Time);
+			}
+			return tb.ToString();
+		}
+	}
+
+	internal class IntegerDisplayModel
+	{
+		public static int FromDisplayValue(string displayValue)
+		{
+			int returnValue;
+
+			// Any unparsable text, including null or empty, becomes the Int32.MinValue sentinel,
+			// which ToDisplayValue shows as an empty string.
+			if (int.TryParse(displayValue, out returnValue) == false)
+			{
+				returnValue = Int32.MinValue;
+			}
+
+			return returnValue;
+		}
+
+		public static string ToDisplayValue(int value)
+		{
+			return (value != Int32.MinValue) ? value.ToString("D") : String.Empty;
+		}
+	}
+
+	internal class FertilityCodeDisplayModel
+	{
+		public static string GetTitle() { return "Fertility Color"; }
+
+		/// <summary>
+		/// Choices follow the enum's declared value order; members whose display text is null or
+		/// empty, such as NoFertilityReading, are left out of the picker.
+		/// </summary>
+		public static string[] DisplayChoices()
+		{
+			var returnValue = new System.Collections.Generic.List<string>();
+			foreach (OvaGraphApi.Models.FertilityCode fc in Enum.GetValues(typeof(OvaGraphApi.Models.FertilityCode))) {
+				var s = ToDisplayValue(fc);
+				if (String.IsNullOrEmpty(s) == false)
+					returnValue.Add(s);
+			}
+
+			return returnValue.ToArray();
+		}
+
+		/// <summary>
+		/// Text matching no member, including null and empty, yields EnumMinValue. Because
+		/// ToDisplayValue gives String.Empty for NoFertilityReading, an empty string maps to
+		/// NoFertilityReading rather than EnumMinValue.
+		/// </summary>
+		public static OvaGraphApi.Models.FertilityCode FromDisplayValue(string displayValue)
+		{
+			var returnValue = OvaGraphApi.Models.FertilityCode.EnumMinValue;
+
+			foreach (OvaGraphApi.Models.FertilityCode value in Enum.GetValues(typeof(OvaGraphApi.Models.FertilityCode)))
+			{
+				// Matching is exact and case-sensitive against the same strings ToDisplayValue
+				// produces, so any label change must keep the two in step; the first member with
+				// equal text wins.
+				if (displayValue == ToDisplayValue(value))
+				{
+					returnValue = value;
+					break;
+				}
+			}
+
+			return returnValue;
+		}
+
+		public static string ToDisplayValue(OvaGraphApi.Models.FertilityCode value)
+		{
+			// Members not listed here return null, which keeps them out of the choices and never
+			// matches a non-null input.
+			string displayValue = null;
+
+			switch (value)
+			{
+				case OvaGraphApi.Models.FertilityCode.NoSelection:
+					displayValue = "- no selection -";
+					break;
+				
+				case OvaGraphApi.Models.FertilityCode.White:
+					displayValue = "White";
+					break;
+
+				case OvaGraphApi.Models.FertilityCode.LightBlue:
+					displayValue = "Light Blue";
+					break;
+
+				case OvaGraphApi.Models.FertilityCode.MediumBlue:
+					displayValue = "Medium Blue";
+					break;
+
+				case OvaGraphApi.Models.FertilityCode.DarkBlue:
+					displayValue = "Dark Blue";
+					break;
+
+				case OvaGraphApi.Models.FertilityCode.Yellow:
+					displayValue = "Yellow";
+					break;
+
+				case OvaGraphApi.Models.FertilityCode.Pink:
+					displayValue = "Pink";
+					break;
+
+				case OvaGraphApi.Models.FertilityCode.Purple:
+					displayValue = "Purple";
+					break;
+
+				case OvaGraphApi.Models.FertilityCode.NoFertilityReading:
+					displayValue = String.Empty;
+					break;
+
+				default:
+					break;
+			}
+
+			return displayValue;
+		}
+	}
+
+	internal class VaginalSensationTypeDisplayModel
+	{
+		public static string GetTitle() { return "Vaginal Sensation"; }
+
+		public static string[] DisplayChoices()
+		{
+			var returnValue = new System.Collections.Generic.List<string>();
+			foreach (OvaGraphApi.Models.VaginalSensation vs in Enum.GetValues(typeof(OvaGraphApi.Models.VaginalSensation))) {
+				var s = ToDisplayValue(vs);
+				if (String.IsNullOrEmpty(s) == false)
+					returnValue.Add(s);
+			}
+
+			return returnValue.ToArray();
+		}
+
+		public static OvaGraphApi.Models.VaginalSensation FromDisplayValue(string displayValue)
+		{
+			// A null input matches the first member whose display text is null, so it may return
+			// that member instead of EnumMinValue.
+			var returnValue = OvaGraphApi.Models.VaginalSensation.EnumMinValue;
+
+			foreach (OvaGraphApi.Models.VaginalSensation value in Enum.GetValues(typeof(OvaGraphApi.Models.VaginalSensation)))
+			{
+				if (displayValue == ToDisplayValue(value))
+				{
+					returnValue = value;
+					break;
+				}
+			}
+
+			return returnValue;
+		}
+
+		public static string ToDisplayValue(OvaGraphApi.Models.VaginalSensation value)
+		{
+			string displayValue = null;
+
+			switch (value)
+			{
+				case OvaGraphApi.Models.VaginalSensation.Dry:
+					displayValue = "Dry";
+					break;
+					
+				case OvaGraphApi.Models.VaginalSensation.Sticky:
+					displayValue = "Sticky";
+					break;
+
+				case OvaGraphApi.Models.VaginalSensation.Wet:
+					displayValue = "Wet";
+					break;
+
+				case OvaGraphApi.Models.VaginalSensation.Slippery:
+					displayValue = "Slippery";
+					break;
+
+				default:
+					break;
+			}
+
+			return displayValue;
+		}
+	}
+
+	internal class CervicalFluidTypeDisplayModel
+	{
+		public static string GetTitle() { return "Cervical Fluid"; }
+
+		public static string[] DisplayChoices()
+		{
+			var returnValue = new System.Collections.Generic.List<string>();
+			foreach (OvaGraphApi.Models.CervicalFluidType cf in Enum.GetValues(typeof(OvaGraphApi.Models.CervicalFluidType))) {
+				var s = ToDisplayValue(cf);
+				if (String.IsNullOrEmpty(s) == false)
+					returnValue.Add(s);
+			}
+
+			return returnValue.ToArray();
+		}
+
+		public static OvaGraphApi.Models.CervicalFluidType FromDisplayValue(string displayValue)
+		{
+			var returnValue = OvaGraphApi.Models.CervicalFluidType.EnumMinValue;
+
+			foreach (OvaGraphApi.Models.CervicalFluidType value in Enum.GetValues(typeof(OvaGraphApi.Models.CervicalFluidType)))
+			{
+				if (displayValue == ToDisplayValue(value))
+				{
+					returnValue = value;
+					break;
+				}
+			}
+
+			return returnValue;
+		}
+
+		public static string ToDisplayValue(OvaGraphApi.Models.CervicalFluidType cfType)
+		{
+			string displayValue = null;
+
+			switch (cfType)
+			{
+				case OvaGraphApi.Models.CervicalFluidType.Dry:
+					displayValue = "Dry";
+					break;
+					
+				case OvaGraphApi.Models.CervicalFluidType.Sticky:
+					displayValue = "Sticky";
+					break;
+
+				case OvaGraphApi.Models.CervicalFluidType.Creamy:
+					displayValue = "Creamy";
+					break;
+
+				case OvaGraphApi.Models.CervicalFluidType.Watery:
+					// The label differs from the member name; FromDisplayValue relies on this
+					// exact text to map back to Watery.
+					displayValue = "Watery/Egg White";
+					break;
+
+				default:
+					break;
+			}
+
+			return displayValue;
+		}
+	}
+
+	internal class CervicalPositionDisplayModel
+	{
+		public static string GetTitle() { return "Cervical Position"; }
+
+		public static string[] DisplayChoices()
+		{
+			var returnValue = new System.Collections.Generic.List<string>();
+			foreach (OvaGraphApi.Models.CervicalPosition cf in Enum.GetValues(typeof(OvaGraphApi.Models.CervicalPosition))) {
+				var s = ToDisplayValue(cf);
+				if (String.IsNullOrEmpty(s) == false)
+					returnValue.Add(s);
+			}
+
+			return returnValue.ToArray();
+		}
+
+		public static OvaGraphApi.Models.CervicalPosition FromDisplayValue(string displayValue)
+		{
+			var returnValue = OvaGraphApi.Models.CervicalPosition.EnumMinValue;
+
+			foreach (OvaGraphApi.Models.CervicalPosition value in Enum.GetValues(typeof(OvaGraphApi.Models.CervicalPosition)))
+			{
+				if (displayValue == ToDisplayValue(value))
+				{
+					returnValue = value;
+					break;
+				}
+			}
+
+			return returnValue;
+		}
+
+		public static string ToDisplayValue(OvaGraphApi.Models.CervicalPosition cfType)
+		{
+			string displayValue = null;
+
+			switch (cfType)
+			{
+				case OvaGraphApi.Models.CervicalPosition.Low:
+					displayValue = "Low";
+					break;
+					
+				case OvaGraphApi.Models.CervicalPosition.Mid:
+					displayValue = "Mid";
+					break;
+
+				case OvaGraphApi.Models.CervicalPosition.High:
+					displayValue = "High";
+					break;
+
+				default:
+					break;
+			}
+
+			return displayValue;
+		}
+	}
+
+	internal class CervicalOpeningDisplayModel
+	{
+		public static string GetTitle() { return "Cervical Opening"; }
+
+		public static string[] DisplayChoices()
+		{
+			var returnValue = new System.Collections.Generic.List<string>();
+			foreach (OvaGraphApi.Models.CervicalOpening value in Enum.GetValues(typeof(OvaGraphApi.Models.CervicalOpening))) {
+				var s = ToDisplayValue(value);
+				if (String.IsNullOrEmpty(s) == false)
+					returnValue.Add(s);
+			}
+
+			return returnValue.ToArray();
+		}
+
+		public static OvaGraphApi.Models.CervicalOpening FromDisplayValue(string displayValue)
+		{
+			var returnValue = OvaGraphApi.Models.CervicalOpening.EnumMinValue;
+
+			foreach (OvaGraphApi.Models.CervicalOpening value in Enum.GetValues(typeof(OvaGraphApi.Models.CervicalOpening)))
+			{
+				if (displayValue == ToDisplayValue(value))
+				{
+					returnValue = value;
+					break;
+				}
+			}
+
+			return returnValue;
+		}
+
+		public static string ToDisplayValue(OvaGraphApi.Models.CervicalOpening value)
+		{
+			string displayValue = null;
+
+			switch (value)
+			{
+				case OvaGraphApi.Models.CervicalOpening.Closed:
+					displayValue = "Closed";
+					break;
+					
+				case OvaGraphApi.Models.CervicalOpening.Partial:
+					displayValue = "Partial";
+					break;
+
+				case OvaGraphApi.Models.CervicalOpening.Open:
+					displayValue = "Open";
+					break;
+
+				default:
+					break;
+			}
+
+			return displayValue;
+		}
+	}
+
+	internal class CervicalSoftnessDisplayModel
+	{
+		public static string GetTitle() { return "Cervical Softness"; }
+
+		public static string[] DisplayChoices()
+		{
+			var returnValue = new System.Collections.Generic.List<string>();
+			// NOTE:  Descending order of values per QB-40
+			foreach (OvaGraphApi.Models.CervicalSoftness cs in new OvaGraphApi.Models.CervicalSoftness[] { OvaGraphApi.Models.CervicalSoftness.Firm, OvaGraphApi.Models.CervicalSoftness.Medium, OvaGraphApi.Models.CervicalSoftness.Soft }) {
+				var s = ToDisplayValue(cs);
+				if (String.IsNullOrEmpty(s) == false)
+					returnValue.Add(s);
+			}
+
+			return returnValue.ToArray();
+		}
+
+		public static OvaGraphApi.Models.CervicalSoftness FromDisplayValue(string displayValue)
+		{
+			var returnValue = OvaGraphApi.Models.CervicalSoftness.EnumMinValue;
+
+			foreach (OvaGraphApi.Models.CervicalSoftness value in Enum.GetValues(typeof(OvaGraphApi.Models.CervicalSoftness)))
+			{
+				if (displayValue == ToDisplayValue(value))
+				{
+					returnValue = value;
+					break;
+				}
+			}
+
+			return returnValue;
+		}
+
+		public static string ToDisplayValue(OvaGraphApi.Models.CervicalSoftness cfType)
+		{
+			string displayValue = null;
+
+			switch (cfType)
+			{
+				case OvaGraphApi.Models.CervicalSoftness.Soft:
+					displayValue = "Soft";
+					break;
+					
+				case OvaGraphApi.Models.CervicalSoftness.Medium:
+					displayValue = "Medium";
+					break;
+
+				case OvaGraphApi.Models.CervicalSoftness.Firm:
+					displayValue = "Firm";
+					break;
+
+				default:
+					break;
+			}
+
+			return displayValue;
+		}
+	}
+
+	/// <summary>
+	/// The three Trinary models share one enum and differ only in labels; each parses only its own
+	/// labels, so text from one will not parse in another.
+	/// </summary>
+	internal class TrinaryYesNoDisplayModel
+	{
+		public static string[] DisplayChoices()
+		{
+			var returnValue = new System.Collections.Generic.List<string>();
+			foreach (OvaGraphApi.Models.TrinaryType value in Enum.GetValues(typeof(OvaGraphApi.Models.TrinaryType))) {
+				var s = ToDisplayValue(value);
+				if (String.IsNullOrEmpty(s) == false)
+					returnValue.Add(s);
+			}
+
+			return returnValue.ToArray();
+		}
+
+		public static OvaGraphApi.Models.TrinaryType FromDisplayValue(string displayValue)
+		{
+			var returnValue = OvaGraphApi.Models.TrinaryType.EnumMinValue;
+
+			foreach (OvaGraphApi.Models.TrinaryType value in Enum.GetValues(typeof(OvaGraphApi.Models.TrinaryType)))
+			{
+				if (displayValue == ToDisplayValue(value))
+				{
+					returnValue = value;
+					break;
+				}
+			}
+
+			return returnValue;
+		}
+
+		public static string ToDisplayValue(OvaGraphApi.Models.TrinaryType cfType)
+		{
+			string displayValue = null;
+
+			switch (cfType)
+			{
+				case OvaGraphApi.Models.TrinaryType.Yes:
+					displayValue = "Yes";
+					break;
+
+				case OvaGraphApi.Models.TrinaryType.No:
+					displayValue = "No";
+					break;
+
+				default:
+					break;
+			}
+
+			return displayValue;
+		}
+	}
+
+	internal class TrinaryPositiveNegativeDisplayModel
+	{
+		public static string[] DisplayChoices()
+		{
+			var returnValue = new System.Collections.Generic.List<string>();
+			foreach (OvaGraphApi.Models.TrinaryType value in Enum.GetValues(typeof(OvaGraphApi.Models.TrinaryType))) {
+				var s = ToDisplayValue(value);
+				if (String.IsNullOrEmpty(s) == false)
+					returnValue.Add(s);
+			}
+
+			return returnValue.ToArray();
+		}
+
+		public static OvaGraphApi.Models.TrinaryType FromDisplayValue(string displayValue)
+		{
+			var returnValue = OvaGraphApi.Models.TrinaryType.EnumMinValue;
+
+			foreach (OvaGraphApi.Models.TrinaryType value in Enum.GetValues(typeof(OvaGraphApi.Models.TrinaryType)))
+			{
+				if (displayValue == ToDisplayValue(value))
+				{
+					returnValue = value;
+					break;
+				}
+			}
+
+			return returnValue;
+		}
+
+		public static string ToDisplayValue(OvaGraphApi.Models.TrinaryType cfType)
+		{
+			string displayValue = null;
+
+			switch (cfType)
+			{
+				case OvaGraphApi.Models.TrinaryType.Yes:
+					displayValue = "Positive";
+					break;
+					
+				case OvaGraphApi.Models.TrinaryType.No:
+					displayValue = "Negative";
+					break;
+
+				default:
+					break;
+			}
+
+			return displayValue;
+		}
+	}
+
+	internal class TrinaryTrueFalseDisplayModel
+	{
+		public static string[] DisplayChoices()
+		{
+			var returnValue = new System.Collections.Generic.List<string>();
+			foreach (OvaGraphApi.Models.TrinaryType value in Enum.GetValues(typeof(OvaGraphApi.Models.TrinaryType))) {
+				var s = ToDisplayValue(value);
+				if (String.IsNullOrEmpty(s) == false)
+					returnValue.Add(s);
+			}
+
+			return returnValue.ToArray();
+		}
+
+		public static OvaGraphApi.Models.TrinaryType FromDisplayValue(string displayValue)
+		{
+			var returnValue = OvaGraphApi.Models.TrinaryType.EnumMinValue;
+
+			foreach (OvaGraphApi.Models.TrinaryType value in Enum.GetValues(typeof(OvaGraphApi.Models.TrinaryType)))
+			{
+				if (displayValue == ToDisplayValue(value))
+				{
+					returnValue = value;
+					break;
+				}
+			}
+
+			return returnValue;
+		}
+
+		public static string ToDisplayValue(OvaGraphApi.Models.TrinaryType cfType)
+		{
+			string displayValue = null;
+
+			switch (cfType)
+			{
+				case OvaGraphApi.Models.TrinaryType.Yes:
+					displayValue = "True";
+					break;
+					
+				case OvaGraphApi.Models.TrinaryType.No:
+					displayValue = "False";
+					break;
+
+				default:
+					break;
+			}
+
+			return displayValue;
+		}
+	}
+
+	internal class FerningTestDisplayModel
+	{
+		public static string GetTitle() { return "Ferning Test"; }
+
+		public static string[] DisplayChoices()
+		{
+			var returnValue = new System.Collections.Generic.List<string>();
+			foreach (OvaGraphApi.Models.FerningTest value in Enum.GetValues(typeof(OvaGraphApi.Models.FerningTest))) {
+				var s = ToDisplayValue(value);
+				if (String.IsNullOrEmpty(s) == false)
+					returnValue.Add(s);
+			}
+
+			return returnValue.ToArray();
+		}
+
+		public static OvaGraphApi.Models.FerningTest FromDisplayValue(string displayValue)
+		{
+			var returnValue = OvaGraphApi.Models.FerningTest.EnumMinValue;
+
+			foreach (OvaGraphApi.Models.FerningTest value in Enum.GetValues(typeof(OvaGraphApi.Models.FerningTest)))
+			{
+				if (displayValue == ToDisplayValue(value))
+				{
+					returnValue = value;
+					break;
+				}
+			}
+
+			return returnValue;
+		}
+
+		public static string ToDisplayValue(OvaGraphApi.Models.FerningTest cfType)
+		{
+			string displayValue = null;
+
+			switch (cfType)
+			{
+				case OvaGraphApi.Models.FerningTest.No:
+					displayValue = "No Ferning";
+					break;
+					
+				case OvaGraphApi.Models.FerningTest.Partial:
+					displayValue = "Partial Ferning";
+					break;
+
+				case OvaGraphApi.Models.FerningTest.Full:
+					displayValue = "Full Ferning";
+					break;
+
+				default:
+					break;
+			}
+
+			return displayValue;
+		}
+	}
+
+	internal class MenstruationDisplayModel
+	{
+		public static string GetTitle() { return "Menstruation"; }
+
+		public static string[] DisplayChoices()
+		{
+			var returnValue = new System.Collections.Generic.List<string>();
+			foreach (OvaGraphApi.Models.Menstruation value in Enum.GetValues(typeof(OvaGraphApi.Models.Menstruation))) {
+				var s = ToDisplayValue(value);
+				if (String.IsNullOrEmpty(s) == false)
+					returnValue.Add(s);
+			}
+
+			return returnValue.ToArray();
+		}
+
+		public static OvaGraphApi.Models.Menstruation FromDisplayValue(string displayValue)
+		{
+			var returnValue = OvaGraphApi.Models.Menstruation.EnumMinValue;
+
+			foreach (OvaGraphApi.Models.Menstruation value in Enum.GetValues(typeof(OvaGraphApi.Models.Menstruation)))
+			{
+				if (displayValue == ToDisplayValue(value))
+				{
+					returnValue = value;
+					break;
+				}
+			}
+
+			return returnValue;
+		}
+
+		public static string ToDisplayValue(OvaGraphApi.Models.Menstruation cfType)
+		{
+			string displayValue = null;
+
+			switch (cfType)
+			{
+				case OvaGraphApi.Models.Menstruation.Spotting:
+					displayValue = "Spotting";
+					break;
+					
+				case OvaGraphApi.Models.Menstruation.Light:
+					displayValue = "Light";
+					break;
+
+				case OvaGraphApi.Models.Menstruation.Medium:
+					displayValue = "Medium";
+					break;
+
+				case OvaGraphApi.Models.Menstruation.Heavy:
+					displayValue = "Heavy";
+					break;
+
+				default:
+					break;
+			}
+
+			return displayValue;
+		}
+	}
+
+	internal class DiagnosticTestsDisplayModel
+	{
+		public static string[] DisplayChoices()
+		{
+			var returnValue = new System.Collections.Generic.List<string>();
+			foreach (OvaGraphApi.Models.DiagnosticTests value in Enum.GetValues(typeof(OvaGraphApi.Models.DiagnosticTests))) {
+				var s = ToDisplayValue(value);
+				if (String.IsNullOrEmpty(s) == false)
+					returnValue.Add(s);
+			}
+
+			return returnValue.ToArray();
+		}
+
+		public static OvaGraphApi.Models.DiagnosticTests FromDisplayValue(string displayValue)
+		{
+			var returnValue = OvaGraphApi.Models.DiagnosticTests.EnumMinValue;
+
+			foreach (OvaGraphApi.Models.DiagnosticTests value in Enum.GetValues(typeof(OvaGraphApi.Models.DiagnosticTests)))
+			{
+				if (displayValue == ToDisplayValue(value))
+				{
+					returnValue = value;
+					break;
+				}
+			}
+
+			return returnValue;
+		}
+
+		public static string ToDisplayValue(OvaGraphApi.Models.DiagnosticTests cfType)
+		{
+			// The enum member name is used as the label, so renaming a member changes the shown
+			// text and stops older text from parsing back.
+			string displayValue = cfType.ToString();
+
+			// EnumMinValue and None are hidden from the choices; an empty string then maps back to
+			// whichever of them comes first in enum order.
+			if (cfType == OvaGraphApi.Models.DiagnosticTests.EnumMinValue || cfType == OvaGraphApi.Models.DiagnosticTests.None)
+				displayValue = String.Empty;
+
+			return displayValue;
+		}
+	}
+
+	internal class MedicationsDisplayModel
+	{
+		public static string[] DisplayChoices()
+		{
+			var returnValue = new System.Collections.Generic.List<string>();
+			foreach (OvaGraphApi.Models.Medications value in Enum.GetValues(typeof(OvaGraphApi.Models.Medications))) {
+				var s = ToDisplayValue(value);
+				if (String.IsNullOrEmpty(s) == false)
+					returnValue.Add(s);
+			}
+
+			return returnValue.ToArray();
+		}
+
+		public static OvaGraphApi.Models.Medications FromDisplayValue(string displayValue)
+		{
+			var returnValue = OvaGraphApi.Models.Medications.EnumMinValue;
+
+			foreach (OvaGraphApi.Models.Medications value in Enum.GetValues(typeof(OvaGraphApi.Models.Medications)))
+			{
+				if (displayValue == ToDisplayValue(value))
+				{
+					returnValue = value;
+					break;
+				}
+			}
+
+			return returnValue;
+		}
+
+		public static string ToDisplayValue(OvaGraphApi.Models.Medications cfType)
+		{
+			string displayValue = cfType.ToString();
+
+			if (cfType == OvaGraphApi.Models.Medications.EnumMinValue || cfType == OvaGraphApi.Models.Medications.None)
+				displayValue = String.Empty;
+
+			return displayValue;
+		}
+	}
+
+	internal class NotesDisplayModel
+	{
+		public static string GetTitle() { return "Notes"; }
+
+		/// <summary>
+		/// Notes pass through unchanged in both directions, including null.
+		/// </summary>
+		public static string FromDisplayValue(string value)
+		{
+			return value;
+		}
+
+		public static string ToDisplayValue(string value)
+		{
+			return value;
+		}
+	}
+}
