@@ -283,8 +283,7 @@ namespace DradaVia.OvaGraphApi {
                         // session_name and sessid fields of the XML body. If no cookie matches,
                         // Cookie stays unset and a login info without a session is still returned.
                         string sessid = string.Format("{0}={1}", xdoc.Root.Element("session_name").Value, xdoc.Root.Element("sessid").Value);
-                        var empty_collection = new List<System.Net.Cookie>();
-                        foreach (System.Net.Cookie ck in response.ReadCookies() ?? empty_collection) {
+                        foreach (System.Net.Cookie ck in response.ReadCookies()) {
                             if (ck.ToString() == sessid) {
                                 retval.Cookie = ck;
                                 try {

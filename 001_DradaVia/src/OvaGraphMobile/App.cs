@@ -88,7 +88,7 @@ namespace DradaVia.OvaGraphMobile
 
             // The default endpoint is set up first. A developer URL, when enabled, then replaces
             // it.
-            OvaGraphRestInterface.Init();
+            OvaGraphRestInterface.Init(null);
 
             if (AppSettings.UserSettings.UseDevServer)
             {

@@ -1011,11 +1011,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "Clomid",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToMedications(item, reading, Medications.CLOMID);
+                HandleItemValueToMedications(item, reading, Medications.Clomid);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromMedications(item, reading, Medications.CLOMID);
+                HandleItemValueFromMedications(item, reading, Medications.Clomid);
             }),
             CellTapped = _toggleCellTapped
         },
@@ -1024,11 +1024,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "Femera/Letrozole",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToMedications(item, reading, Medications.FEMERA);
+                HandleItemValueToMedications(item, reading, Medications.FemeraLetrozole);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromMedications(item, reading, Medications.FEMERA);
+                HandleItemValueFromMedications(item, reading, Medications.FemeraLetrozole);
             }),
             CellTapped = _toggleCellTapped
         },
@@ -1037,11 +1037,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "Metformin",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToMedications(item, reading, Medications.METFORMIN);
+                HandleItemValueToMedications(item, reading, Medications.Metformin);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromMedications(item, reading, Medications.METFORMIN);
+                HandleItemValueFromMedications(item, reading, Medications.Metformin);
             }),
             CellTapped = _toggleCellTapped
         },
@@ -1050,11 +1050,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "BirthControl",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToMedications(item, reading, Medications.BIRTHCONTROL);
+                HandleItemValueToMedications(item, reading, Medications.BirthControl);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromMedications(item, reading, Medications.BIRTHCONTROL);
+                HandleItemValueFromMedications(item, reading, Medications.BirthControl);
             }),
             CellTapped = _toggleCellTapped
         },
@@ -1063,11 +1063,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "IVF Stimulation",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToMedications(item, reading, Medications.IVFSTIMULATION);
+                HandleItemValueToMedications(item, reading, Medications.IvfStimulation);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromMedications(item, reading, Medications.IVFSTIMULATION);
+                HandleItemValueFromMedications(item, reading, Medications.IvfStimulation);
             }),
             CellTapped = _toggleCellTapped
         },
@@ -1102,11 +1102,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "Progesterone",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToMedications(item, reading, Medications.PROGESTERONE);
+                HandleItemValueToMedications(item, reading, Medications.Progesterone);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromMedications(item, reading, Medications.PROGESTERONE);
+                HandleItemValueFromMedications(item, reading, Medications.Progesterone);
             }),
             CellTapped = _toggleCellTapped
         },
@@ -1115,11 +1115,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "Estrogen",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToMedications(item, reading, Medications.ESTROGEN);
+                HandleItemValueToMedications(item, reading, Medications.Estrogen);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromMedications(item, reading, Medications.ESTROGEN);
+                HandleItemValueFromMedications(item, reading, Medications.Estrogen);
             }),
             CellTapped = _toggleCellTapped
         },
@@ -1128,11 +1128,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "Other Medication",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToMedications(item, reading, Medications.OTHERMEDICATION);
+                HandleItemValueToMedications(item, reading, Medications.Other);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromMedications(item, reading, Medications.OTHERMEDICATION);
+                HandleItemValueFromMedications(item, reading, Medications.Other);
             }),
             CellTapped = _toggleCellTapped
          }});
@@ -1146,11 +1146,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "FertilAid",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToMedications(item, reading, Medications.FERTILAID);
+                HandleItemValueToMedications(item, reading, Medications.FertilAid);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromMedications(item, reading, Medications.FERTILAID);
+                HandleItemValueFromMedications(item, reading, Medications.FertilAid);
             }),
             CellTapped = _toggleCellTapped
          });
@@ -1160,11 +1160,11 @@ namespace DradaVia.OvaGraphMobile.Pages
                     Name = "Ovaboost",
                     ItemValueToReading = ((item, reading) =>
                     {
-                        HandleItemValueToMedications(item, reading, Medications.OVABOOST);
+                        HandleItemValueToMedications(item, reading, Medications.Ovaboost);
                     }),
                     ItemValueFromReading = ((item, reading) =>
                     {
-                        HandleItemValueFromMedications(item, reading, Medications.OVABOOST);
+                        HandleItemValueFromMedications(item, reading, Medications.Ovaboost);
                     }),
                     CellTapped = _toggleCellTapped
                 });
@@ -1173,11 +1173,11 @@ namespace DradaVia.OvaGraphMobile.Pages
                     Name = "FertileCM",
                     ItemValueToReading = ((item, reading) =>
                     {
-                        HandleItemValueToMedications(item, reading, Medications.FERTILECM);
+                        HandleItemValueToMedications(item, reading, Medications.FertileCM);
                     }),
                     ItemValueFromReading = ((item, reading) =>
                     {
-                        HandleItemValueFromMedications(item, reading, Medications.FERTILECM);
+                        HandleItemValueFromMedications(item, reading, Medications.FertileCM);
                     }),
                     CellTapped = _toggleCellTapped
                 });
@@ -1186,11 +1186,11 @@ namespace DradaVia.OvaGraphMobile.Pages
                     Name = "FertiliTea",
                     ItemValueToReading = ((item, reading) =>
                     {
-                        HandleItemValueToMedications(item, reading, Medications.FERTILITEA);
+                        HandleItemValueToMedications(item, reading, Medications.FertiliTea);
                     }),
                     ItemValueFromReading = ((item, reading) =>
                     {
-                        HandleItemValueFromMedications(item, reading, Medications.FERTILITEA);
+                        HandleItemValueFromMedications(item, reading, Medications.FertiliTea);
                     }),
                     CellTapped = _toggleCellTapped
                 });
@@ -1199,11 +1199,11 @@ namespace DradaVia.OvaGraphMobile.Pages
                     Name = "FertileDetox",
                     ItemValueToReading = ((item, reading) =>
                     {
-                        HandleItemValueToMedications(item, reading, Medications.FERTILEDETOX);
+                        HandleItemValueToMedications(item, reading, Medications.FertileDetox);
                     }),
                     ItemValueFromReading = ((item, reading) =>
                     {
-                        HandleItemValueFromMedications(item, reading, Medications.FERTILEDETOX);
+                        HandleItemValueFromMedications(item, reading, Medications.FertileDetox);
                     }),
                     CellTapped = _toggleCellTapped
                 });
@@ -1212,11 +1212,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "Prenatal",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToMedications(item, reading, Medications.PRENATAL);
+                HandleItemValueToMedications(item, reading, Medications.Prenatal);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromMedications(item, reading, Medications.PRENATAL);
+                HandleItemValueFromMedications(item, reading, Medications.Prenatal);
             }),
             CellTapped = _toggleCellTapped
          },
@@ -1225,11 +1225,11 @@ namespace DradaVia.OvaGraphMobile.Pages
              Name = "Other Supplement",
              ItemValueToReading = ((item, reading) =>
              {
-                 HandleItemValueToMedications(item, reading, Medications.SUPPLEMENTOTHER);
+                 HandleItemValueToMedications(item, reading, Medications.OtherSupplements);
              }),
              ItemValueFromReading = ((item, reading) =>
              {
-                 HandleItemValueFromMedications(item, reading, Medications.SUPPLEMENTOTHER);
+                 HandleItemValueFromMedications(item, reading, Medications.OtherSupplements);
              }),
              CellTapped = _toggleCellTapped
          }});
@@ -1256,11 +1256,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "Ultrasound",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToDiagnosticTests(item, reading, DiagnosticTests.ULTRASOUND);
+                HandleItemValueToDiagnosticTests(item, reading, DiagnosticTests.Ultrasound);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromDiagnosticTests(item, reading, DiagnosticTests.ULTRASOUND);
+                HandleItemValueFromDiagnosticTests(item, reading, DiagnosticTests.Ultrasound);
             }),
             CellTapped = _toggleCellTapped
          });
@@ -1269,11 +1269,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "Bloodwork",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToDiagnosticTests(item, reading, DiagnosticTests.BLOODWORK);
+                HandleItemValueToDiagnosticTests(item, reading, DiagnosticTests.BloodWork);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromDiagnosticTests(item, reading, DiagnosticTests.BLOODWORK);
+                HandleItemValueFromDiagnosticTests(item, reading, DiagnosticTests.BloodWork);
             }),
             CellTapped = _toggleCellTapped
          });
@@ -1295,11 +1295,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "Egg Retrieval",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToDiagnosticTests(item, reading, DiagnosticTests.EGGRETRIEVAL);
+                HandleItemValueToDiagnosticTests(item, reading, DiagnosticTests.EggRetrieval);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromDiagnosticTests(item, reading, DiagnosticTests.EGGRETRIEVAL);
+                HandleItemValueFromDiagnosticTests(item, reading, DiagnosticTests.EggRetrieval);
             }),
             CellTapped = _toggleCellTapped
          });
@@ -1308,11 +1308,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "Embryo Transfer",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToDiagnosticTests(item, reading, DiagnosticTests.EMBRYOTRANSFER);
+                HandleItemValueToDiagnosticTests(item, reading, DiagnosticTests.EmbryoTransfer);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromDiagnosticTests(item, reading, DiagnosticTests.EMBRYOTRANSFER);
+                HandleItemValueFromDiagnosticTests(item, reading, DiagnosticTests.EmbryoTransfer);
             }),
             CellTapped = _toggleCellTapped
          });
@@ -1321,11 +1321,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "Laparoscopy",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToDiagnosticTests(item, reading, DiagnosticTests.LAPAROSCOPY);
+                HandleItemValueToDiagnosticTests(item, reading, DiagnosticTests.Laparoscopy);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromDiagnosticTests(item, reading, DiagnosticTests.LAPAROSCOPY);
+                HandleItemValueFromDiagnosticTests(item, reading, DiagnosticTests.Laparoscopy);
             }),
             CellTapped = _toggleCellTapped
          });
@@ -1334,11 +1334,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "Pap Test",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToDiagnosticTests(item, reading, DiagnosticTests.PAPTEST);
+                HandleItemValueToDiagnosticTests(item, reading, DiagnosticTests.PapTest);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromDiagnosticTests(item, reading, DiagnosticTests.PAPTEST);
+                HandleItemValueFromDiagnosticTests(item, reading, DiagnosticTests.PapTest);
             }),
             CellTapped = _toggleCellTapped
          });
@@ -1347,11 +1347,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "Post Coital Test",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToDiagnosticTests(item, reading, DiagnosticTests.POSTCOITALTEST);
+                HandleItemValueToDiagnosticTests(item, reading, DiagnosticTests.PostCoitalTest);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromDiagnosticTests(item, reading, DiagnosticTests.POSTCOITALTEST);
+                HandleItemValueFromDiagnosticTests(item, reading, DiagnosticTests.PostCoitalTest);
             }),
             CellTapped = _toggleCellTapped
          });
@@ -1360,11 +1360,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "Endometrial Biopsy",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToDiagnosticTests(item, reading, DiagnosticTests.ENDOMETRIALBIOPSY);
+                HandleItemValueToDiagnosticTests(item, reading, DiagnosticTests.EndometrialBiopsy);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromDiagnosticTests(item, reading, DiagnosticTests.ENDOMETRIALBIOPSY);
+                HandleItemValueFromDiagnosticTests(item, reading, DiagnosticTests.EndometrialBiopsy);
             }),
             CellTapped = _toggleCellTapped
          });
@@ -1373,11 +1373,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             Name = "Other Test",
             ItemValueToReading = ((item, reading) =>
             {
-                HandleItemValueToDiagnosticTests(item, reading, DiagnosticTests.OTHER);
+                HandleItemValueToDiagnosticTests(item, reading, DiagnosticTests.Other);
             }),
             ItemValueFromReading = ((item, reading) =>
             {
-                HandleItemValueFromDiagnosticTests(item, reading, DiagnosticTests.OTHER);
+                HandleItemValueFromDiagnosticTests(item, reading, DiagnosticTests.Other);
             }),
             CellTapped = _toggleCellTapped
          });

@@ -307,7 +307,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                                     var result = await OvaGraphRestInterface.PairDevicesAsync(new OvaGraphApi.Models.DeviceModel[] { new OvaGraphApi.Models.DeviceModel { Id = m_adapter.ConnectedAdapterSerialNumberString, Type = "2" } }, AppSettings.OvaGraph.LoginCookie);
                                     if ((result != null) && (result.Count > 0))
                                     {
-                                        if (result[0] == OvaGraphRestInterface.PairResult.PairSucceeded)
+                                        if (result[0] == OvaGraphRestInterface.PairResult.Success)
                                         {
                                             AppDebug.Event("ovacue", "pair_succeeded", m_adapter.ConnectedAdapterSerialNumberString, long.MinValue);
                                         }
