@@ -5,7 +5,6 @@ using DradaVia.OvaGraphApi.Models.Dto;
 using DradaVia.OvaGraphMobile.Models;
 using DradaVia.Utils;
 using FFImageLoading.Forms;
-using Microsoft.AppCenter.Analytics;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 

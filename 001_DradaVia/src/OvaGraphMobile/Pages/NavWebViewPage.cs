@@ -1,5 +1,4 @@
 using DradaVia.Utils;
-using Microsoft.AppCenter.Analytics;
 using System;
 using Xamarin.Essentials;
 using Xamarin.Forms;
