@@ -340,7 +340,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 
                             // Both NONE and Unknown mean no usable sensor, so the machine waits
                             // here until a sensor type is reported.
-                            if ((m_adapter.SensorType == MobileAdapterSensorType.NONE) ||
+                            if ((m_adapter.SensorType == MobileAdapterSensorType.None) ||
                                 (m_adapter.SensorType == MobileAdapterSensorType.Unknown))
                             {
                                 m_adapterStatus.Text = "Attach Sensor.";

@@ -89,7 +89,7 @@ namespace Selridex.Functions
                         {
                             throw new ArgumentOutOfRangeException();
                         }
-                        return a[1] / (denominator * denominator);
+                        return -a[1] / (denominator * denominator);
                     }
                 default:
                     throw new ArgumentException("No such parameter index: " + parameterIndex);

@@ -85,7 +85,7 @@ namespace Selridex.Functions
                         {
                             throw new ArgumentOutOfRangeException();
                         }
-                        return a[1] / (denominator * denominator);
+                        return -a[1] / (denominator * denominator);
                     }
                 case (3):
                     {
@@ -93,7 +93,7 @@ namespace Selridex.Functions
                         {
                             throw new ArgumentOutOfRangeException();
                         }
-                        return (a[1] * x) / (denominator * denominator);
+                        return -(a[1] * x) / (denominator * denominator);
                     }
                 default:
                     // Any index outside 0 to 3 ends here.
