@@ -64,9 +64,9 @@ namespace DradaVia.OvaGraphMobile
 
             PlatformUtils.SetStatusBarColor(ColorPalette.GetCurrentColor(ColorType.NavBarBackground));
 
-            if (ReadingsCacheJSON.NeedsInit())
+            if (ReadingsCacheJSON.NeedsInit(AppSettings.OvaGraph.UserName))
             {
-                ReadingsCacheJSON.Init();
+                ReadingsCacheJSON.Init(AppSettings.OvaGraph.UserName, null, AppSettings.OvaGraph.CurrentCycleDate);
             }
 
             if (Instance != null)

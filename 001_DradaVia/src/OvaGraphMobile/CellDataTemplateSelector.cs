@@ -19,7 +19,7 @@ namespace DradaVia.OvaGraphMobile
 
         Dictionary<ListItemAppearanceHint, DataTemplate> CellTemplates = new Dictionary<ListItemAppearanceHint, DataTemplate>();
 
-        public CellDataTemplateSelector(IEnumerable<ListItemAppearanceHint> supportedHints)
+        public CellDataTemplateSelector(params ListItemAppearanceHint[] supportedHints)
         {
             foreach (var hint in supportedHints)
             {

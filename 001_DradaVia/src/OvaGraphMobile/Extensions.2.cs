@@ -128,7 +128,7 @@ namespace DradaVia.OvaGraphMobile
 			var returnValue = new System.Collections.Generic.List<string>();
 			foreach (OvaGraphApi.Models.FertilityCode fc in Enum.GetValues(typeof(OvaGraphApi.Models.FertilityCode))) {
 				var s = ToDisplayValue(fc);
-				if (String.IsNullOrEmpty(s) == false)
+				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
 			}
 
@@ -220,7 +220,7 @@ namespace DradaVia.OvaGraphMobile
 			var returnValue = new System.Collections.Generic.List<string>();
 			foreach (OvaGraphApi.Models.VaginalSensation vs in Enum.GetValues(typeof(OvaGraphApi.Models.VaginalSensation))) {
 				var s = ToDisplayValue(vs);
-				if (String.IsNullOrEmpty(s) == false)
+				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
 			}
 
@@ -284,7 +284,7 @@ namespace DradaVia.OvaGraphMobile
 			var returnValue = new System.Collections.Generic.List<string>();
 			foreach (OvaGraphApi.Models.CervicalFluidType cf in Enum.GetValues(typeof(OvaGraphApi.Models.CervicalFluidType))) {
 				var s = ToDisplayValue(cf);
-				if (String.IsNullOrEmpty(s) == false)
+				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
 			}
 
@@ -348,7 +348,7 @@ namespace DradaVia.OvaGraphMobile
 			var returnValue = new System.Collections.Generic.List<string>();
 			foreach (OvaGraphApi.Models.CervicalPosition cf in Enum.GetValues(typeof(OvaGraphApi.Models.CervicalPosition))) {
 				var s = ToDisplayValue(cf);
-				if (String.IsNullOrEmpty(s) == false)
+				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
 			}
 
@@ -406,7 +406,7 @@ namespace DradaVia.OvaGraphMobile
 			var returnValue = new System.Collections.Generic.List<string>();
 			foreach (OvaGraphApi.Models.CervicalOpening value in Enum.GetValues(typeof(OvaGraphApi.Models.CervicalOpening))) {
 				var s = ToDisplayValue(value);
-				if (String.IsNullOrEmpty(s) == false)
+				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
 			}
 
@@ -465,7 +465,7 @@ namespace DradaVia.OvaGraphMobile
 			// NOTE:  Descending order of values per QB-40
 			foreach (OvaGraphApi.Models.CervicalSoftness cs in new OvaGraphApi.Models.CervicalSoftness[] { OvaGraphApi.Models.CervicalSoftness.Firm, OvaGraphApi.Models.CervicalSoftness.Medium, OvaGraphApi.Models.CervicalSoftness.Soft }) {
 				var s = ToDisplayValue(cs);
-				if (String.IsNullOrEmpty(s) == false)
+				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
 			}
 
@@ -525,7 +525,7 @@ namespace DradaVia.OvaGraphMobile
 			var returnValue = new System.Collections.Generic.List<string>();
 			foreach (OvaGraphApi.Models.TrinaryType value in Enum.GetValues(typeof(OvaGraphApi.Models.TrinaryType))) {
 				var s = ToDisplayValue(value);
-				if (String.IsNullOrEmpty(s) == false)
+				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
 			}
 
@@ -577,7 +577,7 @@ namespace DradaVia.OvaGraphMobile
 			var returnValue = new System.Collections.Generic.List<string>();
 			foreach (OvaGraphApi.Models.TrinaryType value in Enum.GetValues(typeof(OvaGraphApi.Models.TrinaryType))) {
 				var s = ToDisplayValue(value);
-				if (String.IsNullOrEmpty(s) == false)
+				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
 			}
 
@@ -629,7 +629,7 @@ namespace DradaVia.OvaGraphMobile
 			var returnValue = new System.Collections.Generic.List<string>();
 			foreach (OvaGraphApi.Models.TrinaryType value in Enum.GetValues(typeof(OvaGraphApi.Models.TrinaryType))) {
 				var s = ToDisplayValue(value);
-				if (String.IsNullOrEmpty(s) == false)
+				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
 			}
 
@@ -683,7 +683,7 @@ namespace DradaVia.OvaGraphMobile
 			var returnValue = new System.Collections.Generic.List<string>();
 			foreach (OvaGraphApi.Models.FerningTest value in Enum.GetValues(typeof(OvaGraphApi.Models.FerningTest))) {
 				var s = ToDisplayValue(value);
-				if (String.IsNullOrEmpty(s) == false)
+				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
 			}
 
@@ -741,7 +741,7 @@ namespace DradaVia.OvaGraphMobile
 			var returnValue = new System.Collections.Generic.List<string>();
 			foreach (OvaGraphApi.Models.Menstruation value in Enum.GetValues(typeof(OvaGraphApi.Models.Menstruation))) {
 				var s = ToDisplayValue(value);
-				if (String.IsNullOrEmpty(s) == false)
+				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
 			}
 
@@ -801,7 +801,7 @@ namespace DradaVia.OvaGraphMobile
 			var returnValue = new System.Collections.Generic.List<string>();
 			foreach (OvaGraphApi.Models.DiagnosticTests value in Enum.GetValues(typeof(OvaGraphApi.Models.DiagnosticTests))) {
 				var s = ToDisplayValue(value);
-				if (String.IsNullOrEmpty(s) == false)
+				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
 			}
 
@@ -846,7 +846,7 @@ namespace DradaVia.OvaGraphMobile
 			var returnValue = new System.Collections.Generic.List<string>();
 			foreach (OvaGraphApi.Models.Medications value in Enum.GetValues(typeof(OvaGraphApi.Models.Medications))) {
 				var s = ToDisplayValue(value);
-				if (String.IsNullOrEmpty(s) == false)
+				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
 			}
 

@@ -1,6 +1,5 @@
 using System.Windows.Input;
 using Xamarin.Forms;
-using OvaGraphApi;
 
 namespace DradaVia.OvaGraphMobile
 {

@@ -1,6 +1,5 @@
 using System;
 using Xamarin.Forms;
-using OvaGraphApi;
 
 namespace DradaVia.OvaGraphMobile
 {

@@ -1,7 +1,6 @@
 using System;
 using System.Windows.Input;
 using Xamarin.Forms;
-using OvaGraphApi;
 
 namespace DradaVia.OvaGraphMobile
 {

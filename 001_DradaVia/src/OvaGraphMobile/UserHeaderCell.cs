@@ -15,7 +15,7 @@ namespace DradaVia.OvaGraphMobile
         /// </summary>
         public static BindableProperty NameProperty = BindableProperty.Create("Name", typeof(string),
             typeof(UserHeaderCell), string.Empty, BindingMode.OneWay,
-            propertyChanging: (bindable, oldValue, newValue) => ((bindable as UserHeaderCell).Name = (string)newValue));
+            propertyChanging: (bindable, oldValue, newValue) => (bindable as UserHeaderCell).Name = (string)newValue);
         /// <summary>
         /// Reads and writes NameLabel directly; setting it outside a binding does not update
         /// NameProperty.
@@ -28,7 +28,7 @@ namespace DradaVia.OvaGraphMobile
 
         public static BindableProperty CycleDayProperty = BindableProperty.Create("CycleDay", typeof(string),
     typeof(UserHeaderCell), string.Empty, BindingMode.OneWay,
-    propertyChanging: (bindable, oldValue, newValue) => ((bindable as UserHeaderCell).CycleDay = (string)newValue));
+    propertyChanging: (bindable, oldValue, newValue) => (bindable as UserHeaderCell).CycleDay = (string)newValue);
         public string CycleDay
         {
             get { return CycleDayLabel.Text; }
@@ -37,7 +37,7 @@ namespace DradaVia.OvaGraphMobile
 
         public static BindableProperty DateProperty = BindableProperty.Create("Date", typeof(string),
         typeof(UserHeaderCell), string.Empty, BindingMode.OneWay,
-        propertyChanging: (bindable, oldValue, newValue) => ((bindable as UserHeaderCell).Date = (string)newValue));
+        propertyChanging: (bindable, oldValue, newValue) => (bindable as UserHeaderCell).Date = (string)newValue);
         public string Date
         {
             get { return DateLabel.Text; }
@@ -46,7 +46,7 @@ namespace DradaVia.OvaGraphMobile
 
         public static BindableProperty AvatarSourceProperty = BindableProperty.Create("AvatarSource", typeof(ImageSource),
     typeof(UserHeaderCell), null, BindingMode.OneWay,
-    propertyChanging: (bindable, oldValue, newValue) => ((bindable as UserHeaderCell).AvatarSource = (ImageSource)newValue));
+    propertyChanging: (bindable, oldValue, newValue) => (bindable as UserHeaderCell).AvatarSource = (ImageSource)newValue);
         public ImageSource AvatarSource
         {
             get { return AvatarImage.Source; }

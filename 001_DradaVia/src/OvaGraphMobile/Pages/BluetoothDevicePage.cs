@@ -304,7 +304,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                 async (object sender, ExtendedPageButtonTappedEventArgs e) => {
                     // Only the First button stores the picked value; every button closes the
                     // modal.
-                    if (e.ButtonType == ExtendedPageButtonType.First) {
+                    if (e.ButtonType == ExtendedPageButtonType.Ok) {
                         m_itemRoot.ReplaceValue(item, e.Value.ToString());
                     }
 

@@ -5,7 +5,6 @@ using Xamarin.Forms;
 using System.Collections.Generic;
 using System.ComponentModel;
 using System.Diagnostics;
-using DradaVia.Api;
 using static DradaVia.OvaGraph.ReadingsCacheJSON;
 using DradaVia.Utils;
 using System.Threading.Tasks;
@@ -531,7 +530,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 
                             modalEditor.ButtonTapped += async (sender, e) =>
                             {  
-                                if (e.ButtonType == ExtendedPageButtonTappedEventArgs.ButtonTappedType.Accept)
+                                if (e.ButtonType == ExtendedPageButtonType.Ok)
                                 {
                                     // A NaN from the picker clears the field. Any other value is
                                     // stored rounded to a whole number, for example 153.0 becomes
@@ -588,7 +587,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 
                            modalEditor.ButtonTapped += async (sender, e) =>
                            {
-                               if (e.ButtonType == ExtendedPageButtonTappedEventArgs.ButtonTappedType.Accept)
+                               if (e.ButtonType == ExtendedPageButtonType.Ok)
                                {
                                    double value = (double)(e.Value);
 
@@ -652,7 +651,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                             modalEditor.ButtonTapped += async (senderButton, tappedButtonArgs) =>
                             {
                                  
-                                if (tappedButtonArgs.ButtonType == ExtendedPageButtonTappedEventArgs.ButtonTappedType.Accept)
+                                if (tappedButtonArgs.ButtonType == ExtendedPageButtonType.Ok)
                                 {
                                     item.Value = tappedButtonArgs.Value.ToString();
 
@@ -1477,7 +1476,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                         
                         modalEditor.ButtonTapped += async (sender, e) =>
                         {
-                            if (e.ButtonType == ExtendedPageButtonTappedEventArgs.ButtonTappedType.Accept)
+                            if (e.ButtonType == ExtendedPageButtonType.Ok)
                             {
                                 // Accept replaces the notes with the editor's text. Cancel leaves
                                 // them unchanged, and the editor is popped in both cases.
@@ -1604,7 +1603,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 
             modalEditor.ButtonTapped += async (sender, valuePickerEventArgs) =>
             {
-                if (valuePickerEventArgs.ButtonType == ExtendedPageButtonTappedEventArgs.ButtonTappedType.Accept)
+                if (valuePickerEventArgs.ButtonType == ExtendedPageButtonType.Ok)
                 {
                     double tappedValue = (double)(valuePickerEventArgs.Value);
 
@@ -1626,7 +1625,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 
                         dateEditor.ButtonTapped += async (sender2, timePickerEventArgs) =>
                         {
-                            if (timePickerEventArgs.ButtonType == ExtendedPageButtonTappedEventArgs.ButtonTappedType.Accept)
+                            if (timePickerEventArgs.ButtonType == ExtendedPageButtonType.Ok)
                             {
                                 DateTime tappedTime = (DateTime)(timePickerEventArgs.Value);
                                 // The same "value @ time" shape the parser above expects, with the

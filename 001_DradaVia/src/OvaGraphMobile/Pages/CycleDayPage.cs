@@ -29,7 +29,7 @@ namespace DradaVia.OvaGraphMobile.Pages
     #region Member Data
 
     DateTime m_date;
-    readonly CarouselView _carouselView;
+    readonly Xamarin.Forms.CarouselView _carouselView;
     readonly ToolbarItem m_editToolbarItem;
     bool needsSetupForDateOnScroll = true;
 
@@ -93,7 +93,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 
       // Setup the carousel view...
 
-      var carouselView1 = new CarouselView {
+      var carouselView1 = new Xamarin.Forms.CarouselView {
         BindingContext = _viewModel,
         ItemsSource = _viewModel.CycleDaysRoot,
         ItemTemplate = new DataTemplate (typeof (ListView)) {
@@ -113,7 +113,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 
       this.Content = _carouselView;
 
-      _carouselView.SetBinding (CarouselView.PositionProperty, new Binding ("SelectedIndex", BindingMode.TwoWay));
+      _carouselView.SetBinding (Xamarin.Forms.CarouselView.PositionProperty, new Binding ("SelectedIndex", BindingMode.TwoWay));
       // Position changes fire both from swipes and from the two-way SelectedIndex binding; the
       // date comparison stops a repeat setup for the day already shown.
       _carouselView.PositionChanged += (object sender, PositionChangedEventArgs e) => {

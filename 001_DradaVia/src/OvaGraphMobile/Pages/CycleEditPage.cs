@@ -531,7 +531,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 
                     cyclePickerPage.ButtonTapped += async (sender, e) =>
                     {
-                        if (e.ButtonType == ExtendedPageButtonTappedEventArgs.ButtonTypeEnum.ButtonPositive)
+                        if (e.ButtonType == ExtendedPageButtonType.Ok)
                         {
                             // The modal picker is dismissed before saving, so the label animation
                             // is visible while the update runs.
@@ -642,7 +642,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 
                     medsStartPickerPage.ButtonTapped += async (sender, e) =>
                     {
-                        if (e.ButtonType == ExtendedPageButtonTappedEventArgs.ButtonTypeEnum.ButtonPositive)
+                        if (e.ButtonType == ExtendedPageButtonType.Ok)
                         {
                             await this.Navigation.PopModalAsync();
 
@@ -740,7 +740,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 
                 ovPickerPage.ButtonTapped += async (sender, e) =>
                 {
-                    if (e.ButtonType == ExtendedPageButtonTappedEventArgs.ButtonTypeEnum.ButtonPositive)
+                    if (e.ButtonType == ExtendedPageButtonType.Ok)
                     {
                         await this.Navigation.PopModalAsync();
 
@@ -843,7 +843,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 
                 includePage.ButtonTapped += async (sender, e) =>
                 {
-                    if (e.ButtonType == ExtendedPageButtonTappedEventArgs.ButtonTypeEnum.ButtonPositive)
+                    if (e.ButtonType == ExtendedPageButtonType.Ok)
                     {
                         await this.Navigation.PopModalAsync();
 

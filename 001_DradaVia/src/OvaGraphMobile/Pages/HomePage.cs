@@ -1,7 +1,6 @@
 using FFImageLoading.Forms;
 using DradaVia.OvaGraphApi;
 using DradaVia.OvaGraphApi.Models;
-using DradaVia.OvaGraphMobile.ViewCells;
 using DradaVia.OvaGraphMobile.Controls;
 using System;
 using System.Collections.Generic;

@@ -4,7 +4,6 @@ using System.Threading.Tasks;
 using DradaVia.MobileAdapter;
 using DradaVia.OvaGraphApi;
 using DradaVia.OvaGraphApi.Models;
-using DradaVia.OvaGraphMobile.Models;
 using DradaVia.Utils;
 using Xamarin.Forms;
 

@@ -1,8 +1,6 @@
 using System;
 using DradaVia.MobileAdapter;
 using DradaVia.OvaGraphApi;
-using DradaVia.OvaGraphApi.Models.Dto;
-using DradaVia.OvaGraphMobile.Models;
 using DradaVia.Utils;
 using FFImageLoading.Forms;
 using Xamarin.Essentials;
@@ -20,6 +18,9 @@ namespace DradaVia.OvaGraphMobile.Pages
         ready,
         pending,
         completed,
+        Cancel,
+        Success,
+        Failure,
     }
 
     /// <summary>

@@ -5,7 +5,6 @@ using Plugin.Settings;
 using Xamarin.Essentials;
 using Xamarin.Forms;
 
-using DradaVia.OvaGraphMobile.Dialogs;
 using DradaVia.Utils;
 using DradaVia.OvaGraphApi;
 using DradaVia.OvaGraphMobile.Controls;
@@ -314,7 +313,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 				{
 					// The dialog is limited to 0–100; a result outside that range leaves the
 					// setting and the cell unchanged.
-					int value = await RootPage.QueryIntegerModal(this, 0, 100, AppSettings.UserSettings.AudioSensitivity, "Audio Sensitivity");
+					int value = await RootPage.QueryIntegerModal(this, 0, 100, AppSettings.UserSettings.AudioSensitivity, "Audio Sensitivity", null);
 
 					if (value >= 0 && value <= 100)
 					{
@@ -395,7 +394,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 					{
 						// initialSetting is never reassigned, so the picker always preselects the
 						// value from when the page was built, not the last choice.
-						var val = await RootPage.QueryStringOptionsModal(this, options, initialSetting, "Target Server");
+						var val = await RootPage.QueryStringOptionsModal(this, options, initialSetting, "Target Server", null);
 						
 						devCell.Value = val;
 

@@ -2,7 +2,6 @@ using System;
 using System.Threading.Tasks;
 using Xamarin.Forms;
 
-using DradaVia.OvaGraphMobile.Dialogs;
 
 namespace DradaVia.OvaGraphMobile.Pages
 {

@@ -5,7 +5,6 @@ using Xamarin.Forms.PlatformConfiguration.AndroidSpecific;
 
 using Xamarin.Essentials;
 
-using static DradaVia.Utils.Utilities;
 using DradaVia.Utils;
 
 using DradaVia.OvaGraph;
@@ -39,8 +38,8 @@ namespace DradaVia.OvaGraphMobile.Pages
             };
 
             // enable android zoom controls which are off by default.
-            m_webView.On<PlatformConfiguration.Android>().EnableZoomControls(true);
-            m_webView.On<PlatformConfiguration.Android>().DisplayZoomControls(true);
+            m_webView.On<Xamarin.Forms.PlatformConfiguration.Android>().EnableZoomControls(true);
+            m_webView.On<Xamarin.Forms.PlatformConfiguration.Android>().DisplayZoomControls(true);
 
             // if the login cookie was passed.  Configure it here.
             if (loginCookie != null)

@@ -1,5 +1,4 @@
 using Xamarin.Forms;
-using DradaVia.OvaGraphMobile.UI;
 
 namespace DradaVia.OvaGraphMobile.Controls.Cells
 {

@@ -1,0 +1,49 @@
+namespace DradaVia.OvaGraphMobile
+{
+    public enum ColorPaletteType
+    {
+        Unknown,
+        Light,
+        Dark,
+        OvaCueWirelessBlue,
+        OvaCueWirelessCoral,
+        Test
+    }
+
+    public enum ColorType
+    {
+        NavBarText,
+        NavBarBackground,
+        WindowBackground,
+        ContentBackground,
+        CellDivider,
+        CardHeaderBackground,
+        CardHeaderText,
+        CardBorderColor,
+        CardBodyBackground,
+        ExclusiveOffersText,
+        ExclusiveOffersBackground,
+        ShopFertilityText,
+        ShopFertilityBackground,
+        ListHeaderText,
+        SegmentActiveBackground,
+        SegmentActiveText,
+        SegmentInactiveBackground,
+        SegmentInactiveText,
+        ButtonActiveBackground,
+        ButtonActiveText,
+        ButtonInactiveBackground,
+        ButtonInactiveText,
+        ListHeaderBackgroundColor,
+        ListHeaderTextColor,
+        CellValueBackground,
+        CellValueText,
+        CellValueDetail,
+        CellActionBackground,
+        CellActionText,
+        CellActionDetail,
+        CellExternalBackground,
+        CellExternalText,
+        CellExternalDetail
+    }
+}
