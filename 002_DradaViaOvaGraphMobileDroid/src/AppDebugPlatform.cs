@@ -40,19 +40,19 @@ namespace DradaVia.OvaGraphMobile.Droid
         /// </summary>
         public void Event( string eventCategory, string eventAction, string eventLabel, long eventValue )
         {
-            Console.WriteLine( "{0}:{1}:{2}", AppDebugTypes.Info, Environment.TickCount, ( eventCategory + ":" + eventAction + ":" + eventLabel ) );
+            Console.WriteLine( "{0}:{1}:{2}", AppDebugTypes.Info, System.Environment.TickCount, ( eventCategory + ":" + eventAction + ":" + eventLabel ) );
         }
 
         public void Exception( Exception e )
         {
             // GetBaseException reports the innermost cause, so wrapper exceptions (such as
             // aggregate ones from tasks) collapse to the root message.
-            Console.WriteLine( "{0}:{1}:{2}", AppDebugTypes.Error, Environment.TickCount, e.GetBaseException().Message );
+            Console.WriteLine( "{0}:{1}:{2}", AppDebugTypes.Error, System.Environment.TickCount, e.GetBaseException().Message );
         }
 
         public void Msg( AppDebugTypes type, string msg )
         {
-            Console.WriteLine( string.Format( "{0}:{1}:{2}", type, Environment.TickCount, msg ) );
+            Console.WriteLine( string.Format( "{0}:{1}:{2}", type, System.Environment.TickCount, msg ) );
         }
 
         /// <summary>

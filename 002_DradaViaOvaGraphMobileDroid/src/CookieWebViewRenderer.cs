@@ -10,6 +10,8 @@ using Xamarin.Forms;
 using Xamarin.Forms.Platform.Android;
 using ARect = Android.Graphics.Rect;
 
+[assembly: ExportRenderer(typeof(DradaVia.OvaGraphMobile.FHCookieWebView), typeof(DradaVia.OvaGraphMobile.Droid.CookieWebViewRenderer))]
+
 namespace DradaVia.OvaGraphMobile.Droid
 {
     public class CookieWebViewRenderer : WebViewRenderer

@@ -6,6 +6,7 @@ using Xamarin.Forms.Platform.Android;
 namespace DradaVia.OvaGraphMobile.Droid
 {
     using Android.Content;
+    using Android.Views;
     using Android.Widget;
 
     internal class DateTimePickerViewRenderer : ViewRenderer<DateTimePickerView, TimePicker>

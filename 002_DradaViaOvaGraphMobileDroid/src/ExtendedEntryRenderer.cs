@@ -13,6 +13,8 @@ using static Android.Views.GestureDetector;
 using Android.Views;
 using Android.Runtime;
 
+[assembly: ExportRenderer(typeof(DradaVia.OvaGraphMobile.ExtendedEntry), typeof(DradaVia.OvaGraphMobile.Droid.ExtendedEntryRenderer))]
+
 namespace DradaVia.OvaGraphMobile.Droid
 {
     public class ExtendedEntryRenderer : EntryRenderer

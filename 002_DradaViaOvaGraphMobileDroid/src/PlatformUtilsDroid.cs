@@ -18,7 +18,6 @@ using Debug = System.Diagnostics.Debug;
 using Android.Views.Animations;
 using AndroidX.Core.Content;
 using AndroidX.Core.App;
-using DradaVia.OvaGraphMobile.Essentials;
 using static Android.Manifest;
 using static Android.Resource;
 
@@ -138,6 +137,11 @@ namespace DradaVia.OvaGraphMobile.Droid
             {
                 return ContextCompat.CheckSelfPermission(Plugin.CurrentActivity.CrossCurrentActivity.Current.AppContext, Android.Manifest.Permission.AccessCoarseLocation) == Android.Content.PM.Permission.Granted;
             });
+        }
+
+        public Task<bool> ShouldShowLocationReason(string reason)
+        {
+            return Task.FromResult(ActivityCompat.ShouldShowRequestPermissionRationale(Plugin.CurrentActivity.CrossCurrentActivity.Current.Activity, Android.Manifest.Permission.AccessCoarseLocation));
         }
 
         public Task<bool> RequestLocationPermission()

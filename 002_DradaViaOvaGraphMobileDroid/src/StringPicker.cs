@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using Android.Content;
+using Android.Views;
 using Android.Widget;
 using DradaVia.Utils;
 using static Android.Widget.NumberPicker;

@@ -7,6 +7,7 @@ namespace DradaVia.OvaGraphMobile.Droid
 {
     using System.Collections.Generic;
     using Android.Content;
+    using Android.Views;
     using Android.Widget;
     using DradaVia.Utils;
     using static Android.Widget.NumberPicker;

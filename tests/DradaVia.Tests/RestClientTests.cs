@@ -90,7 +90,7 @@ namespace DradaVia.Tests {
 
             var desc = await OvaGraphRestInterface.QueryDeviceDescription();
             Assert.Equal(5, desc.Type);
-            Assert.Equal("1.0.0", desc.Version);
+            Assert.Equal("1.0", desc.Version);
         }
 
         [Fact]

@@ -1,0 +1,153 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+using Android.Views;
+using Android.Widget;
+using DradaVia.OvaGraphMobile;
+using DradaVia.OvaGraphMobile.Droid;
+using DradaVia.OvaGraphMobile.Pages;
+using Xamarin.Forms;
+using Xamarin.Forms.Platform.Android;
+using Xunit;
+
+namespace DradaVia.Tests {
+    /// <summary>
+    /// The Android head on the Android stand-in: the start, the picker renderers, the audio decoder.
+    /// </summary>
+    public class AndroidHeadTests {
+
+        [Fact]
+        public void AppStartsOnTheHomePageWithNoUser() {
+            AppHarness.EnsureStarted();
+            AppHarness.OnMain(() => {
+                var root = Assert.IsType<RootPage>(Xamarin.Forms.Application.Current.MainPage);
+                Assert.NotNull(root.Flyout);
+                Assert.IsType<HomePage>(((NavigationPage)root.Detail).CurrentPage);
+            });
+            AppHarness.WaitFor(() => AppHarness.Tree(AppHarness.TopPage()).OfType<Label>().Any(l => l.Text == "No User"), "the home page shows no user");
+            Assert.DoesNotContain("FATAL EXCEPTION", AppHarness.Output);
+        }
+
+        private static NumberPicker Wheel(Xamarin.Forms.View pickerView, params int[] path) {
+            var renderer = Platform.GetRenderer(pickerView);
+            Assert.NotNull(renderer);
+            Android.Views.View view = renderer.View;
+            foreach (int index in new[] { 0 }.Concat(path)) {
+                view = ((ViewGroup)view).GetChildAt(index);
+            }
+            return Assert.IsAssignableFrom<NumberPicker>(view);
+        }
+
+        private static void WaitForModal<T>() where T : Page {
+            AppHarness.WaitFor(() => AppHarness.TopPage() is T, typeof(T).Name + " is shown");
+        }
+
+        private static void Tap(string buttonText) {
+            AppHarness.OnMain(() => AppHarness.Tree(AppHarness.TopPage()).OfType<Button>().First(b => b.Text == buttonText).SendClicked());
+        }
+
+        [Fact]
+        public void PickerWheelsTurnIntoTheElementValue() {
+            AppHarness.EnsureStarted();
+            var home = AppHarness.OnMain(() => AppHarness.TopPage());
+
+            // A number through AdvancedNumberSelection: the wheel starts at the element's value.
+            var number = AppHarness.OnMain(() => RootPage.QueryIntegerModal(home, 0, 100, 33, "Audio Sensitivity", null));
+            WaitForModal<NumericPickerPage>();
+            AppHarness.OnMain(() => {
+                var view = AppHarness.Tree(AppHarness.TopPage()).OfType<NumericPickerView>().Single();
+                var wheel = Wheel(view, 0);
+                Assert.Equal("33", wheel.GetDisplayedValues()[wheel.Value]);
+                wheel.ScrollTo(60);
+                Assert.Equal(60, view.Value);
+            });
+            Tap("OK");
+            Assert.True(number.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal(60, number.Result);
+
+            // A string from a list.
+            var options = new List<string> { "Production", "Development", "Local" };
+            var text = AppHarness.OnMain(() => RootPage.QueryStringOptionsModal(home, options, "Development", "Target Server", null));
+            WaitForModal<StringPickerPage>();
+            AppHarness.OnMain(() => {
+                var view = AppHarness.Tree(AppHarness.TopPage()).OfType<StringPickerView>().Single();
+                var wheel = (NumberPicker)((ViewGroup)Platform.GetRenderer(view).View).GetChildAt(0);
+                Assert.Equal(1, wheel.Value);
+                wheel.ScrollTo(2);
+                Assert.Equal("Local", view.Value);
+            });
+            Tap("OK");
+            Assert.True(text.Wait(TimeSpan.FromSeconds(10)));
+            Assert.Equal("Local", text.Result);
+
+            // A time.
+            var page = AppHarness.OnMain(() => {
+                var timePage = new DateTimePickerPage(DateTime.Today.AddHours(6).AddMinutes(30), DateTimePickerMode.Time);
+                home.Navigation.PushModalAsync(timePage);
+                return timePage;
+            });
+            WaitForModal<DateTimePickerPage>();
+            AppHarness.OnMain(() => {
+                var view = AppHarness.Tree(page).OfType<DateTimePickerView>().Single();
+                var picker = (Android.Widget.TimePicker)((ViewGroup)Platform.GetRenderer(view).View).GetChildAt(0);
+                Assert.Equal(("6", "30"), (picker.CurrentHour.ToString(), picker.CurrentMinute.ToString()));
+                picker.ScrollTo(7, 15);
+                Assert.Equal(DateTime.Today.AddHours(7).AddMinutes(15), view.Value);
+                home.Navigation.PopModalAsync();
+            });
+            WaitForModal<HomePage>();
+        }
+
+        /// <summary>
+        /// Samples as the adapter keys a byte: a loud start bit, eight data bits from the highest,
+        /// loud for 0 and quiet for 1, an even parity bit, a quiet stop bit, then eleven quiet bits.
+        /// </summary>
+        public static short[] KeyedSamples(IEnumerable<byte> bytes, bool breakParityOfSecond = false) {
+            const int samplesPerBit = 37;
+            var bits = new List<bool>();
+            bits.AddRange(Enumerable.Repeat(false, 40));
+            int index = 0;
+            foreach (byte b in bytes) {
+                var data = Enumerable.Range(0, 8).Select(i => ((b >> (7 - i)) & 1) == 1).ToList();
+                bool parity = data.Count(d => d) % 2 == 1;
+                if (breakParityOfSecond && index++ == 1) {
+                    parity = !parity;
+                }
+                bits.Add(true);
+                bits.AddRange(data.Select(d => !d));
+                bits.Add(!parity);
+                bits.AddRange(Enumerable.Repeat(false, 12));
+            }
+            bits.AddRange(Enumerable.Repeat(false, 40));
+            var samples = new short[bits.Count * samplesPerBit];
+            for (int i = 0; i < samples.Length; i++) {
+                samples[i] = bits[i / samplesPerBit] ? (short)(Math.Sin(2 * Math.PI * 10000 * i / 44100.0) * 16000) : (short)0;
+            }
+            return samples;
+        }
+
+        [Fact]
+        public void DemodulatorDecodesKeyedBytesAndFlagsAParityError() {
+            var demodulator = new AudioUARTDemodulator(44100, 1200);
+            var received = new List<byte>();
+            int errors = 0;
+            var locks = new List<bool>();
+            demodulator.ByteReceived += (s, e) => received.Add(e.Data);
+            demodulator.ByteError += (s, e) => errors++;
+            demodulator.ByteLockChanged += (s, locked) => locks.Add(locked);
+
+            var samples = KeyedSamples(new byte[] { 0xA5, 0x03, 0x02, 0x30, 0xDE, 0xED });
+            demodulator.ProcessInt16Stream(samples, 0, samples.Length);
+            Assert.Equal(new byte[] { 0xA5, 0x03, 0x02, 0x30, 0xDE, 0xED }, received);
+            Assert.Equal(0, errors);
+            Assert.Equal(new[] { true }, locks);
+
+            received.Clear();
+            samples = KeyedSamples(new byte[] { 0x12, 0x34, 0x56 }, breakParityOfSecond: true);
+            demodulator.ProcessInt16Stream(samples, 0, samples.Length);
+            Assert.Equal(new byte[] { 0x12, 0x56 }, received);
+            Assert.Equal(1, errors);
+        }
+    }
+}
