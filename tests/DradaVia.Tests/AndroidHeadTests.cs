@@ -25,7 +25,7 @@ namespace DradaVia.Tests {
                 Assert.NotNull(root.Flyout);
                 Assert.IsType<HomePage>(((NavigationPage)root.Detail).CurrentPage);
             });
-            AppHarness.WaitFor(() => AppHarness.Tree(AppHarness.TopPage()).OfType<Label>().Any(l => l.Text == "No User"), "the home page shows no user");
+            Assert.Equal("No User", AppHarness.StartUserName);
             Assert.DoesNotContain("FATAL EXCEPTION", AppHarness.Output);
         }
 

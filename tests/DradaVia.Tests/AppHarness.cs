@@ -20,8 +20,14 @@ namespace DradaVia.Tests {
     public static class AppHarness {
         private static readonly Lazy<bool> s_started = new Lazy<bool>(Start);
         private static readonly StringBuilder s_output = new StringBuilder();
+        private static readonly List<Xamarin.Forms.Internals.AlertArguments> s_alerts = new List<Xamarin.Forms.Internals.AlertArguments>();
 
         public static string DataFolder { get; private set; }
+
+        /// <summary>
+        /// The user name the home page showed when the app had just started.
+        /// </summary>
+        public static string StartUserName { get; private set; }
 
         public static string Output {
             get { lock (s_output) { return s_output.ToString(); } }
@@ -41,12 +47,20 @@ namespace DradaVia.Tests {
             Console.SetOut(new CapturingWriter());
             Console.SetError(new CapturingWriter());
 
+            MessagingCenter.Subscribe<Page, Xamarin.Forms.Internals.AlertArguments>(s_alerts, Page.AlertSignalName, (page, args) => {
+                lock (s_alerts) {
+                    s_alerts.Add(args);
+                }
+            });
+
             var launcher = typeof(DradaVia.OvaGraphMobile.Droid.MainActivity).Assembly.GetTypes()
                 .Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
             var activity = (Activity)Activator.CreateInstance(launcher);
             new Handler(Looper.MainLooper).Post(() => new Instrumentation().CallActivityOnCreate(activity, null));
             new Thread(Looper.Loop) { IsBackground = true, Name = "main" }.Start();
-            WaitFor(() => Output.Contains("Page shown: HomePage"), "the home page is shown");
+            WaitFor(() => Output.Contains("Page shown: HomePage"), "the home page is shown", onMain: false);
+            WaitFor(() => Tree(TopPage()).OfType<Label>().Any(l => l.Text == "No User" || (l.Text ?? "").EndsWith(")")), "the home page shows its user");
+            StartUserName = OnMain(() => Tree(TopPage()).OfType<Label>().First(l => l.Text == "No User" || (l.Text ?? "").EndsWith(")")).Text);
             return true;
         }
 
@@ -62,7 +76,7 @@ namespace DradaVia.Tests {
                     done.SetException(e);
                 }
             });
-            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(30)), "the main thread answers");
+            Assert.True(done.Task.Wait(TimeSpan.FromSeconds(30)), "the main thread answers. Output:\n" + Output);
             return done.Task.Result;
         }
 
@@ -73,10 +87,10 @@ namespace DradaVia.Tests {
         /// <summary>
         /// Waits until the condition, checked on the main thread, holds.
         /// </summary>
-        public static void WaitFor(Func<bool> condition, string what, int seconds = 30) {
+        public static void WaitFor(Func<bool> condition, string what, int seconds = 30, bool onMain = true) {
             var end = DateTime.UtcNow.AddSeconds(seconds);
             while (DateTime.UtcNow < end) {
-                if (Looper.MainLooper.Thread == null ? condition() : OnMain(condition)) {
+                if (onMain ? OnMain(condition) : condition()) {
                     return;
                 }
                 Thread.Sleep(50);
@@ -112,6 +126,80 @@ namespace DradaVia.Tests {
                     yield return element;
                 }
             }
+        }
+
+        /// <summary>
+        /// The user answers the alert with this title once it is shown, and gets its message.
+        /// </summary>
+        public static string AnswerAlert(string title, bool accept) {
+            Xamarin.Forms.Internals.AlertArguments alert = null;
+            WaitFor(() => {
+                lock (s_alerts) {
+                    alert = s_alerts.FirstOrDefault(a => a.Title == title && !a.Result.Task.IsCompleted);
+                }
+                return alert != null;
+            }, "the alert \"" + title + "\" is shown");
+            alert.SetResult(accept);
+            return alert.Message;
+        }
+
+        public static T Find<T>(Func<T, bool> predicate = null) where T : Element {
+            return OnMain(() => Tree(TopPage()).OfType<T>().FirstOrDefault(e => predicate == null || predicate(e)));
+        }
+
+        /// <summary>
+        /// The user taps the button with this text on the page on top.
+        /// </summary>
+        public static void Tap(string buttonText) {
+            WaitFor(() => Tree(TopPage()).OfType<Button>().Any(b => b.Text == buttonText && b.IsEnabled), "the button \"" + buttonText + "\" is shown");
+            OnMain(() => Tree(TopPage()).OfType<Button>().First(b => b.Text == buttonText).SendClicked());
+        }
+
+        /// <summary>
+        /// The user types into the entry with this placeholder on the page on top.
+        /// </summary>
+        public static void Type(string placeholder, string text) {
+            OnMain(() => Tree(TopPage()).OfType<Entry>().First(e => e.Placeholder == placeholder).Text = text);
+        }
+
+        /// <summary>
+        /// The rows of the lists and tables on the page on top, made as the list makes them.
+        /// </summary>
+        public static List<(Cell Cell, Action Tap)> Rows(Page page = null) {
+            var rows = new List<(Cell, Action)>();
+            foreach (var element in Tree(page ?? TopPage()).ToList()) {
+                if (element is ListView list && list.ItemsSource != null) {
+                    var items = list.ItemsSource.Cast<object>().ToList();
+                    var templated = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
+                    for (int i = 0; i < items.Count; i++) {
+                        int index = i;
+                        var cell = templated[i];
+                        rows.Add((cell, (Action)(() => list.NotifyRowTapped(index, cell))));
+                    }
+                } else if (element is TableView table) {
+                    foreach (var cell in table.Root.SelectMany(section => section)) {
+                        rows.Add((cell, (Action)(() => ((ITableViewController)table).Model.RowSelected(cell))));
+                    }
+                }
+            }
+            return rows;
+        }
+
+        /// <summary>
+        /// The user taps the first row of the page on top (or of the page given) for which the
+        /// condition holds.
+        /// </summary>
+        public static void TapRow(Func<Cell, bool> condition, Page page = null) {
+            WaitFor(() => Rows(page).Any(r => condition(r.Cell)), "a row to tap is shown");
+            OnMain(() => Rows(page).First(r => condition(r.Cell)).Tap());
+        }
+
+        /// <summary>
+        /// The user opens the main menu and taps the item with this title.
+        /// </summary>
+        public static void TapMenu(string title) {
+            var flyout = OnMain(() => ((FlyoutPage)Xamarin.Forms.Application.Current.MainPage).Flyout);
+            TapRow(cell => cell is DradaVia.OvaGraphMobile.NameValueCell row && row.Name == title, flyout);
         }
 
         private sealed class CapturingWriter : TextWriter {
