@@ -187,7 +187,7 @@ namespace Xamarin.Forms
                 return;
             s_initialized = true;
             MessagingCenter.Subscribe<Page, AlertArguments>(typeof(Forms), Page.AlertSignalName, (page, args) =>
-                Console.WriteLine("Alert: {0}: {1} [{2}{3}]", args.Title, args.Message, args.Accept, args.Cancel == null ? "" : " | " + args.Cancel));
+                Console.WriteLine("Alert: {0}: {1} [{2}]", args.Title, args.Message, string.Join(" | ", new[] { args.Accept, args.Cancel }.Where(b => b != null))));
             MessagingCenter.Subscribe<Page, ActionSheetArguments>(typeof(Forms), Page.ActionSheetSignalName, (page, args) =>
                 Console.WriteLine("Action sheet: {0} [{1}]", args.Title, string.Join(" | ", args.Buttons ?? Enumerable.Empty<string>())));
         }
@@ -527,11 +527,13 @@ namespace Xamarin.Forms.Platform.Android
         }
 
         /// <summary>
-        /// Creates the registered renderer of the element and of each element below it that has
-        /// one, now and whenever one is added.
+        /// Puts the element and each element below it on the platform, creating the registered
+        /// renderer of each that has one.
         /// </summary>
         internal static void CreateRenderers(Element root)
         {
+            if (root is VisualElement element)
+                element.IsPlatformEnabled = true;
             if (root is VisualElement visual && GetRenderer(visual) == null)
             {
                 Type handler = Registrar.Registered.GetHandlerType(visual.GetType());

@@ -53,15 +53,32 @@ namespace DradaVia.Tests {
                 }
             });
 
-            var launcher = typeof(DradaVia.OvaGraphMobile.Droid.MainActivity).Assembly.GetTypes()
-                .Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
-            var activity = (Activity)Activator.CreateInstance(launcher);
-            new Handler(Looper.MainLooper).Post(() => new Instrumentation().CallActivityOnCreate(activity, null));
+            Launch();
             new Thread(Looper.Loop) { IsBackground = true, Name = "main" }.Start();
             WaitFor(() => Output.Contains("Page shown: HomePage"), "the home page is shown", onMain: false);
             WaitFor(() => Tree(TopPage()).OfType<Label>().Any(l => l.Text == "No User" || (l.Text ?? "").EndsWith(")")), "the home page shows its user");
             StartUserName = OnMain(() => Tree(TopPage()).OfType<Label>().First(l => l.Text == "No User" || (l.Text ?? "").EndsWith(")")).Text);
             return true;
+        }
+
+        /// <summary>
+        /// Creates the launcher activity on the main thread, as the host does.
+        /// </summary>
+        private static void Launch() {
+            var launcher = typeof(DradaVia.OvaGraphMobile.Droid.MainActivity).Assembly.GetTypes()
+                .Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
+            var activity = (Activity)Activator.CreateInstance(launcher);
+            new Handler(Looper.MainLooper).Post(() => new Instrumentation().CallActivityOnCreate(activity, null));
+        }
+
+        /// <summary>
+        /// Starts the app again, as after it was closed, and waits for its home page.
+        /// </summary>
+        public static void Restart() {
+            EnsureStarted();
+            var before = OnMain(() => Xamarin.Forms.Application.Current);
+            Launch();
+            WaitFor(() => Xamarin.Forms.Application.Current != before && TopPage() is DradaVia.OvaGraphMobile.Pages.HomePage, "the app has started again");
         }
 
         /// <summary>
@@ -195,11 +212,16 @@ namespace DradaVia.Tests {
         }
 
         /// <summary>
+        /// The name a row of the app's lists shows.
+        /// </summary>
+        public static string RowName(Cell cell) => cell.GetType().GetProperty("Name")?.GetValue(cell) as string;
+
+        /// <summary>
         /// The user opens the main menu and taps the item with this title.
         /// </summary>
         public static void TapMenu(string title) {
             var flyout = OnMain(() => ((FlyoutPage)Xamarin.Forms.Application.Current.MainPage).Flyout);
-            TapRow(cell => cell is DradaVia.OvaGraphMobile.NameValueCell row && row.Name == title, flyout);
+            TapRow(cell => RowName(cell) == title, flyout);
         }
 
         private sealed class CapturingWriter : TextWriter {

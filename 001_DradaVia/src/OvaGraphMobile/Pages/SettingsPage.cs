@@ -406,8 +406,8 @@ namespace DradaVia.OvaGraphMobile.Pages
 						}
 						else
 						{
-							// is settable value.
-							string newUrl = string.Empty;
+							// A known key maps to its host; the raw URL option keeps its own text.
+							string newUrl = val;
 							foreach (var kvp in servers)
 							{
 								if (kvp.Key == val)
