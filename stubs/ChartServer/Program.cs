@@ -37,15 +37,32 @@ public class ChartServerHost
         Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(certPath)));
         File.WriteAllText(certPath, cert.ExportCertificatePem() + "\n");
 
+        var host = new ChartServerHost { Store = new ChartStore(JObject.Parse(File.ReadAllText(settingsPath))), m_certificate = cert };
+        await host.ListenAsync(port);
+        return host;
+    }
+
+    private X509Certificate2 m_certificate;
+
+    /// <summary>
+    /// Stops answering, as a server that is down; what it stores is kept.
+    /// </summary>
+    public Task StopAsync() => App.StopAsync();
+
+    /// <summary>
+    /// Answers again on the same port, with the same certificate and store.
+    /// </summary>
+    public Task StartAgainAsync() => ListenAsync(Port);
+
+    private async Task ListenAsync(int port)
+    {
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
-        builder.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, port, l => l.UseHttps(cert)));
-        var app = builder.Build();
-        var store = new ChartStore(JObject.Parse(File.ReadAllText(settingsPath)));
-        Routes.Map(app, store);
-        await app.StartAsync();
-        var address = app.Urls.First();
-        return new ChartServerHost { App = app, Store = store, Port = new Uri(address).Port };
+        builder.WebHost.ConfigureKestrel(o => o.Listen(IPAddress.Loopback, port, l => l.UseHttps(m_certificate)));
+        App = builder.Build();
+        Routes.Map(App, Store);
+        await App.StartAsync();
+        Port = new Uri(App.Urls.First()).Port;
     }
 
     private static X509Certificate2 CreateCertificate()

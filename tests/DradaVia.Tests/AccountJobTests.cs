@@ -12,15 +12,15 @@ namespace DradaVia.Tests {
     /// </summary>
     public class AccountJobTests {
 
-        private static string NewName() => "u" + Guid.NewGuid().ToString("N").Substring(0, 8);
+        internal static string NewName() => "u" + Guid.NewGuid().ToString("N").Substring(0, 8);
 
-        private static bool RowNamed(Cell cell, string name) => AppHarness.RowName(cell) == name;
+        internal static bool RowNamed(Cell cell, string name) => AppHarness.RowName(cell) == name;
 
         /// <summary>
         /// Leaves no one logged in on the phone, at the home page: what a test left open is
         /// closed, and a user still on the phone logs out through the settings page.
         /// </summary>
-        private static void StartLoggedOut() {
+        internal static void StartLoggedOut() {
             AppHarness.EnsureStarted();
             AppHarness.OnMain(() => {
                 var root = (FlyoutPage)Application.Current.MainPage;
@@ -53,22 +53,22 @@ namespace DradaVia.Tests {
         /// <summary>
         /// An account on the server, not yet used on the phone.
         /// </summary>
-        private static string NewServerAccount(string password = "secret") {
+        internal static string NewServerAccount(string password = "secret") {
             string name = NewName();
             Assert.Null(ChartServerFixture.Host.Store.CreateAccount(name, password, name + "@example.com", "Ann", "Lee", out _));
             return name;
         }
 
-        private static void WaitForHomeUser(string expected) {
+        internal static void WaitForHomeUser(string expected) {
             AppHarness.WaitFor(() => AppHarness.TopPage() is HomePage && HomeUserName() == expected, "the home page shows " + expected);
         }
 
         /// <summary>
         /// Logs in through the login page the welcome card opens.
         /// </summary>
-        private static string StartLoggedIn() {
+        internal static string StartLoggedIn(string name = null) {
             StartLoggedOut();
-            string name = NewServerAccount();
+            name = name ?? NewServerAccount();
             AppHarness.TapRow(cell => RowNamed(cell, "Welcome To OvaGraph"));
             AppHarness.WaitFor(() => AppHarness.TopPage() is LoginPage, "the login page is shown");
             AppHarness.Type("Enter Username", name);

@@ -216,6 +216,22 @@ namespace DradaVia.Tests {
         /// </summary>
         public static string RowName(Cell cell) => cell.GetType().GetProperty("Name")?.GetValue(cell) as string;
 
+        public static string RowValue(Cell cell) => (cell.GetType().GetProperty("Value") ?? cell.GetType().GetProperty("Desc"))?.GetValue(cell) as string;
+
+        /// <summary>
+        /// What the rows of the page on top show, by name.
+        /// </summary>
+        public static Dictionary<string, string> Shown() {
+            var shown = new Dictionary<string, string>();
+            foreach (var (cell, _) in Rows()) {
+                string name = RowName(cell);
+                if (name != null && !shown.ContainsKey(name)) {
+                    shown[name] = RowValue(cell);
+                }
+            }
+            return shown;
+        }
+
         /// <summary>
         /// The user opens the main menu and taps the item with this title.
         /// </summary>
