@@ -21,15 +21,7 @@ namespace DradaVia.Tests {
         /// closed, and a user still on the phone logs out through the settings page.
         /// </summary>
         internal static void StartLoggedOut() {
-            AppHarness.EnsureStarted();
-            AppHarness.OnMain(() => {
-                var root = (FlyoutPage)Application.Current.MainPage;
-                while (root.Navigation.ModalStack.Count > 0) {
-                    root.Navigation.PopModalAsync();
-                }
-                root.Detail.Navigation.PopToRootAsync();
-            });
-            AppHarness.WaitFor(() => AppHarness.TopPage() is HomePage, "the home page is on top");
+            AppHarness.BackToHome();
             if (AppHarness.OnMain(() => App.HasUsername())) {
                 LogOutThroughSettings();
             }

@@ -20,11 +20,7 @@ namespace DradaVia.Tests {
         [Fact]
         public void AppStartsOnTheHomePageWithNoUser() {
             AppHarness.EnsureStarted();
-            AppHarness.OnMain(() => {
-                var root = Assert.IsType<RootPage>(Xamarin.Forms.Application.Current.MainPage);
-                Assert.NotNull(root.Flyout);
-                Assert.IsType<HomePage>(((NavigationPage)root.Detail).CurrentPage);
-            });
+            Assert.Equal((nameof(RootPage), nameof(ContentPage), nameof(HomePage)), AppHarness.StartPages);
             Assert.Equal("No User", AppHarness.StartUserName);
             Assert.DoesNotContain("FATAL EXCEPTION", AppHarness.Output);
         }
@@ -49,7 +45,7 @@ namespace DradaVia.Tests {
 
         [Fact]
         public void PickerWheelsTurnIntoTheElementValue() {
-            AppHarness.EnsureStarted();
+            AppHarness.BackToHome();
             var home = AppHarness.OnMain(() => AppHarness.TopPage());
 
             // A number through AdvancedNumberSelection: the wheel starts at the element's value.

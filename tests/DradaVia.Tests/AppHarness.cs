@@ -29,6 +29,11 @@ namespace DradaVia.Tests {
         /// </summary>
         public static string StartUserName { get; private set; }
 
+        /// <summary>
+        /// The root page, its menu page and the page in its detail when the app had just started.
+        /// </summary>
+        public static (string Root, string Menu, string Detail) StartPages { get; private set; }
+
         public static string Output {
             get { lock (s_output) { return s_output.ToString(); } }
         }
@@ -58,6 +63,10 @@ namespace DradaVia.Tests {
             WaitFor(() => Output.Contains("Page shown: HomePage"), "the home page is shown", onMain: false);
             WaitFor(() => Tree(TopPage()).OfType<Label>().Any(l => l.Text == "No User" || (l.Text ?? "").EndsWith(")")), "the home page shows its user");
             StartUserName = OnMain(() => Tree(TopPage()).OfType<Label>().First(l => l.Text == "No User" || (l.Text ?? "").EndsWith(")")).Text);
+            StartPages = OnMain(() => {
+                var root = (FlyoutPage)Xamarin.Forms.Application.Current.MainPage;
+                return (root.GetType().Name, root.Flyout?.GetType().Name, ((NavigationPage)root.Detail).CurrentPage.GetType().Name);
+            });
             return true;
         }
 
@@ -69,6 +78,21 @@ namespace DradaVia.Tests {
                 .Single(t => t.GetCustomAttribute<ActivityAttribute>()?.MainLauncher == true);
             var activity = (Activity)Activator.CreateInstance(launcher);
             new Handler(Looper.MainLooper).Post(() => new Instrumentation().CallActivityOnCreate(activity, null));
+        }
+
+        /// <summary>
+        /// Closes what an earlier test left open, back to the home page.
+        /// </summary>
+        public static void BackToHome() {
+            EnsureStarted();
+            OnMain(() => {
+                var root = (FlyoutPage)Xamarin.Forms.Application.Current.MainPage;
+                while (root.Navigation.ModalStack.Count > 0) {
+                    root.Navigation.PopModalAsync();
+                }
+                root.Detail.Navigation.PopToRootAsync();
+            });
+            WaitFor(() => TopPage() is DradaVia.OvaGraphMobile.Pages.HomePage, "the home page is on top");
         }
 
         /// <summary>
