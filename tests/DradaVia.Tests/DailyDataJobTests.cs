@@ -138,5 +138,141 @@ namespace DradaVia.Tests {
             Assert.Null(AppHarness.OnMain(() => ReadingsCacheJSON.GetReadingByDate(DateTime.Today, CompareOperator.Equal, SortOperator.None).PendingReading));
             AppHarness.WaitFor(() => AppHarness.Shown().TryGetValue("BBT", out var bbt) && bbt.StartsWith("98.15"), "the carousel shows the edit");
         }
+    
+        [Fact]
+        public void CancelChangesNothing() {
+            string name = StartWithReadings();
+            OpenReadings();
+            OpenEditor();
+            TapSegment("Cervical Fluid", "Dry");
+            AppHarness.Tap("Cancel");
+            AppHarness.WaitFor(() => AppHarness.TopPage() is CarouselDataPage, "the carousel is back");
+            AppHarness.OnMain(() => {
+                var reading = ReadingsCacheJSON.GetReadingByDate(DateTime.Today, CompareOperator.Equal, SortOperator.None);
+                Assert.Null(reading.PendingReading);
+                Assert.Equal(OvaGraphApi.Models.CervicalFluidType.EggWhite, reading.CervicalFluid);
+            });
+            Assert.Equal("egg_white", (string)ServerDay(name, DateTime.Today)["cm"]);
+        }
+
+        [Fact]
+        public void OfflineEditIsUploadedAtTheNextLogin() {
+            string name = StartWithReadings();
+            OpenReadings();
+            ChartServerFixture.Host.StopAsync().Wait();
+            try {
+                OpenEditor();
+                TapSegment("Cervical Position", "Low");
+                AppHarness.Tap("Save");
+                AppHarness.WaitFor(() => AppHarness.TopPage() is CarouselDataPage && AppHarness.Shown().ContainsKey("Local Data Edited"), "the day shows a local edit");
+                Assert.False(AppHarness.OnMain(() => App.IsLoggedIn()));
+            } finally {
+                ChartServerFixture.Host.StartAgainAsync().Wait();
+            }
+            Assert.Null(ServerDay(name, DateTime.Today)["cp"]);
+
+            // Back home the user reconnects.
+            AppHarness.BackToHome();
+            AppHarness.TapRow(cell => RowNamed(cell, "You are currently in offline mode."));
+            AppHarness.WaitFor(() => (string)ServerDay(name, DateTime.Today)?["cp"] == "low", "the edit reaches the server");
+            Assert.Equal("egg_white", (string)ServerDay(name, DateTime.Today)["cm"]);
+            AppHarness.WaitFor(() => ReadingsCacheJSON.GetReadingByDate(DateTime.Today, CompareOperator.Equal, SortOperator.None).PendingReading == null, "nothing is left pending");
+        }
+
+        private static void AnswerNumber(string title, int? value) {
+            AppHarness.WaitFor(() => AppHarness.TopPage() is NumericPickerPage page && page.Title == title, "the prompt " + title + " is shown");
+            if (value == null) {
+                AppHarness.Tap("Cancel");
+                return;
+            }
+            AppHarness.OnMain(() => TurnWheel(AppHarness.Tree(AppHarness.TopPage()).OfType<NumericPickerView>().Single(), 0, value.ToString()));
+            AppHarness.Tap("OK");
+        }
+
+        [Fact]
+        public void StartANewCycle() {
+            string name = StartLoggedIn();
+
+            // Cancelling a prompt leaves everything as it was.
+            AppHarness.TapRow(cell => RowNamed(cell, "Start New Cycle"));
+            AnswerNumber("Current Cycle Day?", 3);
+            AnswerNumber("Average Cycle Length", null);
+            AppHarness.WaitFor(() => AppHarness.TopPage() is HomePage, "the home page is back");
+            Assert.Equal(0, AppHarness.OnMain(() => ReadingsCacheJSON.CountReadings()));
+
+            // The alert of a user with no data yet.
+            AppHarness.TapRow(cell => RowNamed(cell, "Start New Cycle?"));
+            AnswerNumber("Current Cycle Day?", 3);
+            AnswerNumber("Average Cycle Length", 30);
+            AnswerNumber("Meds Started day?", 2);
+            var start = DateTime.Today.AddDays(-2);
+            AppHarness.WaitFor(() => ChartServerFixture.Host.Store.QueryCycles(Account(name), start, start).Any(c => (int)c["cl"] == 30), "the new cycle reaches the server");
+            var cycle = ChartServerFixture.Host.Store.QueryCycles(Account(name), start, start).Single();
+            Assert.Equal((start.ToString("yyyy-MM-dd"), 30, 2), ((string)cycle["d"], (int)cycle["cl"], (int)cycle["ms"]));
+            Assert.Equal(1, (int)ServerDay(name, start)["cd"]);
+        }
+
+        [Fact]
+        public void CycleListAndDetail() {
+            string name = NewServerAccount();
+            var store = ChartServerFixture.Host.Store;
+            var first = DateTime.Today.AddDays(-30);
+            foreach (int day in new[] { 1, 2, 3 }) {
+                store.SaveReading(Account(name), JObject.FromObject(new { d = first.AddDays(day - 1).ToString("yyyy-MM-dd"), cd = day, bf = 97.5 }));
+            }
+            store.SaveReading(Account(name), JObject.FromObject(new { d = DateTime.Today.AddDays(-3).ToString("yyyy-MM-dd"), cd = 1, bf = 97.6 }));
+            var empty = store.SaveCycle(Account(name), JObject.FromObject(new { d = DateTime.Today.AddDays(-10).ToString("yyyy-MM-dd") }));
+            StartLoggedIn(name);
+
+            AppHarness.TapMenu("Cycles");
+            AppHarness.WaitFor(() => AppHarness.TopPage() is CycleHeaderListPage && AppHarness.Tree(AppHarness.TopPage()).OfType<DradaVia.OvaGraphMobile.Controls.CycleDaySummaryItemView>().Count() == 3, "the cycles are listed");
+            // Of the finished cycles only the first is long enough to count: 20 days.
+            Assert.Contains("20", AppHarness.OnMain(() => AppHarness.Tree(AppHarness.TopPage()).OfType<Label>().Select(l => l.Text).ToList()));
+
+            // The empty cycle is swiped away.
+            AppHarness.OnMain(() => {
+                var row = AppHarness.Tree(AppHarness.TopPage()).OfType<DradaVia.OvaGraphMobile.Controls.CycleDaySummaryItemView>().Single(v => v.StartDate.StartsWith(DateTime.Today.AddDays(-10).ToString("MMM d")));
+                ((SwipeItem)row.RightItems[0]).OnInvoked();
+            });
+            AppHarness.AnswerAlert("Delete Confirmation", true);
+            AppHarness.WaitFor(() => AppHarness.Tree(AppHarness.TopPage()).OfType<DradaVia.OvaGraphMobile.Controls.CycleDaySummaryItemView>().Count() == 2, "the empty cycle leaves the list");
+            Assert.DoesNotContain(store.QueryCycles(Account(name), DateTime.MinValue, DateTime.MaxValue), c => (int)c["id"] == (int)empty["id"]);
+
+            // The first cycle in detail: its days, one deleted.
+            AppHarness.OnMain(() => {
+                var row = AppHarness.Tree(AppHarness.TopPage()).OfType<DradaVia.OvaGraphMobile.Controls.CycleDaySummaryItemView>().Single(v => v.StartDate.StartsWith(first.ToString("MMM d")));
+                var tap = row.GestureRecognizers.OfType<TapGestureRecognizer>().Concat(AppHarness.Tree(row).OfType<View>().SelectMany(v => v.GestureRecognizers.OfType<TapGestureRecognizer>())).First();
+                tap.Command.Execute(tap.CommandParameter);
+            });
+            AppHarness.WaitFor(() => AppHarness.TopPage() is CycleEditPage && AppHarness.Tree(AppHarness.TopPage()).OfType<DradaVia.OvaGraphMobile.Controls.NameValueSwipeView>().Count() == 3, "the cycle's days are listed");
+            AppHarness.OnMain(() => {
+                var day = AppHarness.Tree(AppHarness.TopPage()).OfType<DradaVia.OvaGraphMobile.Controls.NameValueSwipeView>().Single(v => v.Name == "Cycle Day 3");
+                ((SwipeItem)day.RightItems[0]).OnInvoked();
+            });
+            AppHarness.AnswerAlert("Delete Confirmation", true);
+            AppHarness.WaitFor(() => ServerDay(name, first.AddDays(2)) == null, "the day is deleted on the server");
+
+            // The cycle's settings, each sent to the server.
+            Action<string> tapCard = title => AppHarness.OnMain(() => AppHarness.Tree(AppHarness.TopPage()).OfType<DradaVia.OvaGraphMobile.Controls.FrameEx>()
+                .First(f => f.TappedCommand != null && AppHarness.Tree(f).OfType<Label>().Any(l => l.Text == title)).TappedCommand.Execute(null));
+            Func<JObject> serverCycle = () => store.QueryCycles(Account(name), first, first).Single();
+            tapCard("Average Cycle Length");
+            AnswerNumber("Average Cycle Length", 31);
+            AppHarness.WaitFor(() => (int)serverCycle()["cl"] == 31, "the average length reaches the server");
+            tapCard("Meds Start");
+            AnswerNumber("Meds Start", 4);
+            AppHarness.WaitFor(() => (int)serverCycle()["ms"] == 4, "the meds start reaches the server");
+            tapCard("Ovulation Day");
+            AnswerNumber("Ovulation Day", 14);
+            AppHarness.WaitFor(() => (int?)serverCycle()["mro"] == 14, "the ovulation day reaches the server");
+            tapCard("Included In Cycle Statistics");
+            AppHarness.WaitFor(() => AppHarness.TopPage() is StringPickerPage, "the yes/no picker is shown");
+            AppHarness.OnMain(() => {
+                var view = AppHarness.Tree(AppHarness.TopPage()).OfType<StringPickerView>().Single();
+                ((Android.Widget.NumberPicker)((Android.Views.ViewGroup)Xamarin.Forms.Platform.Android.Platform.GetRenderer(view).View).GetChildAt(0)).ScrollTo(view.Options.IndexOf("No"));
+            });
+            AppHarness.Tap("OK");
+            AppHarness.WaitFor(() => (int)serverCycle()["exclude"] == 1, "the exclusion reaches the server");
+        }
     }
 }
