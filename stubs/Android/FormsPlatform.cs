@@ -20,6 +20,9 @@ using Xamarin.Forms;
 using Xamarin.Forms.Internals;
 using Xamarin.Forms.Platform.Android;
 
+[assembly: ExportRenderer(typeof(WebView), typeof(Xamarin.Forms.Platform.Android.WebViewRenderer))]
+[assembly: ExportRenderer(typeof(Entry), typeof(Xamarin.Forms.Platform.Android.EntryRenderer))]
+
 namespace Android.OS
 {
     /// <summary>
@@ -181,7 +184,9 @@ namespace Xamarin.Forms
             Device.PlatformServices = new StandInPlatformServices();
             Device.SetIdiom(TargetIdiom.Phone);
             DependencyService.Register<ISystemResourcesProvider, StandInResourcesProvider>();
+            // The platform's own renderers first, so the app's take their place where both exist.
             Registrar.RegisterRenderers(AppDomain.CurrentDomain.GetAssemblies()
+                .OrderBy(a => a == typeof(Forms).Assembly ? 0 : 1)
                 .SelectMany(a => a.GetCustomAttributes<ExportRendererAttribute>()).ToArray<HandlerAttribute>());
             if (s_initialized)
                 return;
@@ -465,7 +470,8 @@ namespace Xamarin.Forms.Platform.Android
 
     /// <summary>
     /// Loads the element's URL source into the native web view, with the element's cookies for
-    /// that URL put in the cookie manager first.
+    /// that URL put in the cookie manager first. The element hears Navigating before each load
+    /// (and may cancel it) and Navigated when the page has finished.
     /// </summary>
     public class WebViewRenderer : ViewRenderer<WebView, global::Android.Webkit.WebView>
     {
@@ -479,7 +485,10 @@ namespace Xamarin.Forms.Platform.Android
         {
             base.OnElementChanged(e);
             if (e.NewElement != null && Control == null)
+            {
                 SetNativeControl(new global::Android.Webkit.WebView(Context));
+                Control.SetWebViewClient(new FormsWebViewClient(this));
+            }
             Load();
         }
 
@@ -494,12 +503,31 @@ namespace Xamarin.Forms.Platform.Android
         {
             if (Control == null || !(Element?.Source is UrlWebViewSource source) || string.IsNullOrEmpty(source.Url))
                 return;
+            var navigating = new WebNavigatingEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = source.Url }, source.Url);
+            ElementController.SendNavigating(navigating);
+            if (navigating.Cancel)
+                return;
             if (Element.Cookies != null && Uri.TryCreate(source.Url, UriKind.Absolute, out Uri uri))
             {
                 foreach (System.Net.Cookie cookie in Element.Cookies.GetCookies(uri))
                     global::Android.Webkit.CookieManager.Instance.SetCookie(source.Url, cookie.ToString());
             }
             Control.LoadUrl(source.Url);
+        }
+
+        private sealed class FormsWebViewClient : global::Android.Webkit.WebViewClient
+        {
+            private readonly WebViewRenderer m_renderer;
+
+            public FormsWebViewClient(WebViewRenderer renderer)
+            {
+                m_renderer = renderer;
+            }
+
+            public override void OnPageFinished(global::Android.Webkit.WebView view, string url)
+            {
+                m_renderer.ElementController?.SendNavigated(new WebNavigatedEventArgs(WebNavigationEvent.NewPage, new UrlWebViewSource { Url = url }, url, WebNavigationResult.Success));
+            }
         }
     }
 

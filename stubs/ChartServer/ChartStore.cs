@@ -1,5 +1,6 @@
 // Part of the chart server stand-in: what the server keeps, in memory. Accounts hold their
-// sessions, devices, cycles and readings; a reading belongs to the cycle that starts on its date
+// sessions, devices, cycles, readings, alerts and discussion activity (a new account gets those of
+// the settings file); a reading belongs to the cycle that starts on its date
 // less its cycle day, and such a cycle is made when the first reading of it arrives.
 using System.Globalization;
 using System.Security.Cryptography;
@@ -15,6 +16,7 @@ public class Account
     public string TemperatureUnits = "f";
     public long LastLogin;
     public JToken CustomDataTypes = new JArray();
+    public JArray Alerts, RecentActivity;
     public List<Cycle> Cycles = new List<Cycle>();
     public List<Reading> Readings = new List<Reading>();
 }
@@ -71,7 +73,9 @@ public class ChartStore
         {
             if (m_accounts.Any(a => Same(a.Name, name))) return $"The name {name} is already taken.";
             if (m_accounts.Any(a => Same(a.Mail, mail))) return $"The e-mail address {mail} is already registered.";
-            var account = new Account { Uid = m_nextId++, Name = name, Pass = pass, Mail = mail, First = first, Last = last };
+            var account = new Account { Uid = m_nextId++, Name = name, Pass = pass, Mail = mail, First = first, Last = last,
+                                        Alerts = (JArray)(m_settings["alerts"] ?? new JArray()).DeepClone(),
+                                        RecentActivity = (JArray)(m_settings["recentActivity"] ?? new JArray()).DeepClone() };
             m_accounts.Add(account);
             uid = account.Uid;
             return null;
@@ -118,8 +122,8 @@ public class ChartStore
                 ["uid"] = a.Uid, ["name"] = a.Name, ["mail"] = a.Mail, ["first_name"] = a.First, ["last_name"] = a.Last,
                 ["picture_url"] = "", ["temperature_units"] = a.TemperatureUnits,
                 ["current_cycle"] = current == null ? null : new JObject { ["id"] = current.Id, ["d"] = current.Begin.ToString(DATE) },
-                ["recent_activity"] = m_settings["recentActivity"] ?? new JArray(),
-                ["alerts"] = m_settings["alerts"] ?? new JArray(),
+                ["recent_activity"] = a.RecentActivity.DeepClone(),
+                ["alerts"] = a.Alerts.DeepClone(),
                 ["roles"] = new JArray("authenticated user"),
                 ["custom_data_types"] = a.CustomDataTypes.DeepClone()
             };

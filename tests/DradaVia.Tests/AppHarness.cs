@@ -240,7 +240,8 @@ namespace DradaVia.Tests {
         /// </summary>
         public static string RowName(Cell cell) => cell.GetType().GetProperty("Name")?.GetValue(cell) as string;
 
-        public static string RowValue(Cell cell) => (cell.GetType().GetProperty("Value") ?? cell.GetType().GetProperty("Desc"))?.GetValue(cell) as string;
+        public static string RowValue(Cell cell) =>
+            cell.GetType().GetProperty("Value")?.GetValue(cell) as string ?? cell.GetType().GetProperty("Desc")?.GetValue(cell) as string;
 
         /// <summary>
         /// What the rows of the page on top show, by name.

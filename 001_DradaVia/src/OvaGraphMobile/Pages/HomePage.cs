@@ -1197,8 +1197,6 @@ namespace DradaVia.OvaGraphMobile.Pages
             else
             {
                 m_listSectionAlerts.RemoveItemsOfTypeId(UserDataItemType.RecentComments);
-                // The day editor reads the user's custom fields from here too.
-                App.LastUserInfo = userInfo ?? App.LastUserInfo;
             }
 
             if ((AppSettings.OvaGraph.LoginCookie != null) &&

@@ -210,7 +210,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                         NavWebViewPage communityPage = new NavWebViewPage(AppSettings.OvaGraph.LoginCookie)
                         {
                             Title = "Community",
-                            TargetUri = $"https://community.example/node/{item.Node.Id}",
+                            TargetUri = $"{Constants.OVAGRAPH_BASE_URL}/node/{item.Node.Id}",
                         };
                         await NavigateTo(communityPage);
                     };

@@ -254,7 +254,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                                                     IconImageSource = "icon_search.png",
                                                     Command = new Command(o =>
                                                     {
-                                                        sender.Source = "https://www.fertility-charts.example/search/site";
+                                                        sender.Source = Constants.OVAGRAPH_BASE_URL + "/search/site";
                                                     },
                                                     o =>
                                                     {
@@ -308,7 +308,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                         NavWebViewPage page = new NavWebViewPage(AppSettings.OvaGraph.LoginCookie, false, null, null)
                         {
                             Title = "OvaGraph FAQ",
-                            TargetUri = "https://www.fertility-charts.example/frequently-asked-questions"
+                            TargetUri = Constants.OVAGRAPH_BASE_URL + "/frequently-asked-questions"
                         };
 
                         await this.Detail.Navigation.PopToRootAsync(false);
@@ -325,7 +325,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                         NavWebViewPage page = new NavWebViewPage(AppSettings.OvaGraph.LoginCookie, true, null, null)
                         {
                             Title = "Fertility 101",
-                            TargetUri = "https://www.fertility-charts.example/tutorials"
+                            TargetUri = Constants.OVAGRAPH_BASE_URL + "/tutorials"
                         };
 
                         await this.Detail.Navigation.PopToRootAsync(false);
@@ -342,7 +342,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                         NavWebViewPage page = new NavWebViewPage(AppSettings.OvaGraph.LoginCookie, true, null, null)
                         {
                             Title = "Chart Gallery",
-                            TargetUri = "https://www.fertility-charts.example/chart-gallery"
+                            TargetUri = Constants.OVAGRAPH_BASE_URL + "/chart-gallery"
                         };
 
 
@@ -360,7 +360,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                         NavWebViewPage page = new NavWebViewPage(AppSettings.OvaGraph.LoginCookie, false, null, null)
                         {
                             Title = "Contact Us",
-                            TargetUri = "https://www.fertility-charts.example/contact"
+                            TargetUri = Constants.OVAGRAPH_BASE_URL + "/contact"
                         };
 
 
