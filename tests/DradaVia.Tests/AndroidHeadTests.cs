@@ -95,34 +95,6 @@ namespace DradaVia.Tests {
             WaitForModal<HomePage>();
         }
 
-        /// <summary>
-        /// Samples as the adapter keys a byte: a loud start bit, eight data bits from the highest,
-        /// loud for 0 and quiet for 1, an even parity bit, a quiet stop bit, then eleven quiet bits.
-        /// </summary>
-        public static short[] KeyedSamples(IEnumerable<byte> bytes, bool breakParityOfSecond = false) {
-            const int samplesPerBit = 37;
-            var bits = new List<bool>();
-            bits.AddRange(Enumerable.Repeat(false, 40));
-            int index = 0;
-            foreach (byte b in bytes) {
-                var data = Enumerable.Range(0, 8).Select(i => ((b >> (7 - i)) & 1) == 1).ToList();
-                bool parity = data.Count(d => d) % 2 == 1;
-                if (breakParityOfSecond && index++ == 1) {
-                    parity = !parity;
-                }
-                bits.Add(true);
-                bits.AddRange(data.Select(d => !d));
-                bits.Add(!parity);
-                bits.AddRange(Enumerable.Repeat(false, 12));
-            }
-            bits.AddRange(Enumerable.Repeat(false, 40));
-            var samples = new short[bits.Count * samplesPerBit];
-            for (int i = 0; i < samples.Length; i++) {
-                samples[i] = bits[i / samplesPerBit] ? (short)(Math.Sin(2 * Math.PI * 10000 * i / 44100.0) * 16000) : (short)0;
-            }
-            return samples;
-        }
-
         [Fact]
         public void DemodulatorDecodesKeyedBytesAndFlagsAParityError() {
             var demodulator = new AudioUARTDemodulator(44100, 1200);
@@ -133,14 +105,14 @@ namespace DradaVia.Tests {
             demodulator.ByteError += (s, e) => errors++;
             demodulator.ByteLockChanged += (s, locked) => locks.Add(locked);
 
-            var samples = KeyedSamples(new byte[] { 0xA5, 0x03, 0x02, 0x30, 0xDE, 0xED });
+            var samples = AdapterRecording.KeyedSamples(new byte[] { 0xA5, 0x03, 0x02, 0x30, 0xDE, 0xED });
             demodulator.ProcessInt16Stream(samples, 0, samples.Length);
             Assert.Equal(new byte[] { 0xA5, 0x03, 0x02, 0x30, 0xDE, 0xED }, received);
             Assert.Equal(0, errors);
             Assert.Equal(new[] { true }, locks);
 
             received.Clear();
-            samples = KeyedSamples(new byte[] { 0x12, 0x34, 0x56 }, breakParityOfSecond: true);
+            samples = AdapterRecording.KeyedSamples(new byte[] { 0x12, 0x34, 0x56 }, breakParityOfSecond: true);
             demodulator.ProcessInt16Stream(samples, 0, samples.Length);
             Assert.Equal(new byte[] { 0x12, 0x56 }, received);
             Assert.Equal(1, errors);

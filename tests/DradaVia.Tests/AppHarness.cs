@@ -192,8 +192,9 @@ namespace DradaVia.Tests {
         /// The user taps the button with this text on the page on top.
         /// </summary>
         public static void Tap(string buttonText) {
-            WaitFor(() => Tree(TopPage()).OfType<Button>().Any(b => b.Text == buttonText && b.IsEnabled), "the button \"" + buttonText + "\" is shown");
-            OnMain(() => Tree(TopPage()).OfType<Button>().First(b => b.Text == buttonText).SendClicked());
+            Func<Button, bool> tappable = b => b.Text == buttonText && b.IsEnabled && b.IsVisible;
+            WaitFor(() => Tree(TopPage()).OfType<Button>().Any(tappable), "the button \"" + buttonText + "\" is shown");
+            OnMain(() => Tree(TopPage()).OfType<Button>().First(tappable).SendClicked());
         }
 
         /// <summary>

@@ -8,9 +8,12 @@ namespace Selridex
 {
     /// <summary>
     /// Predicts the temperature a thermistor will settle at, long before it settles. Once the
-    /// sensor is engaged (within ENGAGE_MARGIN of the plausible range), the samples since then
-    /// are fitted with a basal curve whose level a[0] is the settled temperature; the prediction
-    /// is given when successive estimates agree.
+    /// sensor is engaged (within ENGAGE_MARGIN of the plausible range), the samples from
+    /// SETTLE_SECONDS later on (the first ones still mix in the sensor's earlier reading) are
+    /// fitted with a basal curve whose level a[0] is the settled temperature; the prediction
+    /// is given when successive estimates agree. Samples that come within SAME_TIME of the one
+    /// before (audio arrives in blocks, so a block's samples share one time) are taken as one
+    /// point, their mean. A prediction, or an abort, stands until Reset.
     /// </summary>
     public class TemperaturePredictor
     {
@@ -22,6 +25,8 @@ namespace Selridex
         private const double EXPECTED_SECONDS = 60.0;
         private const int STABLE_ESTIMATES = 3;
         private const double STABLE_SPREAD = 0.05;
+        private const double SAME_TIME = 0.1;
+        private const double SETTLE_SECONDS = 2.0;
 
         private readonly BasalFunction m_curve;
         private readonly BasalFunction m_flat = new ConstantTemp();
@@ -35,6 +40,8 @@ namespace Selridex
         private readonly List<double[]> m_report = new List<double[]>();
         private double m_engageTime;
         private double m_peak;
+        private int m_merged;
+        private PredictionStatus m_final;
 
         /// <summary>
         /// order 3 fits BasalTrend3, any other BasalTrend2. minTemp and maxTemp bound a plausible
@@ -64,6 +71,8 @@ namespace Selridex
             m_report.Clear();
             m_engageTime = double.NaN;
             m_peak = double.MinValue;
+            m_merged = 0;
+            m_final = PredictionStatus.Collecting;
             Estimate = double.NaN;
             Progress = 0;
         }
@@ -72,7 +81,13 @@ namespace Selridex
         {
             if (m_debug)
                 m_report.Add(new[] { elapsedSeconds, temperature, Estimate });
+            if (m_final == PredictionStatus.Collecting)
+                m_final = Next(elapsedSeconds, temperature);
+            return m_final;
+        }
 
+        private PredictionStatus Next(double elapsedSeconds, double temperature)
+        {
             if (temperature > m_maxTemp + EXTREME_MARGIN)
                 return PredictionStatus.ExtremeTemperatureAbort;
 
@@ -88,9 +103,20 @@ namespace Selridex
                 return PredictionStatus.DataTrendReversal;
             m_peak = Math.Max(m_peak, temperature);
 
-            m_x.Add(elapsedSeconds - m_engageTime);
+            double x = elapsedSeconds - m_engageTime;
+            if (x < SETTLE_SECONDS)
+                return PredictionStatus.Collecting;
+            int last = m_x.Count - 1;
+            if (last >= 0 && x - m_x[last] < SAME_TIME)
+            {
+                m_merged++;
+                m_y[last] += (temperature - m_y[last]) / m_merged;
+                return PredictionStatus.Collecting;
+            }
+            m_merged = 1;
+            m_x.Add(x);
             m_y.Add(temperature);
-            double span = m_x[m_x.Count - 1];
+            double span = x;
             Progress = Math.Min(0.95, span / EXPECTED_SECONDS);
             if (m_x.Count < MIN_FIT_POINTS || span < MIN_FIT_SECONDS)
                 return PredictionStatus.Collecting;
