@@ -33,6 +33,9 @@ namespace DradaVia.Tests {
             string wav = Path.Combine(AppHarness.DataFolder, "adapter.wav");
             AdapterRecording.Write(wav, seconds, temperatureProbe, countAt);
             Environment.SetEnvironmentVariable("DRADAVIA_MIC_WAV", wav);
+            // Earlier tests change the phone's audio sensitivity; these recordings are made for
+            // the default.
+            AppHarness.OnMain(() => AppSettings.UserSettings.AudioSensitivity = 33);
             AppHarness.TapRow(cell => RowNamed(cell, "Take Audio Adapter Reading"));
             AppHarness.WaitFor(() => AppHarness.TopPage() is MobileAdapterPage, "the adapter page is shown");
             AppHarness.Tap("Take Reading");

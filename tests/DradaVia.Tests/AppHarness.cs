@@ -211,12 +211,21 @@ namespace DradaVia.Tests {
             var rows = new List<(Cell, Action)>();
             foreach (var element in Tree(page ?? TopPage()).ToList()) {
                 if (element is ListView list && list.ItemsSource != null) {
-                    var items = list.ItemsSource.Cast<object>().ToList();
                     var templated = ((ITemplatedItemsView<Cell>)list).TemplatedItems;
-                    for (int i = 0; i < items.Count; i++) {
+                    int count = list.ItemsSource.Cast<object>().Count();
+                    for (int i = 0; i < count; i++) {
                         int index = i;
-                        var cell = templated[i];
-                        rows.Add((cell, (Action)(() => list.NotifyRowTapped(index, cell))));
+                        if (list.IsGroupingEnabled) {
+                            var group = templated.GetGroup(i);
+                            for (int j = 0; j < group.Count; j++) {
+                                int inGroup = j;
+                                var cell = group[j];
+                                rows.Add((cell, (Action)(() => list.NotifyRowTapped(index, inGroup, cell))));
+                            }
+                        } else {
+                            var cell = templated[i];
+                            rows.Add((cell, (Action)(() => list.NotifyRowTapped(index, cell))));
+                        }
                     }
                 } else if (element is TableView table) {
                     foreach (var cell in table.Root.SelectMany(section => section)) {

@@ -300,7 +300,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                         if (user != null)
                         {
                             List<BluetoothDeviceInfo> oldDeviceInfo = new List<BluetoothDeviceInfo>();
-                            List<BluetoothDeviceInfo> newDeviceInfo = user.CustomDataTypes.ReadBluetoothDeviceInfo();
+                            List<BluetoothDeviceInfo> newDeviceInfo = user.CustomDataTypes.ReadBluetoothDeviceInfo() ?? new List<BluetoothDeviceInfo>();
                             foreach(BluetoothDeviceInfo info in newDeviceInfo)
                             {
                                 if(info.Name == tappedItem.Name)
@@ -408,6 +408,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 
             // Any running scan is stopped first, so a pull during a scan restarts it rather than
             // starting a second one.
+            OvaCueBluetoothUtilities.Init();
             OvaCueBluetoothUtilities.StopScan();
             // The spinner stays visible until the call returns. EndRefresh is only reached once
             // StartScan has finished.

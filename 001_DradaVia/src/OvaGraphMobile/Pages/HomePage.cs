@@ -1067,6 +1067,22 @@ namespace DradaVia.OvaGraphMobile.Pages
                 m_listSectionActions.RemoveItemsOfTypeId(UserDataItemType.TakeBluetoothReading);
             }
 
+            if (userSettings != null)
+            {
+                if (m_listSectionActions.FindItemsOfTypeId(HomePage.UserDataItemType.ManageBluetoothSensors) == null)
+                {
+                    m_listSectionActions.AddNewActionDataItem(HomePage.UserDataItemType.ManageBluetoothSensors,
+                        "Manage OvaCue Wireless Sensors",
+                        null,
+                        37,
+                        ShowBluetoothListPage, HomePage.LinkType.Internal);
+                }
+            }
+            else
+            {
+                m_listSectionActions.RemoveItemsOfTypeId(UserDataItemType.ManageBluetoothSensors);
+            }
+
             bool needsCycleDayAlert = ((userSettings != null) && (userSettings.LoginCookie != null));
             string newCycleMessage = null;
             if (needsCycleDayAlert)
