@@ -60,6 +60,12 @@ namespace DradaVia.Tests {
 
         private static bool Shows(string text) => AppHarness.Tree(AppHarness.TopPage()).OfType<Label>().Any(l => l.Text == text);
 
+        private static void CancelSavesNothing() {
+            AppHarness.Tap("Cancel");
+            AppHarness.WaitFor(() => AppHarness.TopPage() is HomePage, "the page is closed");
+            Assert.Null(AppHarness.OnMain(() => ReadingsCacheJSON.GetReadingByDate(DateTime.Today, CompareOperator.Equal, SortOperator.None)));
+        }
+
         private static void OpenReadingPage() {
             AppHarness.TapRow(cell => RowNamed(cell, "Take OvaCue Wireless Reading"));
             AppHarness.WaitFor(() => AppHarness.TopPage() is OvaCueBluetoothReadingPage, "the wireless reading page is shown");
@@ -88,9 +94,7 @@ namespace DradaVia.Tests {
                 SensorInRange("1.3");
                 OpenReadingPage();
                 AppHarness.WaitFor(() => Shows("OvaCue Sensor Failed to Connect."), "the page says the sensor failed to connect");
-                AppHarness.Tap("Cancel");
-                AppHarness.WaitFor(() => AppHarness.TopPage() is HomePage, "the page is closed");
-                Assert.Null(AppHarness.OnMain(() => ReadingsCacheJSON.GetReadingByDate(DateTime.Today, CompareOperator.Equal, SortOperator.None)));
+                CancelSavesNothing();
             } finally {
                 Done();
             }
@@ -105,9 +109,7 @@ namespace DradaVia.Tests {
                 AppHarness.WaitFor(() => Shows("Searching For Sensor... Power it on now."), "the page searches");
                 System.Threading.Thread.Sleep(3000);
                 Assert.True(AppHarness.OnMain(() => Shows("Searching For Sensor... Power it on now.")));
-                AppHarness.Tap("Cancel");
-                AppHarness.WaitFor(() => AppHarness.TopPage() is HomePage, "the page is closed");
-                Assert.Null(AppHarness.OnMain(() => ReadingsCacheJSON.GetReadingByDate(DateTime.Today, CompareOperator.Equal, SortOperator.None)));
+                CancelSavesNothing();
             } finally {
                 Done();
             }
