@@ -46,6 +46,7 @@ namespace DradaVia.Tests {
             DataFolder = Path.Combine(Path.GetTempPath(), "dradavia-tests-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(Path.Combine(DataFolder, "files"));
             Environment.SetEnvironmentVariable("DRADAVIA_DATA_DIR", DataFolder);
+            AppDomain.CurrentDomain.ProcessExit += (s, e) => { try { Directory.Delete(DataFolder, true); } catch (IOException) { } };
             string userSettings = Newtonsoft.Json.JsonConvert.SerializeObject(new { UseDevServer = true, UseDevServerUrl = "127.0.0.1:" + ChartServerFixture.Host.Port });
             File.WriteAllText(Path.Combine(DataFolder, "files", "settings.json"),
                               Newtonsoft.Json.JsonConvert.SerializeObject(new Dictionary<string, string> { { "usersettings_key", userSettings } }));
