@@ -44,7 +44,7 @@ namespace Android.Content
         private static readonly Media.AudioManager s_audioManager = new Media.AudioManager();
         private static readonly OS.PowerManager s_powerManager = new OS.PowerManager();
         private static readonly PM.PackageManager s_packageManager = new PM.PackageManager();
-        private readonly List<(BroadcastReceiver Receiver, IntentFilter Filter)> m_receivers = new List<(BroadcastReceiver, IntentFilter)>();
+        private readonly List<BroadcastReceiver> m_receivers = new List<BroadcastReceiver>();
 
         public Java.Lang.Object GetSystemService(string name)
         {
@@ -72,7 +72,7 @@ namespace Android.Content
         {
             lock (m_receivers)
             {
-                m_receivers.Add((receiver, filter));
+                m_receivers.Add(receiver);
             }
             return null;
         }
@@ -81,23 +81,9 @@ namespace Android.Content
         {
             lock (m_receivers)
             {
-                if (m_receivers.RemoveAll(r => r.Receiver == receiver) == 0)
+                if (!m_receivers.Remove(receiver))
                     throw new ArgumentException("Receiver not registered: " + receiver);
             }
-        }
-
-        /// <summary>
-        /// Delivers the intent to every receiver registered for its action.
-        /// </summary>
-        public void SendBroadcast(Intent intent)
-        {
-            List<BroadcastReceiver> targets;
-            lock (m_receivers)
-            {
-                targets = m_receivers.FindAll(r => r.Filter.Actions.Contains(intent.Action)).ConvertAll(r => r.Receiver);
-            }
-            foreach (var receiver in targets)
-                receiver.OnReceive(this, intent);
         }
     }
 
@@ -106,8 +92,6 @@ namespace Android.Content
         public const string ActionView = "android.intent.action.VIEW";
         public const string ActionHeadsetPlug = "android.intent.action.HEADSET_PLUG";
         public const string ActionNewOutgoingCall = "android.intent.action.NEW_OUTGOING_CALL";
-
-        private readonly Dictionary<string, object> m_extras = new Dictionary<string, object>();
 
         public Intent(string action)
         {
@@ -122,27 +106,24 @@ namespace Android.Content
         public string Action { get; }
         public Net.Uri Data { get; }
 
-        public Intent PutExtra(string name, int value) { m_extras[name] = value; return this; }
-        public Intent PutExtra(string name, string value) { m_extras[name] = value; return this; }
-
+        /// <summary>
+        /// Nothing here sends broadcasts, so an intent carries no extras.
+        /// </summary>
         public int GetIntExtra(string name, int defaultValue)
         {
-            return m_extras.TryGetValue(name, out object value) && value is int i ? i : defaultValue;
+            return defaultValue;
         }
 
         public string GetStringExtra(string name)
         {
-            return m_extras.TryGetValue(name, out object value) ? value as string : null;
+            return null;
         }
     }
 
     public class IntentFilter : Java.Lang.Object
     {
-        internal List<string> Actions { get; } = new List<string>();
-
         public void AddAction(string action)
         {
-            Actions.Add(action);
         }
     }
 

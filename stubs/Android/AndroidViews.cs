@@ -27,12 +27,6 @@ namespace Android.Views
         public TextAlignment TextAlignment { get; set; }
         public bool IsFocused { get; private set; }
         public int ScrollY { get; set; }
-
-        public bool RequestFocus()
-        {
-            IsFocused = true;
-            return true;
-        }
     }
 
     public abstract class ViewGroup : View
@@ -78,11 +72,9 @@ namespace Android.Widget
 
         public string Text { get; set; }
         public GravityFlags Gravity { get; set; }
-        public float TextSize { get; private set; }
 
         public void SetTextSize(Util.ComplexUnitType unit, float size)
         {
-            TextSize = size;
         }
     }
 
@@ -92,11 +84,8 @@ namespace Android.Widget
         {
         }
 
-        public bool HasSelection { get; private set; }
-
         public void SelectAll()
         {
-            HasSelection = true;
         }
     }
 
@@ -107,11 +96,9 @@ namespace Android.Widget
         }
 
         public Orientation Orientation { get; set; }
-        public GravityFlags VerticalGravity { get; private set; }
 
         public void SetVerticalGravity(GravityFlags verticalGravity)
         {
-            VerticalGravity = verticalGravity;
         }
     }
 
@@ -309,11 +296,9 @@ namespace Android.Webkit
         public bool BuiltInZoomControls { get; set; }
         public bool DisplayZoomControls { get; set; }
         public bool UseWideViewPort { get; set; }
-        public bool SupportZoom { get; private set; }
 
         public void SetSupportZoom(bool support)
         {
-            SupportZoom = support;
         }
 
         internal sealed class Default : WebSettings

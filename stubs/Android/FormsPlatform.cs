@@ -157,12 +157,6 @@ namespace Android.OS
             m_looper.Post(action);
             return true;
         }
-
-        public bool PostDelayed(Action action, long delayMillis)
-        {
-            m_looper.Post(action, delayMillis);
-            return true;
-        }
     }
 }
 
