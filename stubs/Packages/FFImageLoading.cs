@@ -1,6 +1,6 @@
 // Stand-in for FFImageLoading (Xamarin.FFImageLoading.Forms, not served by any registry here):
 // CachedImage is a plain Xamarin.Forms Image, which keeps no cache of its own, so there is no
-// cache entry for ImageService to invalidate.
+// cache entry for ImageService to invalidate and no loader for it to configure.
 using System.Net.Http;
 using System.Threading.Tasks;
 
@@ -23,10 +23,7 @@ namespace FFImageLoading {
     public class ImageService {
         public static ImageService Instance { get; } = new ImageService();
 
-        public Config.Configuration Config { get; private set; } = new Config.Configuration();
-
         public void Initialize(Config.Configuration configuration) {
-            Config = configuration;
         }
 
         public Task InvalidateCacheEntryAsync(string key, Cache.CacheType cacheType, bool removeSimilar = false) {
