@@ -71,7 +71,7 @@ namespace DradaVia.Tests {
         }
 
         private static Newtonsoft.Json.Linq.JToken ServerUserSettings(string name) =>
-            (ChartServerFixture.Host.Store.FindAccount("username", name).CustomDataTypes as Newtonsoft.Json.Linq.JObject)?["mobile_app_data"]?["user_settings"];
+            (ChartServerFixture.Account(name).CustomDataTypes as Newtonsoft.Json.Linq.JObject)?["mobile_app_data"]?["user_settings"];
 
         [Fact]
         public void CreateAccount() {
@@ -91,13 +91,13 @@ namespace DradaVia.Tests {
             AppHarness.Tap("Create Account");
             AppHarness.OnMain(() => Assert.All(AppHarness.Tree(AppHarness.TopPage()).OfType<Entry>().Where(e => e.IsPassword),
                                                e => Assert.Equal(Color.Red, e.BackgroundColor)));
-            Assert.Null(ChartServerFixture.Host.Store.FindAccount("username", name));
+            Assert.Null(ChartServerFixture.Account(name));
 
             AppHarness.Type("Verify Password", "pass word");
             AppHarness.Tap("Create Account");
             AppHarness.WaitFor(() => AppHarness.TopPage() is HomePage, "the home page is back");
             AppHarness.WaitFor(() => HomeUserName() == name + " (127)", "the home page shows the new user");
-            Assert.Equal(name + "@example.com", ChartServerFixture.Host.Store.FindAccount("username", name).Mail);
+            Assert.Equal(name + "@example.com", ChartServerFixture.Account(name).Mail);
             Assert.True(AppHarness.OnMain(() => App.IsLoggedIn()));
             Assert.Equal("pass word", AppCredentials.LookupCredentials(name).Result);
         }
@@ -123,14 +123,14 @@ namespace DradaVia.Tests {
             AppHarness.Tap("Login");
             WaitForHomeUser(name + " (127)");
             var cookie = AppHarness.OnMain(() => AppSettings.OvaGraph.LoginCookie);
-            Assert.Same(ChartServerFixture.Host.Store.FindAccount("username", name), ChartServerFixture.Host.Store.AccountForSession(cookie.Value));
+            Assert.Same(ChartServerFixture.Account(name), ChartServerFixture.Host.Store.AccountForSession(cookie.Value));
         }
 
         [Fact]
         public void SavedLoginAtStartMergesTheAccountSettings() {
             StartLoggedOut();
             string name = NewServerAccount();
-            var account = ChartServerFixture.Host.Store.FindAccount("username", name);
+            var account = ChartServerFixture.Account(name);
             var serverSettings = new UserSettings() { AudioSensitivity = 61, OvaCueAlertType = OvaCueAlertType.Vibrate };
             ChartServerFixture.Host.Store.UpdateUser(account, Newtonsoft.Json.Linq.JObject.FromObject(new {
                 custom_data_types = new { mobile_app_data = new { user_settings = serverSettings } } }));
@@ -202,7 +202,7 @@ namespace DradaVia.Tests {
             AppHarness.WaitFor(() => AppHarness.TopPage() is SettingsPage, "the settings page is shown");
             AppHarness.TapRow(cell => RowNamed(cell, "Custom Chart Fields"));
             AppHarness.WaitFor(() => AppHarness.TopPage() is CustomChartFieldListPage, "the custom field list is shown");
-            Func<Newtonsoft.Json.Linq.JToken> fields = () => (ChartServerFixture.Host.Store.FindAccount("username", name).CustomDataTypes as Newtonsoft.Json.Linq.JObject)?["custom_chart_fields"];
+            Func<Newtonsoft.Json.Linq.JToken> fields = () => (ChartServerFixture.Account(name).CustomDataTypes as Newtonsoft.Json.Linq.JObject)?["custom_chart_fields"];
 
             // Add.
             AppHarness.OnMain(() => ((IMenuItemController)AppHarness.TopPage().ToolbarItems.Single(t => t.Text == "+")).Activate());

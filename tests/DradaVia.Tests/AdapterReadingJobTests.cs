@@ -21,7 +21,7 @@ namespace DradaVia.Tests {
         private const double PLACED_AT = 12;
 
         private static JObject ServerToday(string name) =>
-            ChartServerFixture.Host.Store.QueryReadings(ChartServerFixture.Host.Store.FindAccount("username", name), DateTime.Today, DateTime.Today).SingleOrDefault();
+            ChartServerFixture.Host.Store.QueryReadings(ChartServerFixture.Account(name), DateTime.Today, DateTime.Today).SingleOrDefault();
 
         private static bool Shows(string text) => AppHarness.Tree(AppHarness.TopPage()).OfType<Label>().Any(l => l.Text == text);
 
@@ -56,7 +56,7 @@ namespace DradaVia.Tests {
                 AppHarness.WaitFor(() => ServerToday(name)?["bf"] != null, "the reading reaches the server");
                 Assert.InRange((double)ServerToday(name)["bf"], 98.1, 98.7);
                 // The adapter was paired with the account on the way.
-                var account = ChartServerFixture.Host.Store.FindAccount("username", name);
+                var account = ChartServerFixture.Account(name);
                 Assert.Contains(ChartServerFixture.Host.Store.Devices(account), d => (string)d["id"] == "0A0B0C0D" && (string)d["type"] == "2");
             } finally {
                 Done();

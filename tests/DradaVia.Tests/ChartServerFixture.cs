@@ -23,6 +23,8 @@ namespace DradaVia.Tests {
 
         public static ChartServerHost Host => s_host.Value;
 
+        public static Account Account(string name) => Host.Store.FindAccount("username", name);
+
         /// <summary>
         /// Points the client at the stand-in with the device keys App sets on Android.
         /// </summary>

@@ -17,10 +17,8 @@ namespace DradaVia.Tests {
     public class DailyDataJobTests {
         private static readonly string Today = DateTime.Today.ToString("yyyy-MM-dd");
 
-        private static ChartServer.Account Account(string name) => ChartServerFixture.Host.Store.FindAccount("username", name);
-
         private static JObject ServerDay(string name, DateTime day) =>
-            ChartServerFixture.Host.Store.QueryReadings(Account(name), day, day).SingleOrDefault();
+            ChartServerFixture.Host.Store.QueryReadings(ChartServerFixture.Account(name), day, day).SingleOrDefault();
 
         /// <summary>
         /// Logs in as a user whose account holds a reading for yesterday and one for today, and
@@ -30,10 +28,10 @@ namespace DradaVia.Tests {
             string name = NewServerAccount();
             var store = ChartServerFixture.Host.Store;
             if (customDataTypes != null) {
-                store.UpdateUser(Account(name), JObject.FromObject(new { custom_data_types = customDataTypes }));
+                store.UpdateUser(ChartServerFixture.Account(name), JObject.FromObject(new { custom_data_types = customDataTypes }));
             }
-            store.SaveReading(Account(name), JObject.FromObject(new { d = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), cd = 2, bf = 97.4, bt = "06:30" }));
-            store.SaveReading(Account(name), JObject.FromObject(new { d = Today, cd = 3, bf = 97.7, bt = "06:45", cm = "egg_white" }));
+            store.SaveReading(ChartServerFixture.Account(name), JObject.FromObject(new { d = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd"), cd = 2, bf = 97.4, bt = "06:30" }));
+            store.SaveReading(ChartServerFixture.Account(name), JObject.FromObject(new { d = Today, cd = 3, bf = 97.7, bt = "06:45", cm = "egg_white" }));
             StartLoggedIn(name);
             AppHarness.WaitFor(() => ReadingsCacheJSON.GetReadingByDate(DateTime.Today, CompareOperator.Equal, SortOperator.None) != null, "the readings reach the phone");
             return name;
@@ -206,8 +204,8 @@ namespace DradaVia.Tests {
             AnswerNumber("Average Cycle Length", 30);
             AnswerNumber("Meds Started day?", 2);
             var start = DateTime.Today.AddDays(-2);
-            AppHarness.WaitFor(() => ChartServerFixture.Host.Store.QueryCycles(Account(name), start, start).Any(c => (int)c["cl"] == 30), "the new cycle reaches the server");
-            var cycle = ChartServerFixture.Host.Store.QueryCycles(Account(name), start, start).Single();
+            AppHarness.WaitFor(() => ChartServerFixture.Host.Store.QueryCycles(ChartServerFixture.Account(name), start, start).Any(c => (int)c["cl"] == 30), "the new cycle reaches the server");
+            var cycle = ChartServerFixture.Host.Store.QueryCycles(ChartServerFixture.Account(name), start, start).Single();
             Assert.Equal((start.ToString("yyyy-MM-dd"), 30, 2), ((string)cycle["d"], (int)cycle["cl"], (int)cycle["ms"]));
             Assert.Equal(1, (int)ServerDay(name, start)["cd"]);
         }
@@ -218,10 +216,10 @@ namespace DradaVia.Tests {
             var store = ChartServerFixture.Host.Store;
             var first = DateTime.Today.AddDays(-30);
             foreach (int day in new[] { 1, 2, 3 }) {
-                store.SaveReading(Account(name), JObject.FromObject(new { d = first.AddDays(day - 1).ToString("yyyy-MM-dd"), cd = day, bf = 97.5 }));
+                store.SaveReading(ChartServerFixture.Account(name), JObject.FromObject(new { d = first.AddDays(day - 1).ToString("yyyy-MM-dd"), cd = day, bf = 97.5 }));
             }
-            store.SaveReading(Account(name), JObject.FromObject(new { d = DateTime.Today.AddDays(-3).ToString("yyyy-MM-dd"), cd = 1, bf = 97.6 }));
-            var empty = store.SaveCycle(Account(name), JObject.FromObject(new { d = DateTime.Today.AddDays(-10).ToString("yyyy-MM-dd") }));
+            store.SaveReading(ChartServerFixture.Account(name), JObject.FromObject(new { d = DateTime.Today.AddDays(-3).ToString("yyyy-MM-dd"), cd = 1, bf = 97.6 }));
+            var empty = store.SaveCycle(ChartServerFixture.Account(name), JObject.FromObject(new { d = DateTime.Today.AddDays(-10).ToString("yyyy-MM-dd") }));
             StartLoggedIn(name);
 
             AppHarness.TapMenu("Cycles");
@@ -236,7 +234,7 @@ namespace DradaVia.Tests {
             });
             AppHarness.AnswerAlert("Delete Confirmation", true);
             AppHarness.WaitFor(() => AppHarness.Tree(AppHarness.TopPage()).OfType<DradaVia.OvaGraphMobile.Controls.CycleDaySummaryItemView>().Count() == 2, "the empty cycle leaves the list");
-            Assert.DoesNotContain(store.QueryCycles(Account(name), DateTime.MinValue, DateTime.MaxValue), c => (int)c["id"] == (int)empty["id"]);
+            Assert.DoesNotContain(store.QueryCycles(ChartServerFixture.Account(name), DateTime.MinValue, DateTime.MaxValue), c => (int)c["id"] == (int)empty["id"]);
 
             // The first cycle in detail: its days, one deleted.
             AppHarness.OnMain(() => {
@@ -255,7 +253,7 @@ namespace DradaVia.Tests {
             // The cycle's settings, each sent to the server.
             Action<string> tapCard = title => AppHarness.OnMain(() => AppHarness.Tree(AppHarness.TopPage()).OfType<DradaVia.OvaGraphMobile.Controls.FrameEx>()
                 .First(f => f.TappedCommand != null && AppHarness.Tree(f).OfType<Label>().Any(l => l.Text == title)).TappedCommand.Execute(null));
-            Func<JObject> serverCycle = () => store.QueryCycles(Account(name), first, first).Single();
+            Func<JObject> serverCycle = () => store.QueryCycles(ChartServerFixture.Account(name), first, first).Single();
             tapCard("Average Cycle Length");
             AnswerNumber("Average Cycle Length", 31);
             AppHarness.WaitFor(() => (int)serverCycle()["cl"] == 31, "the average length reaches the server");

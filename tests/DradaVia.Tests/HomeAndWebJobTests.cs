@@ -16,8 +16,6 @@ namespace DradaVia.Tests {
     /// </summary>
     public class HomeAndWebJobTests {
 
-        private static ChartServer.Account Account(string name) => ChartServerFixture.Host.Store.FindAccount("username", name);
-
         private static bool HasRow(string name) => AppHarness.Rows().Any(r => RowNamed(r.Cell, name));
 
         /// <summary>
@@ -37,7 +35,7 @@ namespace DradaVia.Tests {
         [Fact]
         public void HomeShowsTheUserTheirCycleDayAndQuickLinks() {
             string name = NewServerAccount();
-            ChartServerFixture.Host.Store.SaveReading(Account(name), JObject.FromObject(new { d = DateTime.Today.AddDays(-4).ToString("yyyy-MM-dd"), cd = 1, bf = 97.3 }));
+            ChartServerFixture.Host.Store.SaveReading(ChartServerFixture.Account(name), JObject.FromObject(new { d = DateTime.Today.AddDays(-4).ToString("yyyy-MM-dd"), cd = 1, bf = 97.3 }));
             StartLoggedIn(name);
             AppHarness.WaitFor(() => AppHarness.Tree(AppHarness.TopPage()).OfType<Label>().Any(l => l.Text == "5"), "the cycle day is shown");
             AppHarness.OnMain(() => {
@@ -52,7 +50,7 @@ namespace DradaVia.Tests {
         public void ServerAlertsOpenTheirLinksAndStayHidden() {
             string name = NewServerAccount();
             string internalLink = "https://127.0.0.1:" + ChartServerFixture.Host.Port + "/news/1";
-            Account(name).Alerts = JArray.FromObject(new[] {
+            ChartServerFixture.Account(name).Alerts = JArray.FromObject(new[] {
                 new { id = 101, title = "News for you", body = "Read it here.", type = "promo", link = internalLink, expiration = DateTime.Today.AddDays(3).ToString("yyyy-MM-dd") },
                 new { id = 102, title = "Elsewhere", body = "A partner page.", type = "promo", link = "https://partner.example/offer", expiration = "" },
                 new { id = 103, title = "Old news", body = "Gone.", type = "promo", link = internalLink, expiration = DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd") }
@@ -87,7 +85,7 @@ namespace DradaVia.Tests {
         [Fact]
         public void RecentDiscussionActivity() {
             string name = NewServerAccount();
-            Account(name).RecentActivity = JArray.FromObject(new[] {
+            ChartServerFixture.Account(name).RecentActivity = JArray.FromObject(new[] {
                 new { nid = "77", title = "Long cycles", timestamp = 1700000000, type = "forum", uid = 5,
                       comments = new[] { new { cid = 1, name = "mara", subject = "Same here", status = 1, created = 1700000100, changed = 1700000100 } } }
             });
@@ -126,10 +124,10 @@ namespace DradaVia.Tests {
         [Fact]
         public void WebPagesOpenInTheApp() {
             string name = NewServerAccount();
-            ChartServerFixture.Host.Store.SaveReading(Account(name), JObject.FromObject(new { d = DateTime.Today.ToString("yyyy-MM-dd"), cd = 1, bf = 97.3 }));
+            ChartServerFixture.Host.Store.SaveReading(ChartServerFixture.Account(name), JObject.FromObject(new { d = DateTime.Today.ToString("yyyy-MM-dd"), cd = 1, bf = 97.3 }));
             StartLoggedIn(name);
             string site = Constants.OVAGRAPH_BASE_URL;
-            string uid = Account(name).Uid.ToString();
+            string uid = ChartServerFixture.Account(name).Uid.ToString();
 
             AppHarness.TapMenu("Community");
             WaitForWebPage("Community", site + "/forum?chart_pop=1");
@@ -144,7 +142,7 @@ namespace DradaVia.Tests {
 
             AppHarness.BackToHome();
             AppHarness.TapRow(cell => RowNamed(cell, "View Current Chart"));
-            int cycleId = ChartServerFixture.Host.Store.QueryCycles(Account(name), DateTime.Today, DateTime.Today).Select(c => (int)c["id"]).Single();
+            int cycleId = ChartServerFixture.Host.Store.QueryCycles(ChartServerFixture.Account(name), DateTime.Today, DateTime.Today).Select(c => (int)c["id"]).Single();
             WaitForWebPage("View Chart", string.Format(Constants.OVAGRAPH_CHART_TEMPLATE, uid, cycleId));
 
             // Last, as leaving them asks for a new login.

@@ -78,7 +78,7 @@ namespace DradaVia.Tests {
                 SensorInRange();
                 OpenReadingPage();
                 Assert.Contains("Oral sensor", AppHarness.AnswerAlert("Reading Complete", true));
-                var account = ChartServerFixture.Host.Store.FindAccount("username", name);
+                var account = ChartServerFixture.Account(name);
                 AppHarness.WaitFor(() => ChartServerFixture.Host.Store.QueryReadings(account, DateTime.Today, DateTime.Today).SingleOrDefault()?["or"] != null, "the reading reaches the server");
                 // An offset of 5000 on the oral slope table reads 134.
                 Assert.Equal(134, (int)ChartServerFixture.Host.Store.QueryReadings(account, DateTime.Today, DateTime.Today).Single()["or"]);
@@ -120,7 +120,7 @@ namespace DradaVia.Tests {
             string name = StartLoggedIn();
             try {
                 string sensor = SensorInRange();
-                var account = ChartServerFixture.Host.Store.FindAccount("username", name);
+                var account = ChartServerFixture.Account(name);
                 Func<JToken> linked = () => (account.CustomDataTypes as JObject)?["mobile_app_data"]?["BluetoothSensors"];
 
                 AppHarness.TapRow(cell => RowNamed(cell, "Manage OvaCue Wireless Sensors"));
