@@ -146,6 +146,19 @@ namespace DradaVia.Tests {
         }
 
         [Fact]
+        public void OpeningTheAppAgainWhileLoggedInRunsTheLoginPass() {
+            string name = StartLoggedIn();
+            ChartServerFixture.Host.Store.UpdateUser(ChartServerFixture.Account(name), Newtonsoft.Json.Linq.JObject.FromObject(new {
+                custom_data_types = new { mobile_app_data = new { user_settings = new UserSettings() { AudioSensitivity = 62 } } } }));
+            int seen = AppHarness.Output.Length;
+
+            AppHarness.Restart();
+            WaitForHomeUser(name + " (127)");
+            AppHarness.WaitFor(() => AppSettings.UserSettings.AudioSensitivity == 62, "the account's settings are taken");
+            Assert.DoesNotContain("Alert:", AppHarness.Output.Substring(seen));
+        }
+
+        [Fact]
         public void LogOut() {
             StartLoggedIn();
             LogOutThroughSettings();
@@ -193,6 +206,17 @@ namespace DradaVia.Tests {
                 AppHarness.WaitFor(() => AppSettings.UserSettings.UseDevServerUrl == url, "the server choice is saved");
                 Assert.Contains(url, System.IO.File.ReadAllText(System.IO.Path.Combine(AppHarness.DataFolder, "files", "settings.json")));
             }
+
+            // Cancel leaves the server and its row as they were.
+            AppHarness.TapRow(cell => RowNamed(cell, "Target Server"));
+            AppHarness.WaitFor(() => AppHarness.TopPage() is StringPickerPage, "the string picker is shown");
+            AppHarness.Tap("Cancel");
+            AppHarness.WaitFor(() => AppHarness.TopPage() is SettingsPage, "the picker is closed");
+            System.Threading.Thread.Sleep(500);
+            AppHarness.OnMain(() => {
+                Assert.Equal(here, AppSettings.UserSettings.UseDevServerUrl);
+                Assert.Equal(here, AppHarness.Rows().Select(r => r.Cell).OfType<NameValueCell>().Single(c => c.Name == "Target Server").Value);
+            });
         }
 
         [Fact]

@@ -139,8 +139,15 @@ namespace DradaVia.Tests {
             Assert.Equal(214, Math.Round(last.ResultValue));
             Assert.Equal("214", last.FormattedResultValue);
 
+            // Placing the sensor: the smoother blends the last reading off tissue with the first
+            // on it once, and the steady value follows.
+            var smoother = new SampleSmoother(2);
+            var placed = new[] { 20.0, 20.0, 250.0, 250.0, 250.0, 250.0 }.Select((v, i) => smoother.AddPoint(i * 0.65, v)).Where(p => p != null);
+            last = Feed(new SYLABEXMobileAdapterReadingModel(), MobileAdapterSensorType.Oral, placed.Select(p => (p.Time, p.Value))).Last();
+            Assert.Equal((ResultTypes.Success, "250"), (last.ResultType, last.FormattedResultValue));
+
             // A jump between readings on tissue ends the reading.
-            results = Feed(new SYLABEXMobileAdapterReadingModel(), MobileAdapterSensorType.Vaginal, new[] { (0.0, 150.0), (0.65, 320.0) });
+            results = Feed(new SYLABEXMobileAdapterReadingModel(), MobileAdapterSensorType.Vaginal, new[] { (0.0, 150.0), (0.65, 151.0), (1.3, 320.0) });
             Assert.Equal(ResultTypes.TemperaturePredictionError, results.Last().ResultType);
         }
 

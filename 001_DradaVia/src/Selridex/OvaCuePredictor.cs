@@ -7,7 +7,7 @@ namespace Selridex
     /// <summary>
     /// Settles an OvaCue reading: a value is given once n readings in a row lie within range and
     /// agree with each other. Readings out of range mean the sensor is not on tissue yet; a jump
-    /// of more than SPIKE_LIMIT between readings in range ends the reading.
+    /// of more than SPIKE_LIMIT after two readings in range ends the reading.
     /// </summary>
     public class OvaCuePredictor
     {
@@ -48,10 +48,14 @@ namespace Selridex
                 return new Result { Status = PredictionStatus.OutOfRangeData, Value = value, Progress = 0 };
             }
 
+            // The first reading in range may be smoothed with the last one out of range, so a jump
+            // from it starts the run again.
             if (m_readings.Count > 0 && Math.Abs(value - m_readings[m_readings.Count - 1]) > SPIKE_LIMIT)
             {
+                bool settled = m_readings.Count > 1;
                 m_readings.Clear();
-                return new Result { Status = PredictionStatus.TemperatureSpikeAbort, Value = value, Progress = 0 };
+                if (settled)
+                    return new Result { Status = PredictionStatus.TemperatureSpikeAbort, Value = value, Progress = 0 };
             }
 
             m_readings.Add(value);

@@ -524,7 +524,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                 {
                     // The user is queried again after login so merged settings and Bluetooth names
                     // reflect the server.
-                    var userInfo = await OvaGraphRestInterface.QueryUserAsync(result.LoginInfo.Cookie, false);
+                    var userInfo = await OvaGraphRestInterface.QueryUserAsync(AppSettings.OvaGraph.LoginCookie, false);
                     // Update any cached user data
                     DradaVia.OvaGraphMobile.App.UserModelChanged(userInfo);
 

@@ -396,6 +396,11 @@ namespace DradaVia.OvaGraphMobile.Pages
 						// value from when the page was built, not the last choice.
 						var val = await RootPage.QueryStringOptionsModal(this, options, initialSetting, "Target Server", null);
 						
+						if (val == null)
+						{
+							return;
+						}
+
 						devCell.Value = val;
 
 						// Production turns the dev server off and empties the stored URL.
