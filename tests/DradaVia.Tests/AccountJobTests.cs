@@ -70,6 +70,10 @@ namespace DradaVia.Tests {
             return name;
         }
 
+        private static void SetServerUserSettings(string name, UserSettings settings) =>
+            ChartServerFixture.Host.Store.UpdateUser(ChartServerFixture.Account(name), Newtonsoft.Json.Linq.JObject.FromObject(new {
+                custom_data_types = new { mobile_app_data = new { user_settings = settings } } }));
+
         private static Newtonsoft.Json.Linq.JToken ServerUserSettings(string name) =>
             (ChartServerFixture.Account(name).CustomDataTypes as Newtonsoft.Json.Linq.JObject)?["mobile_app_data"]?["user_settings"];
 
@@ -130,10 +134,7 @@ namespace DradaVia.Tests {
         public void SavedLoginAtStartMergesTheAccountSettings() {
             StartLoggedOut();
             string name = NewServerAccount();
-            var account = ChartServerFixture.Account(name);
-            var serverSettings = new UserSettings() { AudioSensitivity = 61, OvaCueAlertType = OvaCueAlertType.Vibrate };
-            ChartServerFixture.Host.Store.UpdateUser(account, Newtonsoft.Json.Linq.JObject.FromObject(new {
-                custom_data_types = new { mobile_app_data = new { user_settings = serverSettings } } }));
+            SetServerUserSettings(name, new UserSettings() { AudioSensitivity = 61, OvaCueAlertType = OvaCueAlertType.Vibrate });
             // A login earlier left the name and the password on the phone.
             AppHarness.OnMain(() => AppSettings.OvaGraph.UserName = name);
             AppCredentials.StoreCredentials(name, "secret").Wait();
@@ -148,8 +149,7 @@ namespace DradaVia.Tests {
         [Fact]
         public void OpeningTheAppAgainWhileLoggedInRunsTheLoginPass() {
             string name = StartLoggedIn();
-            ChartServerFixture.Host.Store.UpdateUser(ChartServerFixture.Account(name), Newtonsoft.Json.Linq.JObject.FromObject(new {
-                custom_data_types = new { mobile_app_data = new { user_settings = new UserSettings() { AudioSensitivity = 62 } } } }));
+            SetServerUserSettings(name, new UserSettings() { AudioSensitivity = 62 });
             int seen = AppHarness.Output.Length;
 
             AppHarness.Restart();
