@@ -173,11 +173,13 @@ namespace DradaVia.OvaGraphApi {
             if (s_publicHash == null) {
                 return retval;
             }
-            // This uses the shared hash without the lock that GenerateCredsString takes. Append
-            // and GetValueAndReset must still run back to back so that the digest covers only this
-            // payload.
-            s_publicHash.Append(System.Text.Encoding.UTF8.GetBytes(strData));
-            byte[] bearray = s_publicHash.GetValueAndReset();
+            // Under the lock that GenerateCredsString takes, so that Append and GetValueAndReset
+            // run back to back and the digest covers only this payload.
+            byte[] bearray;
+            lock (s_publicHash) {
+                s_publicHash.Append(System.Text.Encoding.UTF8.GetBytes(strData));
+                bearray = s_publicHash.GetValueAndReset();
+            }
             string smd5 = "";
             for (int i = 0; i < bearray.Length; i++) {
                 smd5 += bearray[i].ToString("x2");
@@ -245,8 +247,11 @@ namespace DradaVia.OvaGraphApi {
             if (s_publicHash == null) {
                 return null;
             }
-            s_publicHash.Append(System.Text.Encoding.UTF8.GetBytes(strData));
-            byte[] bearray = s_publicHash.GetValueAndReset();
+            byte[] bearray;
+            lock (s_publicHash) {
+                s_publicHash.Append(System.Text.Encoding.UTF8.GetBytes(strData));
+                bearray = s_publicHash.GetValueAndReset();
+            }
             string smd5 = "";
             for (int i = 0; i < bearray.Length; i++) {
                 smd5 += bearray[i].ToString("x2");
@@ -271,7 +276,7 @@ namespace DradaVia.OvaGraphApi {
             string strOut2 = "username=" + WebUtility.UrlEncode(username) +
                              "&password=" + WebUtility.UrlEncode(password);
             try {
-                HttpResponseMessage response = await PostAsync( strOut, strOut2, "application/x-www-form-urlencoded");
+                using HttpResponseMessage response = await PostAsync( strOut, strOut2, "application/x-www-form-urlencoded");
                 response.EnsureSuccessStatusCode();
                 if (response.StatusCode == System.Net.HttpStatusCode.OK) {
                     retval = new OvaGraphLoginInfo();
