@@ -431,7 +431,8 @@ namespace DradaVia.OvaGraphMobile.Droid
 
             // Buffer size is in bytes: 176400 × 4 holds exactly 176400 stereo 16-bit frames,
             // matching the data written.
-            var track = new AudioTrack( Stream.Music, 44100, ChannelOut.Stereo, Encoding.Pcm16bit, MinBufferSize * 4, AudioTrackMode.Stream );
+            // A static track, because loop points are only taken by one.
+            var track = new AudioTrack( Stream.Music, 44100, ChannelOut.Stereo, Encoding.Pcm16bit, MinBufferSize * 4, AudioTrackMode.Static );
             track.Write( stereoSineWave, 0, stereoSineWave.Length );
 
             // Loop count −1 repeats the whole buffer indefinitely until paused.

@@ -49,9 +49,9 @@ namespace DradaVia.OvaGraphMobile.Droid
         {
             GroupIntPart = groupIntPart;
             Digits = digits;
-            // The N format puts culture group separators into the whole part, e.g. 1234.5 with N1
-            // gives "1,234.5".
-            NumberFormat = string.Format("N{0}", Digits > 0 ? Digits : 0);
+            // The F format leaves group separators out of the whole part, e.g. 1234.5 with F1
+            // gives "1234.5".
+            NumberFormat = string.Format("F{0}", Digits > 0 ? Digits : 0);
             fractionalPickers = new List<StringPicker>();
             wholePickers = new List<StringPicker>();
 
@@ -75,9 +75,9 @@ namespace DradaVia.OvaGraphMobile.Droid
 
             } else
             {
-                // One wheel per character of maxValue; the first wheel is capped at that leading
-                // digit, e.g. max 250 gives 0-2, 0-9, 0-9.
-                var digTemp = maxValue.ToString();
+                // One wheel per digit of maxValue's whole part; the first wheel is capped at that
+                // leading digit, e.g. max 250 gives 0-2, 0-9, 0-9.
+                var digTemp = Math.Floor(maxValue).ToString(CultureInfo.InvariantCulture);
                 char[] digObj = digTemp.ToCharArray();
                 for (int i = 0; i < digObj.Length; i++)
                 {
@@ -148,9 +148,9 @@ namespace DradaVia.OvaGraphMobile.Droid
         {
             var numberString = value.ToString(NumberFormat, CultureInfo.CurrentCulture);
             double checkValue = double.Parse(numberString);
-            // The formatted string must parse back to the same value, otherwise the digits would
-            // not fit the wheels.
-            if (Math.Abs(value - checkValue) > double.Epsilon)
+            // The formatted string must parse back to the value rounded to the wheels' digits,
+            // otherwise the digits would not fit the wheels.
+            if (Math.Abs(value - checkValue) >= Math.Pow(10, -Digits))
             {
                 throw new Exception("Culture Problem?");
             }
