@@ -72,7 +72,8 @@ namespace Xamarin.Essentials {
     }
 
     /// <summary>
-    /// There is no other app to hand a link to: each one is printed and kept in Opened.
+    /// There is no other app to hand a link to: each one is printed and kept in Opened. As on a
+    /// phone, the call returns before the link is handed on.
     /// </summary>
     public static class Launcher {
         private static readonly List<Uri> s_opened = new List<Uri>();
@@ -81,12 +82,12 @@ namespace Xamarin.Essentials {
             get { lock (s_opened) { return s_opened.ToArray(); } }
         }
 
-        public static Task OpenAsync(Uri uri) {
+        public static async Task OpenAsync(Uri uri) {
+            await Task.Yield();
             lock (s_opened) {
                 s_opened.Add(uri);
             }
             Console.WriteLine("Launcher: open {0}", uri);
-            return Task.CompletedTask;
         }
     }
 

@@ -156,6 +156,7 @@ namespace DradaVia.Tests {
             WaitForHomeUser(name + " (127)");
             AppHarness.WaitFor(() => AppSettings.UserSettings.AudioSensitivity == 62, "the account's settings are taken");
             Assert.DoesNotContain("Alert:", AppHarness.Output.Substring(seen));
+            Assert.Single(AppSettings.UserSettingsUpdated.GetInvocationList());
         }
 
         [Fact]

@@ -62,11 +62,24 @@ namespace DradaVia.Tests {
             Assert.True(number.Wait(TimeSpan.FromSeconds(10)));
             Assert.Equal(60, number.Result);
 
+            // Digit wheels for the whole part of the maximum only, and a value past a thousand
+            // with more decimals than are shown, rounded onto them.
+            AppHarness.OnMain(() => home.Navigation.PushModalAsync(new NumericPickerPage(0, 1500.5, 1234.56, false, 1)));
+            WaitForModal<NumericPickerPage>();
+            AppHarness.OnMain(() => {
+                var view = AppHarness.Tree(AppHarness.TopPage()).OfType<NumericPickerView>().Single();
+                Assert.Equal(6, ((ViewGroup)((ViewGroup)Platform.GetRenderer(view).View).GetChildAt(0)).ChildCount);
+                Assert.Equal("12346", string.Concat(new[] { 0, 1, 2, 3, 5 }.Select(i => Wheel(view, i)).Select(w => w.GetDisplayedValues()[w.Value])));
+                home.Navigation.PopModalAsync();
+            });
+            WaitForModal<HomePage>();
+
             // A string from a list.
             var options = new List<string> { "Production", "Development", "Local" };
-            var text = AppHarness.OnMain(() => RootPage.QueryStringOptionsModal(home, options, "Development", "Target Server", null));
+            var text = AppHarness.OnMain(() => RootPage.QueryStringOptionsModal(home, options, "Development", "Target Server", "Where charts are sent."));
             WaitForModal<StringPickerPage>();
             AppHarness.OnMain(() => {
+                Assert.Contains(AppHarness.Tree(AppHarness.TopPage()).OfType<Label>(), l => l.Text == "Where charts are sent.");
                 var view = AppHarness.Tree(AppHarness.TopPage()).OfType<StringPickerView>().Single();
                 var wheel = (NumberPicker)((ViewGroup)Platform.GetRenderer(view).View).GetChildAt(0);
                 Assert.Equal(1, wheel.Value);
@@ -79,7 +92,7 @@ namespace DradaVia.Tests {
 
             // A time.
             var page = AppHarness.OnMain(() => {
-                var timePage = new DateTimePickerPage(DateTime.Today.AddHours(6).AddMinutes(30), DateTimePickerMode.Time);
+                var timePage = new DateTimePickerPage(DateTime.Today.AddHours(6).AddMinutes(30), DateTimePickerMode.Time) { Help = "When was it taken?" };
                 home.Navigation.PushModalAsync(timePage);
                 return timePage;
             });
@@ -90,6 +103,8 @@ namespace DradaVia.Tests {
                 Assert.Equal(("6", "30"), (picker.CurrentHour.ToString(), picker.CurrentMinute.ToString()));
                 picker.ScrollTo(7, 15);
                 Assert.Equal(DateTime.Today.AddHours(7).AddMinutes(15), view.Value);
+                Assert.Equal(DateTime.Today.AddHours(7).AddMinutes(15), page.Value);
+                Assert.Contains(AppHarness.Tree(page).OfType<Label>(), l => l.Text == "When was it taken?");
                 home.Navigation.PopModalAsync();
             });
             WaitForModal<HomePage>();

@@ -132,6 +132,13 @@ namespace DradaVia.Tests {
             AppHarness.TapMenu("Community");
             WaitForWebPage("Community", site + "/forum?chart_pop=1");
             Assert.Contains(AppHarness.OnMain(() => AppSettings.OvaGraph.LoginCookie.ToString()), Android.Webkit.CookieManager.Instance.GetCookie(site));
+            // The page tells the address it shows, and a link off the site goes to the browser
+            // alone.
+            var community = (NavWebViewPage)AppHarness.OnMain(() => AppHarness.TopPage());
+            Assert.Equal(site + "/forum?chart_pop=1", AppHarness.OnMain(() => community.TargetUri));
+            AppHarness.OnMain(() => community.TargetUri = "https://partner.example/forum");
+            AppHarness.WaitFor(() => Xamarin.Essentials.Launcher.Opened.Any(u => u.ToString() == "https://partner.example/forum?chart_pop=1"), "the browser is asked to open the link");
+            Assert.Equal(site + "/forum?chart_pop=1", AppHarness.OnMain(() => LoadedUrl()));
             AppHarness.OnMain(() => AppHarness.TopPage().ToolbarItems.Single(t => t.Text == "?").Command.Execute(null));
             WaitForWebPage("Community", site + "/search/site?chart_pop=1");
 

@@ -123,10 +123,14 @@ namespace DradaVia.Tests {
                 var account = ChartServerFixture.Account(name);
                 Func<JToken> linked = () => (account.CustomDataTypes as JObject)?["mobile_app_data"]?["BluetoothSensors"];
 
+                int seen = AppHarness.Output.Length;
                 AppHarness.TapRow(cell => RowNamed(cell, "Manage OvaCue Wireless Sensors"));
-                AppHarness.AnswerAlert("For Your Info", true);
                 AppHarness.WaitFor(() => AppHarness.TopPage() is BluetoothDevicesPage, "the sensor list is shown");
+                // Location is granted already, so no permission notice comes first.
+                Assert.DoesNotContain("For Your Info", AppHarness.Output.Substring(seen));
                 AppHarness.WaitFor(() => AppHarness.Rows().Any(r => RowNamed(r.Cell, sensor) && AppHarness.RowValue(r.Cell) == "Link"), "the sensor nearby can be linked");
+                // The account has none linked yet, and no row says otherwise.
+                Assert.Equal(0, AppHarness.OnMain(() => AppHarness.Rows().Count(r => AppHarness.RowValue(r.Cell) == "Unlink")));
                 AppHarness.TapRow(cell => RowNamed(cell, sensor) && AppHarness.RowValue(cell) == "Link");
                 AppHarness.WaitFor(() => linked()?.Any(s => (string)s["Name"] == sensor) == true, "the link reaches the account");
                 AppHarness.WaitFor(() => AppHarness.Rows().Any(r => RowNamed(r.Cell, sensor) && AppHarness.RowValue(r.Cell) == "Unlink"), "the sensor is listed as linked");

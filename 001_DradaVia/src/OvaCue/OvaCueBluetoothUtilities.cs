@@ -276,6 +276,11 @@ Device.StartTimer(TimeSpan.FromMilliseconds(5000),
                             _characteristic = null;
                         }
                     }
+                    // Without the transparent service and its updates the connection is of no
+                    // use, so it is released.
+                    if (!retval) {
+                        await DisconnectAsync();
+                    }
                 }
             }
             catch (Exception ex) {

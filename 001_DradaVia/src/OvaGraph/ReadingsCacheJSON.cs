@@ -995,10 +995,10 @@ namespace DradaVia.OvaGraph
                         {
                             if (returnValue != null)
                             {
-                                // Keeps the reading with the latest PendingTime, since an earlier
+                                // Keeps the reading with the earliest PendingTime, since a later
                                 // or equal time is skipped. Ties keep the first one found in list
                                 // order.
-                                if (reading.PendingTime <= returnValue.PendingTime)
+                                if (reading.PendingTime >= returnValue.PendingTime)
                                 {
                                     continue;
                                 }

@@ -71,8 +71,8 @@ namespace DradaVia.OvaGraphMobile
 
             if (Instance != null)
             {
-                AppSettings.UserSettingsUpdated -= AppSettings_UserSettingsUpdated;
-                AppSettings.OnlineAppDataUpdated -= AppSettings_OnlineAppDataUpdated;
+                AppSettings.UserSettingsUpdated -= Instance.AppSettings_UserSettingsUpdated;
+                AppSettings.OnlineAppDataUpdated -= Instance.AppSettings_OnlineAppDataUpdated;
             }
 
             AppSettings.UserSettingsUpdated += AppSettings_UserSettingsUpdated;

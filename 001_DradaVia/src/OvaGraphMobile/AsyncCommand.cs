@@ -1,6 +1,7 @@
 using System;
 using System.Threading.Tasks;
 using System.Windows.Input;
+using DradaVia.Utils;
 
 namespace DradaVia.OvaGraphMobile
 {
@@ -34,8 +35,18 @@ namespace DradaVia.OvaGraphMobile
         {
             // Set before awaiting so bound controls disable while the action runs.
             IsRunning = true;
-            await asyncAction(parameter);
-            IsRunning = false;
+            try
+            {
+                await asyncAction(parameter);
+            }
+            catch (Exception ex)
+            {
+                AppDebug.Exception(ex);
+            }
+            finally
+            {
+                IsRunning = false;
+            }
         }
     }
 }

@@ -13,13 +13,9 @@ namespace DradaVia.OvaGraphMobile
             get{ return Button.TextColor;}
             set{ Button.TextColor = value; }
         }
-        /// <summary>
-        /// Reads and writes TextColor, the same as TextForegroundColor, so setting either one
-        /// overwrites the other.
-        /// </summary>
         public Color TextBackgroundColor{
-            get{ return Button.TextColor;}
-            set{ Button.TextColor = value; }
+            get{ return Button.BackgroundColor;}
+            set{ Button.BackgroundColor = value; }
         }
         public ICommand Command{
             get{ return Button.Command; }

@@ -9,9 +9,9 @@ namespace DradaVia.OvaGraphMobile
     public class CardHeaderCell : ViewCell
     {
         public string Text{
-            // Trailing whitespace is trimmed on read only; the label keeps whatever was set. This
-            // throws if the text is null, which is the property's default.
-            get{ return m_label.Text.TrimEnd ();}
+            // Trailing whitespace is trimmed on read only; the label keeps whatever was set. Null
+            // text, the property's default, reads back as null.
+            get{ return m_label.Text?.TrimEnd ();}
             set{ m_label.Text = value; }
         }
         public Color TextColor{

@@ -27,8 +27,8 @@ namespace DradaVia.OvaGraphMobile
     public class CardView : Frame
     {
         public string Text {
-            // This throws if the label text is null, for example after Text has been set to null.
-            get { return m_label.Text.TrimEnd (); }
+            // Null label text, for example after Text has been set to null, reads back as null.
+            get { return m_label.Text?.TrimEnd (); }
             set { m_label.Text = value; }
         }
         public Color TextColor {
@@ -55,8 +55,8 @@ namespace DradaVia.OvaGraphMobile
         }
         void _items_CollectionChanged (object sender, NotifyCollectionChangedEventArgs e)
         {
-            // Only Add is mirrored into the stack. Remove, Replace, Move and Reset leave the views
-            // as they are, so they drift from the collection.
+            // Add is mirrored into the stack in place. Remove, Replace, Move and Reset rebuild the
+            // views from the collection.
             switch (e.Action) {
             case NotifyCollectionChangedAction.Add:
                 // NewStartingIndex is -1 when unknown, so the items are appended. Otherwise each
@@ -68,6 +68,8 @@ namespace DradaVia.OvaGraphMobile
             case NotifyCollectionChangedAction.Replace:
             case NotifyCollectionChangedAction.Move:
             case NotifyCollectionChangedAction.Reset:
+                ClearItems ();
+                AddItems (_items);
                 break;
             }
         }

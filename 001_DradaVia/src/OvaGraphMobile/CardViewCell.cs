@@ -34,7 +34,7 @@ namespace DradaVia.OvaGraphMobile
             {
                 // Trailing whitespace is trimmed on read only; the label itself keeps the
                 // untrimmed text.
-                return m_label.Text.TrimEnd();
+                return m_label.Text?.TrimEnd();
             }
             set
             {

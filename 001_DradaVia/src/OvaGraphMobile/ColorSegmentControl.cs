@@ -147,8 +147,9 @@ namespace DradaVia.OvaGraphMobile
         {
             AppDebug.Info("OnMeasure: width:{0}, height:{1}", widthConstraint, heightConstraint);
             // Counts items that fit with spacing only between them; for example width 215, size
-            // 40, spacing 5 gives floor(220/45) = 4 per row.
-            int countPerRow = (int)Math.Floor((widthConstraint + _itemSpacing) / (_itemSize + _itemSpacing));
+            // 40, spacing 5 gives floor(220/45) = 4 per row. At least one and at most all items go
+            // in a row, so a narrow or unbounded width still gives a row count.
+            int countPerRow = (int)Math.Max(1, Math.Min(Children.Count, Math.Floor((widthConstraint + _itemSpacing) / (_itemSize + _itemSpacing))));
             // Rows for 10 colors at 4 per row is ceil(10/4) = 3, giving a height of 3*40 + 2*5 =
             // 130.
             int rows = (int)Math.Ceiling((double)Children.Count / countPerRow);
@@ -172,7 +173,7 @@ namespace DradaVia.OvaGraphMobile
         protected override void LayoutChildren(double x, double y, double width, double height)
         {
             AppDebug.Info("LayoutChildren x:{0}, y:{1}, width:{2}, height{3}", x, y, width, height);
-            int countPerRow = (int)Math.Floor((width + _itemSpacing) / (_itemSize + _itemSpacing));
+            int countPerRow = (int)Math.Max(1, Math.Min(Children.Count, Math.Floor((width + _itemSpacing) / (_itemSize + _itemSpacing))));
             int rows = (int)Math.Ceiling((double)Children.Count / countPerRow);
             // Spreads items evenly over the rows: 10 colors in 3 rows become rows of 4, 4 and 2
             // rather than leaving a lone item.

@@ -33,10 +33,13 @@ namespace DradaVia.OvaGraphMobile
         }
 
         /// <summary>
-        /// Not connected to the picker; the tapped event carries m_pickerView.Value, and nothing
-        /// here ever updates this property.
+        /// Reads and writes the inner picker's value, which the tapped event also carries.
         /// </summary>
-        public DateTime Value { get; set; }
+        public DateTime Value
+        {
+            get => m_pickerView.Value;
+            set => m_pickerView.Value = value;
+        }
 
         public DateTimePickerPageView(DateTime value, DateTimePickerMode mode)
         {

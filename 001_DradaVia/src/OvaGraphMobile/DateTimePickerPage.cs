@@ -42,8 +42,8 @@ namespace DradaVia.OvaGraphMobile
 
         public string Help
         {
-            get;
-            set;
+            get { return m_pickerView.Help; }
+            set { m_pickerView.Help = value; }
         }
         
         public DateTimePickerPage(DateTime value, DateTimePickerMode mode)

@@ -147,6 +147,7 @@ namespace DradaVia.OvaGraphMobile
 
                     if (validated)
                     {
+                        m_entry.BackgroundColor = Color.Default;
                         if (ButtonTapped != null)
                         {
                             // Sends the unparsed text, so the handler must parse it again, or use
@@ -156,8 +157,7 @@ namespace DradaVia.OvaGraphMobile
                     }
                     else
                     {
-                        // The error colour is never reset here, so it stays after a later valid
-                        // entry.
+                        // The error colour is reset by a later valid entry.
                         m_entry.BackgroundColor = ColorPalette.Error;
                     }
                 })

@@ -53,13 +53,13 @@ namespace DradaVia.OvaGraphMobile
                         // Create a Pan gesture recognizer to track when/how the View is scrolled left & right
                         _panGesture = new PanGestureRecognizer();
                         _panGesture.PanUpdated += _panGesture_PanUpdated;
-                        // View must already be set when swipe is enabled, because the recognizer
-                        // is attached to the wrapped content.
-                        this.View.GestureRecognizers.Add(_panGesture);
+                        // The recognizer is attached to the wrapped content, now or when View is
+                        // set.
+                        this.View?.GestureRecognizers.Add(_panGesture);
                     }
                     else
                     {
-                        this.View.GestureRecognizers.Remove(_panGesture);
+                        this.View?.GestureRecognizers.Remove(_panGesture);
                         _panGesture = null;
                     }
                 }
@@ -141,6 +141,8 @@ namespace DradaVia.OvaGraphMobile
                     // color.
                     _frame = (value != null) ? new Frame() { Content = value, Padding = _borderThickness, BackgroundColor = ColorPalette.GetCurrentColor(ColorType.ContentBackground), HasShadow = false, CornerRadius = 0 } : null;
                     base.View = _frame;
+                    if (_panGesture != null)
+                        value?.GestureRecognizers.Add(_panGesture);
                 }
             }
         }

@@ -22,9 +22,8 @@ namespace DradaVia.OvaGraphMobile
 		public string Text
 		{
 			// Returns the label text with trailing whitespace removed, so a value set with
-			// trailing spaces reads back shorter. Throws if the label text is null, which is the
-			// state before Text is first set.
-			get { return m_label.Text.TrimEnd(); }
+			// trailing spaces reads back shorter. Null before Text is first set.
+			get { return m_label.Text?.TrimEnd(); }
 			set { m_label.Text = value; }
 		}
 
@@ -92,8 +91,8 @@ namespace DradaVia.OvaGraphMobile
 
 		public string Text
 		{
-			// Same trimming as the footer: throws while the label text is still null.
-			get { return m_label.Text.TrimEnd(); }
+			// Same trimming as the footer: null while the label text is still null.
+			get { return m_label.Text?.TrimEnd(); }
 			set { m_label.Text = value; }
 		}
 

@@ -27,15 +27,17 @@ namespace DradaVia.OvaGraphMobile
 
     /// <summary>
     /// Fades the current view to 0 over 250 ms, swaps in the step view, then fades it to 1 over 250
-    /// ms. The awaits keep the swap from happening before the fade-out ends; the constructor must
-    /// have set Content, or the first fade has no view to act on.
+    /// ms. The awaits keep the swap from happening before the fade-out ends; with no Content yet
+    /// there is nothing to fade out.
     /// </summary>
     public async void AnimateNextStep(View stepView)
     {
         // Fade out the existing control
-        await Content.FadeTo(0, 250);
+        if (Content != null)
+            await Content.FadeTo(0, 250);
 
-        // Replace the Content
+        // Replace the Content, starting transparent so that it fades in
+        stepView.Opacity = 0;
         Content = stepView;
 
         // Fade the new control in

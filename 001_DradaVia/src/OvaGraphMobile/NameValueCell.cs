@@ -91,12 +91,8 @@ namespace DradaVia.OvaGraphMobile
             propertyChanged: (bindable, oldValue, newValue) => { (bindable as NameValueCell).ValueColor = (Color)newValue; }
         );
 
-        /// <summary>
-        /// This property is registered under the name "ValueColor", the same name as
-        /// ValueColorProperty.
-        /// </summary>
         public static readonly BindableProperty ValueBackgroundColorProperty = BindableProperty.Create(
-            "ValueColor",
+            "ValueBackgroundColor",
             typeof(Color),
             typeof(NameValueCell),
             default(Color),
@@ -302,10 +298,10 @@ namespace DradaVia.OvaGraphMobile
                     MainStack,
                 },
             };
-            // Both views are also listed in the initializer; these calls place them, divider at
-            // row 0 and content at row 1. Without them, both would sit in row 0.
-            grid.Children.Add(dividerView, 0, 0);
-            grid.Children.Add(MainStack, 0, 1);
+            // Both views are added in the initializer; these calls place them, divider at row 0
+            // and content at row 1. Without them, both would sit in row 0.
+            Grid.SetRow(dividerView, 0);
+            Grid.SetRow(MainStack, 1);
             View = grid;
         }
     }

@@ -109,11 +109,11 @@ namespace DradaVia.OvaGraphMobile
                 }
             }
         }
-        /// <summary>
-        /// Unlike action 1, this flag is stored only and never copied to m_contextAction2, so the
-        /// item's IsDestructive stays at its default.
-        /// </summary>
-        public bool ContextAction2IsDestructive { get; set; }
+        public bool ContextAction2IsDestructive
+        {
+            get { return m_contextAction2.IsDestructive; }
+            set { m_contextAction2.IsDestructive = value; }
+        }
         public ICommand ContextAction2Command { get; set; }
         public object ContextAction2CommandParameter { get; set; }
 

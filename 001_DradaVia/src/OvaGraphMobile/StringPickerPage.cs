@@ -42,7 +42,11 @@ namespace DradaVia.OvaGraphMobile
 			set { m_pickerView.Value = value; }
 		}
 
-		public string Help { get; set; }
+		public string Help
+		{
+			get { return m_pickerView.Help; }
+			set { m_pickerView.Help = value; }
+		}
 
 		public StringPickerPage(IList<string> options, string value)
 		{

@@ -45,7 +45,8 @@ namespace DradaVia.OvaGraphMobile
 
         public string Help
         {
-            get;set;
+            get { return m_helpLabel.Text; }
+            set { m_helpLabel.Text = value; }
         }
 
         public TextEditorPage(string name, string value)

@@ -247,7 +247,6 @@ namespace DradaVia.OvaGraphMobile
             });
             
             #region Touch Cell
-            BackgroundColor = Color.Red;
             IsEnabled = true;
             GestureRecognizers.Add(new TapGestureRecognizer { Command = new Command((o) => { Console.WriteLine("Tapped"); }, (o) => { return true; }) });
             // The row itself stays hit-testable so that its tap recognizer receives the touches

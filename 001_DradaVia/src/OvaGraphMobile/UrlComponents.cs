@@ -172,7 +172,7 @@ namespace DradaVia.OvaGraphMobile
             for (int index = 0; index < paramList.Count; ++index)
             {
               var param = paramList[index];
-              if (param.Key == "utm_source" && param.Value.ToLower() == Utility.UTM_SOURCE_BASE)
+              if (param.Key == "utm_source" && param.Value?.ToLower() == Utility.UTM_SOURCE_BASE)
               {
                 switch (Xamarin.Forms.Device.RuntimePlatform)
                 {

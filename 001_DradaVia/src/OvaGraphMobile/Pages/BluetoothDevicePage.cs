@@ -442,8 +442,8 @@ namespace DradaVia.OvaGraphMobile.Pages
                     m_device = await adapter.ConnectToKnownDeviceAsync(m_deviceId, ConnectParameters.None, timeoutCancelSource.Token);
                 }
 
-                // Every path that leaves after BatchBegin through an exception skips BatchCommit;
-                // only EndRefresh and the dispose in finally are certain to run.
+                // BatchCommit is in finally, so a path that leaves through an exception still
+                // ends the batch.
                 m_dataList.BatchBegin();
                 m_deviceSection.Clear();
                 m_deviceSection.Add(new ListDataItem(CellAppearanceType.Data,"Name") {
@@ -511,13 +511,12 @@ namespace DradaVia.OvaGraphMobile.Pages
                         }
                     }
                 }
-
-                m_dataList.BatchCommit();
             } catch (System.Threading.Tasks.TaskCanceledException) {
                 await DisplayAlert("Not Found","Could not connect.","Ok");
             } catch (Exception ex) {
                 await DisplayAlert("Exception",ex.Message,"Ok");
             } finally {
+                m_dataList.BatchCommit();
                 m_dataList.EndRefresh();
                 timeoutCancelSource.Dispose();
             }

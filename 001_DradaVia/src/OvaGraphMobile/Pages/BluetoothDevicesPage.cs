@@ -267,6 +267,12 @@ namespace DradaVia.OvaGraphMobile.Pages
                             user.CustomDataTypes.WriteBluetoothDeviceInfo(newDeviceInfo);
 
                             user = await OvaGraphRestInterface.UpdateUserModelAsync(user, AppSettings.OvaGraph.LoginCookie);
+                            if (user == null)
+                            {
+                                tappedItem.Action = UnlinkAction;
+                                await DisplayAlert("Account Error", "Failed to unlink sensor.", "Ok");
+                                return;
+                            }
                             AccountDevicesSection.RemoveItemFromSection(tappedItem);
 
                             // The scan list may still show this sensor as "Already Linked".
@@ -285,6 +291,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                         }
                         else
                         {
+                            tappedItem.Action = UnlinkAction;
                             await DisplayAlert("Account Error", "Failed to unlink sensor.", "Ok");
                         }
                     }
@@ -324,6 +331,12 @@ namespace DradaVia.OvaGraphMobile.Pages
                             user.CustomDataTypes.WriteBluetoothDeviceInfo(newDeviceInfo);
 
                             user = await OvaGraphRestInterface.UpdateUserModelAsync(user, AppSettings.OvaGraph.LoginCookie);
+                            if (user == null)
+                            {
+                                tappedItem.Action = LinkAction;
+                                await DisplayAlert("Account Error", "Failed to link sensor.", "Ok");
+                                return;
+                            }
 
                             AppDebug.Info("Updated User: {0}", user);
 
@@ -347,6 +360,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                         }
                         else
                         {
+                            tappedItem.Action = LinkAction;
                             await DisplayAlert("Account Error", "Failed to link sensor.", "Ok");
                         }
                     }
@@ -372,7 +386,8 @@ namespace DradaVia.OvaGraphMobile.Pages
             List<BluetoothDeviceInfo> deviceInfo = user?.CustomDataTypes?.ReadBluetoothDeviceInfo();
 
             // When the account lists no sensors, two fixed default entries are added. Only Id and
-            // Model are set on them, so their rows get whatever Name defaults to.
+            // Model are set on them, and an entry with no name is neither shown as linked nor
+            // stored.
             if (deviceInfo == null || deviceInfo.Count == 0)
             {
                 if (deviceInfo == null) deviceInfo = new List<BluetoothDeviceInfo>();
@@ -393,6 +408,8 @@ namespace DradaVia.OvaGraphMobile.Pages
             {
                 foreach (BluetoothDeviceInfo info in deviceInfo)
                 {
+                    if (string.IsNullOrEmpty(info.Name))
+                        continue;
                     BluetoothDeviceViewModel viewModel = new BluetoothDeviceViewModel
                     {
                         Name = info.Name,

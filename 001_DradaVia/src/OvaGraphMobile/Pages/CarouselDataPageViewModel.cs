@@ -592,6 +592,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                             sb.Append(", ");
                         }
                     }
+                    if (sb.Length > 0)
                     this.Add(new ListDataItem(ListItemAppearanceHint.NameDescription, ListDataItem.INFOPRIORITYHEADER)
                     {
                         Name = Resources.Strings.CustomFieldsLabel,

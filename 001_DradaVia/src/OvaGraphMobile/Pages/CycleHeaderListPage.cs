@@ -398,12 +398,9 @@ namespace DradaVia.OvaGraphMobile.Pages
                                 stats.AveCycleLength += cycleLength;
 
 
-                                // The check here only requires ovulation after day 0, while
-                                // CalcLutealPhase requires it after day 1. A cycle with ovulation
-                                // on day 1 therefore adds 0 to the follicular sum and 0 to the
-                                // luteal sum, yet still counts in OvulationCount and pulls both
-                                // averages down.
-                                if (c.RevisedOvulation > 0 && c.RevisedOvulation < cycleLength)
+                                // Ovulation must be after day 1, as CalcLutealPhase requires, so a
+                                // cycle that adds no phase days is not counted either.
+                                if (c.RevisedOvulation > 1 && c.RevisedOvulation < cycleLength)
                                 {
                                     stats.OvulationCount++;
                                     // The follicular phase is the number of days before the

@@ -571,8 +571,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 
         private async Task ShowCycleDayPage()
         {
-            // This checks m_carouselDataPage, not m_cycleDayPage.
-            if (m_carouselDataPage == null)
+            if (m_cycleDayPage == null)
             {
                 m_cycleDayPage = new CycleDayPage(DateTime.Now);
                 m_cycleDayPage.OnNavigationPopped += (object sender, EventArgs e) =>
@@ -629,8 +628,8 @@ namespace DradaVia.OvaGraphMobile.Pages
         {
             if (BluetoothDevicesPage == null)
             {
-                // The info alert appears when permission is already granted.
-                if (await PlatformUtils.HasLocationPermission())
+                // The info alert appears when permission is still to be asked for.
+                if (!await PlatformUtils.HasLocationPermission())
                 {
                     await DisplayAlert("For Your Info", "Location Permission required for bluetooth scan.", "OK");
                 }

@@ -399,6 +399,9 @@ namespace DradaVia.OvaGraphMobile.Pages
         async void HandleCreateCommand(object o)
         {
             var allGood = true;
+            // Fields marked on an earlier try go back to their normal colour first.
+            m_UserNameEntry.BackgroundColor = m_PasswordEntry.BackgroundColor = m_passwordVerifyEntry.BackgroundColor = m_emailEntry.BackgroundColor =
+                m_firstNameEntry.BackgroundColor = m_lastNameEntry.BackgroundColor = ColorPalette.GetCurrentColor(ColorType.CellActionBackground);
 
             if (string.IsNullOrEmpty(m_UserNameEntry.Text))
             {
@@ -517,6 +520,8 @@ namespace DradaVia.OvaGraphMobile.Pages
         async void HandleLoginCommand(object o)
         {
             var allGood = true;
+            // Fields marked on an earlier try go back to their normal colour first.
+            m_UserNameEntry.BackgroundColor = m_PasswordEntry.BackgroundColor = ColorPalette.GetCurrentColor(ColorType.CellActionBackground);
 
             // Writes the trimmed values back into the entries, so the values that are sent, saved
             // and stored all match. Text can be null when the entry has never been edited.

@@ -43,7 +43,7 @@ namespace DradaVia.OvaGraphMobile.Pages
         {
             get
             {
-                return m_webView.Source.ToString();
+                return (m_webView.Source as UrlWebViewSource)?.Url;
             }
             set
             {
@@ -109,8 +109,8 @@ namespace DradaVia.OvaGraphMobile.Pages
                     parts.AdjustSourceTracking();
                     var parsedUri = new Uri(parts.ToString());
                     externalLinkNotify?.Invoke(m_webView, parsedUri);
-                    await Launcher.OpenAsync(parsedUri);
                     e.Cancel = true;
+                    await Launcher.OpenAsync(parsedUri);
                 }
                 else
                 {

@@ -231,6 +231,13 @@ namespace DradaVia.OvaGraphMobile.Pages
             // we're going to try to connect to this one
             if (await e.ConnectAsync())
             {
+                // A connection that completes after the page has gone is dropped, as
+                // OnDisappearing would have done.
+                if (!IsOnModalStack())
+                {
+                    await e.DisconnectAsync();
+                    return;
+                }
                 // Only a connected sensor is stored, so OnDisappearing only ever unhooks and
                 // disconnects a sensor that succeeded.
                 _sensor = e;

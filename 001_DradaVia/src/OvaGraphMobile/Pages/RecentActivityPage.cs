@@ -228,11 +228,11 @@ namespace DradaVia.OvaGraphMobile.Pages
         {
             base.OnAppearing();
             
-            // m_firstAppearing is never cleared, so this branch runs on every appearance and
-            // reloads the list each time.
+            // Only the first appearance fills the list; later ones keep what a refresh brought.
             if (m_firstAppearing)
             {
                 RefreshPulled(App.LastUserInfo);
+                m_firstAppearing = false;
             }
         }
 

@@ -676,8 +676,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                         ReadingsCacheJSON.PersistCache();
 
                         // Keep-awake is turned on before each reading page is pushed and is turned
-                        // off on every outcome here, except when the user discards a successful
-                        // reading.
+                        // off on every outcome here, a discarded reading included.
                         PlatformUtils.SetKeepAwake(false);
                         // The sync runs only for a logged-in user; without a login cookie the
                         // reading stays in the local cache.
@@ -689,6 +688,10 @@ namespace DradaVia.OvaGraphMobile.Pages
                         // Handled is set only after a saved reading or a shown failure; a
                         // discarded reading leaves it unset.
                         e.Handled = true;
+                    }
+                    else
+                    {
+                        PlatformUtils.SetKeepAwake(false);
                     }
 
                     break;

@@ -124,7 +124,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 			StatusButtonWrapper wrapper = o as StatusButtonWrapper;
 			if (wrapper != null)
 			{
-				wrapper.tcs.SetResult(wrapper.Param);
+				wrapper.tcs.TrySetResult(wrapper.Param);
 			}
 		}
 
