@@ -1541,8 +1541,9 @@ namespace DradaVia.OvaGraphMobile.Pages
             }
 
             // A null reading is allowed. Each row's delegate then fills in its own empty default,
-            // and the Date and Cycle Day rows fall back to m_date.
+            // and the Date and Cycle Day rows fall back to m_date. Filling the rows is no edit.
             UpdateDisplayFromReading(m_reading);
+            ResetEditCounts();
             }
 
         /// <summary>
