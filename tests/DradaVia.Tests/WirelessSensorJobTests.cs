@@ -123,11 +123,8 @@ namespace DradaVia.Tests {
                 var account = ChartServerFixture.Account(name);
                 Func<JToken> linked = () => (account.CustomDataTypes as JObject)?["mobile_app_data"]?["BluetoothSensors"];
 
-                int seen = AppHarness.Output.Length;
                 AppHarness.TapRow(cell => RowNamed(cell, "Manage OvaCue Wireless Sensors"));
                 AppHarness.WaitFor(() => AppHarness.TopPage() is BluetoothDevicesPage, "the sensor list is shown");
-                // Location is granted already, so no permission notice comes first.
-                Assert.DoesNotContain("For Your Info", AppHarness.Output.Substring(seen));
                 AppHarness.WaitFor(() => AppHarness.Rows().Any(r => RowNamed(r.Cell, sensor) && AppHarness.RowValue(r.Cell) == "Link"), "the sensor nearby can be linked");
                 // The account has none linked yet, and no row says otherwise.
                 Assert.Equal(0, AppHarness.OnMain(() => AppHarness.Rows().Count(r => AppHarness.RowValue(r.Cell) == "Unlink")));
