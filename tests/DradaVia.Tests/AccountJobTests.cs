@@ -29,6 +29,12 @@ namespace DradaVia.Tests {
         }
 
         private static void LogOutThroughSettings() {
+            // A setup pass still queued from the login holds the user it was started for, and run
+            // after the logout it shows that user again; so the home page's passes are let finish.
+            var home = AppHarness.OnMain(() => AppHarness.TopPage()) as HomePage;
+            var locked = typeof(HomePage).GetField("setupLocked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+            int idle = 0;
+            AppHarness.WaitFor(() => home == null || (idle = (bool)locked.GetValue(home) ? 0 : idle + 1) >= 10, "the home page's setup passes finish");
             AppHarness.TapMenu("Settings");
             AppHarness.WaitFor(() => AppHarness.TopPage() is SettingsPage, "the settings page is shown");
             AppHarness.TapRow(cell => RowNamed(cell, "Log Out"));
