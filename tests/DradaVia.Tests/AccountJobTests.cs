@@ -29,12 +29,18 @@ namespace DradaVia.Tests {
         }
 
         private static void LogOutThroughSettings() {
-            // A setup pass still queued from the login holds the user it was started for, and run
-            // after the logout it shows that user again; so the home page's passes are let finish.
-            var home = AppHarness.OnMain(() => AppHarness.TopPage()) as HomePage;
-            var locked = typeof(HomePage).GetField("setupLocked", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
-            int idle = 0;
-            AppHarness.WaitFor(() => home == null || (idle = (bool)locked.GetValue(home) ? 0 : idle + 1) >= 10, "the home page's setup passes finish");
+            // The home page queries its user 1.5 s after it appears, and a query still under way at
+            // the logout puts that user back; so the logout waits until that pass is done.
+            AppHarness.WaitFor(() => {
+                // Each line the app logs carries the tick count it was written at.
+                string output = AppHarness.Output;
+                int at = output.LastIndexOf(":HomePage:OnAppearing");
+                if (at < 0) {
+                    return true;
+                }
+                int from = output.LastIndexOf("Info:", at) + "Info:".Length;
+                return Environment.TickCount - int.Parse(output.Substring(from, at - from)) > 2500;
+            }, "the home page's refresh is done", onMain: false);
             AppHarness.TapMenu("Settings");
             AppHarness.WaitFor(() => AppHarness.TopPage() is SettingsPage, "the settings page is shown");
             AppHarness.TapRow(cell => RowNamed(cell, "Log Out"));
