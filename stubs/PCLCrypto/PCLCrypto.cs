@@ -1,5 +1,5 @@
 // Stand-in for the PCLCrypto package (not served by any registry here): only the HMAC-SHA256
-// members that 003_DradaViaOvaGraphApi calls, handed on to System.Security.Cryptography.
+// members that DradaVia.OvaGraphApi calls, handed on to System.Security.Cryptography.
 using System.Security.Cryptography;
 
 namespace PCLCrypto {
