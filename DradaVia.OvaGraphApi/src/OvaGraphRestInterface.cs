@@ -157,11 +157,6 @@ namespace DradaVia.OvaGraphApi {
             const string HANDLER = "account.xml";
 
             var retval = false;
-            string strUser = userName;
-            string strPass = password;
-            string strEmail = email;
-            string strFirst = first;
-            string strLast = last;
 
             // gin up url
             string strUrl = Constants.OVAGRAPH_API_URL + HANDLER;
@@ -180,9 +175,9 @@ namespace DradaVia.OvaGraphApi {
                 s_publicHash.Append(System.Text.Encoding.UTF8.GetBytes(strData));
                 bearray = s_publicHash.GetValueAndReset();
             }
-            string smd5 = "";
+            string deviceHashHex = "";
             for (int i = 0; i < bearray.Length; i++) {
-                smd5 += bearray[i].ToString("x2");
+                deviceHashHex += bearray[i].ToString("x2");
             }
 
             // generate token hmac
@@ -190,7 +185,7 @@ namespace DradaVia.OvaGraphApi {
             // This is the number of seconds since 1970 in UTC. The cast to int keeps it to whole
             // seconds, so it fits in the "t" parameter and in the HMAC key.
             string strTimestamp = ((int) (DateTime.UtcNow - Convert.ToDateTime("1970-01-01 00:00:00")).TotalSeconds).ToString();
-            string strSalt = strTimestamp + ApiKey + smd5;
+            string strSalt = strTimestamp + ApiKey + deviceHashHex;
             PCLCrypto.MacAlgorithmProvider algorithm = PCLCrypto.WinRTCrypto.MacAlgorithmProvider.OpenAlgorithm(PCLCrypto.MacAlgorithm.HmacSha256);
             PCLCrypto.CryptographicHash hash = algorithm.CreateHash(System.Text.Encoding.UTF8.GetBytes(strSalt));
             hash.Append(System.Text.Encoding.UTF8.GetBytes(strOut));
@@ -204,11 +199,11 @@ namespace DradaVia.OvaGraphApi {
             // The same timestamp and token go in both the query string and the form body. Both
             // must come from the single HMAC computed just above.
             strOut += "?key=" + PublicKey + "&t=" + strTimestamp + "&tok="+hmac + "&p=" + ParentDevice;
-            strData = "user=" + WebUtility.UrlEncode(strUser) +
-                           "&pass=" + WebUtility.UrlEncode(strPass) +
-                           "&mail=" + WebUtility.UrlEncode(strEmail) +
-                      "&first=" + WebUtility.UrlEncode(strFirst) +
-                       "&last=" + WebUtility.UrlEncode(strLast) +
+            strData = "user=" + WebUtility.UrlEncode(userName) +
+                           "&pass=" + WebUtility.UrlEncode(password) +
+                           "&mail=" + WebUtility.UrlEncode(email) +
+                      "&first=" + WebUtility.UrlEncode(first) +
+                       "&last=" + WebUtility.UrlEncode(last) +
                        "&key=" + PublicKey +
                        "&t=" + strTimestamp +
                        "&tok=" + hmac;
@@ -252,15 +247,15 @@ namespace DradaVia.OvaGraphApi {
                 s_publicHash.Append(System.Text.Encoding.UTF8.GetBytes(strData));
                 bearray = s_publicHash.GetValueAndReset();
             }
-            string smd5 = "";
+            string deviceHashHex = "";
             for (int i = 0; i < bearray.Length; i++) {
-                smd5 += bearray[i].ToString("x2");
+                deviceHashHex += bearray[i].ToString("x2");
             }
 
             // generate token hmac
             string strOut = url + HANDLER;
             string strTimestamp = ((int) (DateTime.UtcNow - Convert.ToDateTime("1970-01-01 00:00:00")).TotalSeconds).ToString();
-            string strSalt = strTimestamp + ApiKey + smd5;
+            string strSalt = strTimestamp + ApiKey + deviceHashHex;
             PCLCrypto.MacAlgorithmProvider algorithm = PCLCrypto.WinRTCrypto.MacAlgorithmProvider.OpenAlgorithm(PCLCrypto.MacAlgorithm.HmacSha256);
             PCLCrypto.CryptographicHash hash = algorithm.CreateHash(System.Text.Encoding.UTF8.GetBytes(strSalt));
             hash.Append(System.Text.Encoding.UTF8.GetBytes(strOut));
@@ -273,10 +268,10 @@ namespace DradaVia.OvaGraphApi {
 
             // The query carries the signature, and the credentials travel in the POST body only.
             strOut += "?tok=" + hmac + "&key=" + PublicKey + "&t=" + strTimestamp + "&p=" + ParentDevice;
-            string strOut2 = "username=" + WebUtility.UrlEncode(username) +
+            string strLoginData = "username=" + WebUtility.UrlEncode(username) +
                              "&password=" + WebUtility.UrlEncode(password);
             try {
-                using HttpResponseMessage response = await PostAsync( strOut, strOut2, "application/x-www-form-urlencoded");
+                using HttpResponseMessage response = await PostAsync( strOut, strLoginData, "application/x-www-form-urlencoded");
                 response.EnsureSuccessStatusCode();
                 if (response.StatusCode == System.Net.HttpStatusCode.OK) {
                     retval = new OvaGraphLoginInfo();
@@ -316,7 +311,7 @@ namespace DradaVia.OvaGraphApi {
         private static string GenerateCredsString(string url, string t = null) {
 
             byte[] bearray;
-            string smd5 = string.Empty;
+            string deviceHashHex = string.Empty;
             // s_publicHash is one shared incremental hash object. Append and GetValueAndReset must
             // run as a pair without another thread appending in between, or both digests come out
             // wrong. The lock throws if PublicKey was never set, so callers check s_publicHash for
@@ -330,7 +325,7 @@ namespace DradaVia.OvaGraphApi {
                 for (int i = 0; i < bearray.Length; i++) {
                     sb.AppendFormat("{0:x2}", bearray[i]);
                 }
-                smd5 = sb.ToString();
+                deviceHashHex = sb.ToString();
             }
 
             if (string.IsNullOrEmpty(t)) {
@@ -341,7 +336,7 @@ namespace DradaVia.OvaGraphApi {
             // with no separators. The message is the URL-decoded request URL without its query
             // string. Any change to this order or encoding changes the token the server must
             // recompute.
-            PCLCrypto.CryptographicHash hash = PCLCrypto.WinRTCrypto.MacAlgorithmProvider.OpenAlgorithm(PCLCrypto.MacAlgorithm.HmacSha256).CreateHash(System.Text.Encoding.UTF8.GetBytes(t + ApiKey + smd5));
+            PCLCrypto.CryptographicHash hash = PCLCrypto.WinRTCrypto.MacAlgorithmProvider.OpenAlgorithm(PCLCrypto.MacAlgorithm.HmacSha256).CreateHash(System.Text.Encoding.UTF8.GetBytes(t + ApiKey + deviceHashHex));
             // The URL is signed in decoded form even though the caller encoded the username into
             // it. An encoded name such as "a%40b" is therefore signed as "a@b".
             hash.Append(System.Text.Encoding.UTF8.GetBytes(WebUtility.UrlDecode(url)));
@@ -388,15 +383,15 @@ namespace DradaVia.OvaGraphApi {
             return null;
         }
 
-        public async static Task<List<AccountDescription>> LookupEmail(string username) {
+        public async static Task<List<AccountDescription>> LookupEmail(string email) {
 
-            if (string.IsNullOrEmpty(username)) { return null; }
+            if (string.IsNullOrEmpty(email)) { return null; }
             if (s_publicHash == null) {
                 return null;
             }
 
             // Input UrlEncoded
-            string url = string.Format(Constants.OVAGRAPH_QUERYEMAIL_TEMPLATE, WebUtility.UrlEncode(username));
+            string url = string.Format(Constants.OVAGRAPH_QUERYEMAIL_TEMPLATE, WebUtility.UrlEncode(email));
             string creds = GenerateCredsString(url);
 
             var urlAll = url + "?" + creds;
@@ -1016,8 +1011,7 @@ namespace DradaVia.OvaGraphApi {
                     if (response.StatusCode == HttpStatusCode.OK) {
                         var responseString = await response.Content.ReadAsStringAsync();
                         OvaGraphTransfer transfer = JsonConvert.DeserializeObject<OvaGraphTransfer>(responseString);
-                        List<DeviceModel> devices = DeviceListFromResponse(transfer);
-                        return devices;
+                        return DeviceListFromResponse(transfer);
                     }
                 }
             } catch (HttpRequestException) {
@@ -1132,7 +1126,7 @@ namespace DradaVia.OvaGraphApi {
 
         #region Cycle
 
-        public static Dictionary<string, object> CycleToKeyValueDictionary(DradaVia.OvaGraphApi.Models.CycleModel cycle) {
+        public static Dictionary<string, object> CycleToKeyValueDictionary(CycleModel cycle) {
             Dictionary<string, object> retval = new Dictionary<string, object>();
             retval.Add("d", cycle.DateBegin.ToString("yyyy-MM-dd"));
             // A cycle with a non-positive id is sent without "id", so the server takes it as a new
@@ -1155,7 +1149,7 @@ namespace DradaVia.OvaGraphApi {
             return retval;
         }
 
-        private static OvaGraphCollectionItem CycleToCollectionItem(DradaVia.OvaGraphApi.Models.CycleModel cycle) {
+        private static OvaGraphCollectionItem CycleToCollectionItem(CycleModel cycle) {
             OvaGraphCollectionItem retval = null;
             if (cycle != null) {
                 retval = new OvaGraphCollectionItem();
@@ -1272,14 +1266,14 @@ namespace DradaVia.OvaGraphApi {
             return null;
         }
 
-        public async static Task<List<DradaVia.OvaGraphApi.Models.CycleModel>> UpdateCyclesInList(IEnumerable<DradaVia.OvaGraphApi.Models.CycleModel> cycles,
+        public async static Task<List<CycleModel>> UpdateCyclesInList(IEnumerable<CycleModel> cycles,
             System.Net.Cookie loginCookie) {
 
             if (loginCookie == null) {
                 return null;
             }
 
-            List<DradaVia.OvaGraphApi.Models.CycleModel> retval = null;
+            List<CycleModel> retval = null;
 
             // Gin up container and items
             OvaGraphTransfer xfer = new OvaGraphTransfer();
@@ -1287,7 +1281,7 @@ namespace DradaVia.OvaGraphApi {
             xfer.Collection.Items = new List<OvaGraphCollectionItem>();
 
             // Add items
-            foreach (DradaVia.OvaGraphApi.Models.CycleModel cycle in cycles) {
+            foreach (CycleModel cycle in cycles) {
                 OvaGraphCollectionItem item = CycleToCollectionItem(cycle);
                 if (item != null) {
                     item.Action = "save";
@@ -1322,10 +1316,10 @@ namespace DradaVia.OvaGraphApi {
         #endregion
 
         #region Cycle_Query
-        public async static Task<List<DradaVia.OvaGraphApi.Models.CycleModel>> DeleteCyclesInList(IEnumerable<DradaVia.OvaGraphApi.Models.CycleModel> cycles,
+        public async static Task<List<CycleModel>> DeleteCyclesInList(IEnumerable<CycleModel> cycles,
             System.Net.Cookie loginCookie) {
 
-            List<DradaVia.OvaGraphApi.Models.CycleModel> retval = null;
+            List<CycleModel> retval = null;
 
             // Gin up container and items
             OvaGraphTransfer xfer = new OvaGraphTransfer();
@@ -1333,7 +1327,7 @@ namespace DradaVia.OvaGraphApi {
             xfer.Collection.Items = new List<OvaGraphCollectionItem>();
 
             // Add items
-            foreach (DradaVia.OvaGraphApi.Models.CycleModel cycle in cycles) {
+            foreach (CycleModel cycle in cycles) {
                 OvaGraphCollectionItem item = CycleToCollectionItem(cycle);
                 if (item != null) {
                     item.Action = "delete";
@@ -1365,9 +1359,9 @@ namespace DradaVia.OvaGraphApi {
         }
 
 
-        public async static Task<List<CycleModel>> QueryCyclesForDateSpanAsync(DateTime dateFrom, DateTime dateTo, System.Net.Cookie loginCookie, int maxRecords = 10000) {
+        public async static Task<List<CycleModel>> QueryCyclesForDateSpanAsync(DateTime dateFrom, DateTime dateTo, System.Net.Cookie loginCookie, int maxRecords = Constants.DEFAULT_MAX_RECORDS) {
 
-            List<DradaVia.OvaGraphApi.Models.CycleModel> retval = null;
+            List<CycleModel> retval = null;
 
             string strQueryUrl = string.Format(Constants.OVAGRAPH_QUERYCYCLES_TEMPLATE, dateFrom.ToString("yyyy-MM-dd"), dateTo.ToString("yyyy-MM-dd"), maxRecords);
 
@@ -1403,7 +1397,7 @@ namespace DradaVia.OvaGraphApi {
         /// </summary>
         /// 
 
-        private static Dictionary<string, object> ReadingToKeyValueDictionary(DradaVia.OvaGraphApi.Models.ReadingModel reading, TempType CorF) {
+        private static Dictionary<string, object> ReadingToKeyValueDictionary(ReadingModel reading, TempType CorF) {
             Dictionary<string, object> retval = new Dictionary<string, object>();
             retval.Add("d", reading.Date.ToString("yyyy-MM-dd"));
             retval.Add("cd", reading.CycleDay);
@@ -1446,11 +1440,11 @@ namespace DradaVia.OvaGraphApi {
             retval.Add("f", Constants.RestApiKeys_FertilityCode.GetValueFromEnum(reading.Color));
             string tempDesignator;
             switch(CorF) {
-                case DradaVia.OvaGraphApi.Enums.TempType.C:
+                case TempType.C:
                     tempDesignator = "bc";
                     break;
 
-                case DradaVia.OvaGraphApi.Enums.TempType.F:
+                case TempType.F:
                     tempDesignator = "bf";
                     break;
 
@@ -1501,7 +1495,7 @@ namespace DradaVia.OvaGraphApi {
             return retval;
         }
 
-        private static OvaGraphCollectionItem ReadingToCollectionItem(DradaVia.OvaGraphApi.Models.ReadingModel reading, TempType CorF) {
+        private static OvaGraphCollectionItem ReadingToCollectionItem(ReadingModel reading, TempType CorF) {
             OvaGraphCollectionItem retval = null;
             if (reading != null) {
                 retval = new OvaGraphCollectionItem();
@@ -1519,13 +1513,13 @@ namespace DradaVia.OvaGraphApi {
             return cycleDate.Date;
         }
 
-        private static DradaVia.OvaGraphApi.Models.ReadingModel ReadingModelFromKeyValueDictionary(Dictionary<string, object> dictValues) {
+        private static ReadingModel ReadingModelFromKeyValueDictionary(Dictionary<string, object> dictValues) {
 
-            DradaVia.OvaGraphApi.Models.ReadingModel retval = null;
+            ReadingModel retval = null;
 
             // A reading needs both "d" and "cd", because the cycle date is derived from them.
             if (dictValues != null && dictValues.ContainsKey("d") && dictValues.ContainsKey("cd")) {
-                retval = new DradaVia.OvaGraphApi.Models.ReadingModel();
+                retval = new ReadingModel();
                 try {
                     retval.Date = DateTime.Parse(Convert.ToString(dictValues["d"]), null, System.Globalization.DateTimeStyles.AssumeLocal);
                     retval.CycleDate = CycleDateFromReadingDateAndCycleDay(retval.Date, Convert.ToInt32(dictValues["cd"]));
@@ -1676,15 +1670,15 @@ namespace DradaVia.OvaGraphApi {
             return retval;
         }
 
-        private static List<DradaVia.OvaGraphApi.Models.ReadingModel> ReadingModelListFromResponse(OvaGraphTransfer response) {
+        private static List<ReadingModel> ReadingModelListFromResponse(OvaGraphTransfer response) {
 
             if (response != null && response.Collection != null && response.Collection.Items != null) {
 
-                List<DradaVia.OvaGraphApi.Models.ReadingModel> retval = new List<DradaVia.OvaGraphApi.Models.ReadingModel>();
+                List<ReadingModel> retval = new List<ReadingModel>();
 
                 foreach (OvaGraphCollectionItem item in response.Collection.Items) {
                     if (item != null) {
-                        DradaVia.OvaGraphApi.Models.ReadingModel model = ReadingModelFromKeyValueDictionary(item.Data);
+                        ReadingModel model = ReadingModelFromKeyValueDictionary(item.Data);
                         if (model != null) {
                             retval.Add(model);
                         }
@@ -1695,7 +1689,7 @@ namespace DradaVia.OvaGraphApi {
             return null;
         }
 
-        public async static Task<List<DradaVia.OvaGraphApi.Models.ReadingModel>> UpdateReadingsInList(IEnumerable<DradaVia.OvaGraphApi.Models.ReadingModel> readings, System.Net.Cookie loginCookie,
+        public async static Task<List<ReadingModel>> UpdateReadingsInList(IEnumerable<ReadingModel> readings, System.Net.Cookie loginCookie,
             TempType TempUnits) {
 
             if (loginCookie == null) {
@@ -1704,14 +1698,14 @@ namespace DradaVia.OvaGraphApi {
 
             // Readings are sent in batches of at most 20 per POST. For example, 45 readings go out
             // as three batches of 20, 20 and 5.
-            var chunks = new List<List<DradaVia.OvaGraphApi.Models.ReadingModel>>();
-            var retval = new List<DradaVia.OvaGraphApi.Models.ReadingModel>();
+            var chunks = new List<List<ReadingModel>>();
+            var retval = new List<ReadingModel>();
 
-            var currentChunk = new List<DradaVia.OvaGraphApi.Models.ReadingModel>();
+            var currentChunk = new List<ReadingModel>();
             foreach (var r in readings) {
                 if (currentChunk.Count() >= 20) {
                     chunks.Add(currentChunk);
-                    currentChunk = new List<DradaVia.OvaGraphApi.Models.ReadingModel>();
+                    currentChunk = new List<ReadingModel>();
                 }
                 currentChunk.Add(r);
             }
@@ -1725,7 +1719,7 @@ namespace DradaVia.OvaGraphApi {
                 xfer.Collection.Items = new List<OvaGraphCollectionItem>();
 
                 // Add items
-                foreach (DradaVia.OvaGraphApi.Models.ReadingModel reading in rlist) {
+                foreach (ReadingModel reading in rlist) {
                     OvaGraphCollectionItem item = ReadingToCollectionItem(reading, TempUnits);
                     if (item != null) {
                         item.Action = "save";
@@ -1751,9 +1745,9 @@ namespace DradaVia.OvaGraphApi {
 
                                     var responseString = await response.Content.ReadAsStringAsync();
                                     OvaGraphTransfer transfer = JsonConvert.DeserializeObject<OvaGraphTransfer>(responseString);
-                                    List<DradaVia.OvaGraphApi.Models.ReadingModel> modelResult = ReadingModelListFromResponse(transfer);
+                                    List<ReadingModel> modelResult = ReadingModelListFromResponse(transfer);
                                     if (modelResult != null) {
-                                        foreach (DradaVia.OvaGraphApi.Models.ReadingModel model in modelResult) {
+                                        foreach (ReadingModel model in modelResult) {
                                             // Only readings the server returned with a positive id
                                             // count as saved.
                                             if (model.Id > 0) {
@@ -1781,28 +1775,28 @@ namespace DradaVia.OvaGraphApi {
             return retval;
         }
 
-        public async static Task<List<DradaVia.OvaGraphApi.Models.ReadingModel>> DeleteReadingsInList(IEnumerable<DradaVia.OvaGraphApi.Models.ReadingModel> readings, System.Net.Cookie loginCookie) {
+        public async static Task<List<ReadingModel>> DeleteReadingsInList(IEnumerable<ReadingModel> readings, System.Net.Cookie loginCookie) {
 
-            List<DradaVia.OvaGraphApi.Models.ReadingModel> retval = null;
+            List<ReadingModel> retval = null;
 
             // Gin up container and items
-            OvaGraphTransfer xferAddUpdate = new OvaGraphTransfer();
-            xferAddUpdate.Collection = new OvaGraphCollection();
-            xferAddUpdate.Collection.Items = new List<OvaGraphCollectionItem>();
+            OvaGraphTransfer xfer = new OvaGraphTransfer();
+            xfer.Collection = new OvaGraphCollection();
+            xfer.Collection.Items = new List<OvaGraphCollectionItem>();
 
             // Add items
-            foreach (DradaVia.OvaGraphApi.Models.ReadingModel reading in readings) {
+            foreach (ReadingModel reading in readings) {
                 // Deletion always serialises in Fahrenheit. The temperature unit does not matter
                 // when identifying the reading to delete.
                 OvaGraphCollectionItem item = ReadingToCollectionItem(reading, TempType.F);
                 if (item != null) {
                     item.Action = "delete";
-                    xferAddUpdate.Collection.Items.Add(item);
+                    xfer.Collection.Items.Add(item);
                 }
             }
             // Send if items
-            if (xferAddUpdate.Collection.Items.Count > 0) {
-                string transferData = JsonConvert.SerializeObject(xferAddUpdate);
+            if (xfer.Collection.Items.Count > 0) {
+                string transferData = JsonConvert.SerializeObject(xfer);
 
 
                 string url = Constants.OVAGRAPH_DAYS_ACTION_URL;
@@ -1827,9 +1821,9 @@ namespace DradaVia.OvaGraphApi {
 
         #region Reading_Query
 
-        public async static Task<List<DradaVia.OvaGraphApi.Models.ReadingModel>> QueryReadingsForCycleId(int cycleId, System.Net.Cookie loginCookie, int maxRecords = 10000) {
+        public async static Task<List<ReadingModel>> QueryReadingsForCycleId(int cycleId, System.Net.Cookie loginCookie, int maxRecords = Constants.DEFAULT_MAX_RECORDS) {
 
-            List<DradaVia.OvaGraphApi.Models.ReadingModel> retval = null;
+            List<ReadingModel> retval = null;
 
             string strQueryUrl = string.Format(Constants.OVAGRAPH_QUERYCYCLEID_TEMPLATE, cycleId, maxRecords);
 
@@ -1857,9 +1851,9 @@ namespace DradaVia.OvaGraphApi {
         }
 
 
-        public async static Task<List<DradaVia.OvaGraphApi.Models.ReadingModel>> QueryReadingsForDateSpanAsync(DateTime dateFrom, DateTime dateTo, System.Net.Cookie loginCookie, int maxRecords = 10000) {
+        public async static Task<List<ReadingModel>> QueryReadingsForDateSpanAsync(DateTime dateFrom, DateTime dateTo, System.Net.Cookie loginCookie, int maxRecords = Constants.DEFAULT_MAX_RECORDS) {
 
-            List<DradaVia.OvaGraphApi.Models.ReadingModel> retval = null;
+            List<ReadingModel> retval = null;
 
             string strQueryUrl = string.Format(Constants.OVAGRAPH_QUERYDATE_TEMPLATE, dateFrom.ToString("yyyy-MM-dd"),
                                                                                       dateTo.ToString("yyyy-MM-dd"),
