@@ -41,7 +41,7 @@ namespace DradaVia.OvaGraphMobile.Droid
             File.WriteAllText( path, contents );
         }
 
-        public void ApependAllText( string path, string contents )
+        public void AppendAllText( string path, string contents )
         {
             File.AppendAllText( path, contents );
         }

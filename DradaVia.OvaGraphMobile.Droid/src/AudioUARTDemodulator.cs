@@ -270,7 +270,7 @@ namespace DradaVia.OvaGraphMobile.Droid
             {
                 short s = inputBuffer[offset + i];
 
-                short v = (short)System.Math.Round( m_bpf.FilterValue( (float)s ) );
+                short v = (short)System.Math.Round( m_bpf.FilterValue( s ) );
                 // MinValue cannot be negated in a short, so it is clamped to MaxValue before
                 // taking the absolute value.
                 if ( v == short.MinValue ) v = short.MaxValue;

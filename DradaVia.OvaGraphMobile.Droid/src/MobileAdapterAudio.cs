@@ -81,7 +81,7 @@ namespace DradaVia.OvaGraphMobile.Droid
         public OnWiredHeadsetChangeDelegate OnWiredHeadsetChange { get; set; }
 
 
-        public void InitializeAudio( System.EventHandler onBeginInteruption = null, System.EventHandler onEndInteruption = null )
+        public void InitializeAudio( System.EventHandler onBeginInterruption = null, System.EventHandler onEndInterruption = null )
         {
             IsWatching = false;
             HasAudioFocus = false;
@@ -91,7 +91,7 @@ namespace DradaVia.OvaGraphMobile.Droid
 
             // The AudioFocusRequest object is only built on API levels above 26; RequestAudioFocus
             // uses the same test, so the two must stay in step.
-            if ( (int)Build.VERSION.SdkInt > 26 )
+            if ( Build.VERSION.SdkInt > BuildVersionCodes.O )
             {
                 _focusRequestClass = new AudioFocusRequestClass.Builder( AudioFocus.Gain )
                     .SetAudioAttributes( new AudioAttributes.Builder()
@@ -153,7 +153,7 @@ namespace DradaVia.OvaGraphMobile.Droid
                 var maxvol = _audioManager.GetStreamMaxVolume( _streamType );
                 // Any watched stream with a zero maximum would divide to NaN or infinity; the >=
                 // test is false for NaN.
-                if ( (double)vol / (double)maxvol >= 1.0 )
+                if ( (double)vol / maxvol >= 1.0 )
                 {
                     return true;
                 }
@@ -228,14 +228,14 @@ namespace DradaVia.OvaGraphMobile.Droid
                     _hasStartedWatching = true;
                     Volume = _audioManager.GetStreamVolume( _streamType );
                     MaxVolume = _audioManager.GetStreamMaxVolume( _streamType );
-                    VolumeLevel = ( double )Volume / ( double )MaxVolume;
+                    VolumeLevel = ( double )Volume / MaxVolume;
                 }
 
                 var currentVolume = _audioManager.GetStreamVolume( _streamType );
                 if ( currentVolume != Volume )
                 {
                     Volume = currentVolume;
-                    VolumeLevel = ( double )Volume / ( double )MaxVolume;
+                    VolumeLevel = ( double )Volume / MaxVolume;
 
                     // raise volume change event
                     OnVolumeChange?.Invoke();
@@ -293,7 +293,7 @@ namespace DradaVia.OvaGraphMobile.Droid
             Log.Debug( TAG, "AudioWatcher.RequestAudioFocus(" + enabled.ToString() + ")" );
 
 
-            if ( (int)Build.VERSION.SdkInt > 26 )
+            if ( Build.VERSION.SdkInt > BuildVersionCodes.O )
             {
                 if ( enabled )
                 {
@@ -362,8 +362,7 @@ namespace DradaVia.OvaGraphMobile.Droid
             _context.RegisterReceiver( _phoneReceiver, phoneFilter );
 
             // create watcher thread and;
-            ThreadStart ts = new ThreadStart( ContinuallyWatchAudio );
-            _watchThread = new Thread( ts );
+            _watchThread = new Thread( ContinuallyWatchAudio );
             _watchThread.Start();
 
             AppDebug.Info( "Started AudioWatcher thread id: " + _watchThread.ManagedThreadId );
@@ -400,7 +399,7 @@ namespace DradaVia.OvaGraphMobile.Droid
             short[] val = new short[stride];
             double angle = 0.0;
             // Phase step per sample: 20000 Hz at 44100 Hz is about 2.85 radians.
-            double anglePart = ( double )outputFreq * 2.0 * Math.PI / sampleRate;
+            double anglePart = outputFreq * 2.0 * Math.PI / sampleRate;
 
             for ( int i = 0 ; i < stride ; )
             {
@@ -424,10 +423,8 @@ namespace DradaVia.OvaGraphMobile.Droid
                 MinBufferSize = MinAllowable;
             }
 
-            short[] stereoSineWave = null;
-
             //generate sine wave at 20k, 16 bit samples
-            stereoSineWave = GenerateToneStereo( 44100, 20000, MinBufferSize );
+            short[] stereoSineWave = GenerateToneStereo( 44100, 20000, MinBufferSize );
 
             // Buffer size is in bytes: 176400 × 4 holds exactly 176400 stereo 16-bit frames,
             // matching the data written.
@@ -502,9 +499,9 @@ namespace DradaVia.OvaGraphMobile.Droid
             // wait and destroy the watcher thread
             try
             {
-                int wtid = _watchThread.ManagedThreadId;
+                int watchThreadId = _watchThread.ManagedThreadId;
                 _watchThread.Join();
-                AppDebug.Info( "Joined AudioWatcher thread id: " + wtid );
+                AppDebug.Info( "Joined AudioWatcher thread id: " + watchThreadId );
             }
             catch ( Exception e )
             {
@@ -528,59 +525,58 @@ namespace DradaVia.OvaGraphMobile.Droid
 
             var audio1 = new short[numSamples];
             var audio2 = new short[numSamples];
-            int numBytesRead = 0;
+            int numSamplesRead = 0;
             try
             {
                 recorder.StartRecording();
 
                 // Double buffering: one read fills one array while the previous array is decoded,
                 // so capture is not stalled by decoding.
-                var bytesReadTask = recorder.ReadAsync( audio2, 0, numSamples );
+                var readTask = recorder.ReadAsync( audio2, 0, numSamples );
 
                 int totalRead = 0;
                 while ( true )
                 {
-                    if ( bytesReadTask.IsCompleted )
+                    if ( readTask.IsCompleted )
                     {
                         AppDebug.Warn( "Audio buffer is already waiting." );
                     }
 
                     // Result blocks until the read finishes; a read already complete means
                     // decoding is falling behind capture.
-                    numBytesRead = bytesReadTask.Result;
-                    totalRead += numBytesRead;
+                    numSamplesRead = readTask.Result;
+                    totalRead += numSamplesRead;
 
                     if ( !m_isRecording )
                     {
                         break;
                     }
 
-                    bytesReadTask = recorder.ReadAsync( audio1, 0, numSamples );
+                    readTask = recorder.ReadAsync( audio1, 0, numSamples );
 
                     if ( m_audioUartDemodulator != null )
                     {
-                        // ReadAsync returns a count of shorts here, so it is passed as the sample
-                        // count.
-                        m_audioUartDemodulator.ProcessInt16Stream( audio2, 0, numBytesRead );
+                        // ReadAsync into a short array returns a count of shorts, the sample count.
+                        m_audioUartDemodulator.ProcessInt16Stream( audio2, 0, numSamplesRead );
                     }
 
-                    if ( bytesReadTask.IsCompleted )
+                    if ( readTask.IsCompleted )
                     {
                         AppDebug.Warn( "Audio buffer is already waiting." );
                     }
-                    numBytesRead = bytesReadTask.Result;
-                    totalRead += numBytesRead;
+                    numSamplesRead = readTask.Result;
+                    totalRead += numSamplesRead;
 
                     if ( !m_isRecording )
                     {
                         break;
                     }
 
-                    bytesReadTask = recorder.ReadAsync( audio2, 0, numSamples );
+                    readTask = recorder.ReadAsync( audio2, 0, numSamples );
 
                     if ( m_audioUartDemodulator != null )
                     {
-                        m_audioUartDemodulator.ProcessInt16Stream( audio1, 0, numBytesRead );
+                        m_audioUartDemodulator.ProcessInt16Stream( audio1, 0, numSamplesRead );
                     }
 
                 }

@@ -77,14 +77,13 @@ namespace DradaVia.OvaGraphMobile.Droid
             {
                 // One wheel per digit of maxValue's whole part; the first wheel is capped at that
                 // leading digit, e.g. max 250 gives 0-2, 0-9, 0-9.
-                var digTemp = Math.Floor(maxValue).ToString(CultureInfo.InvariantCulture);
-                char[] digObj = digTemp.ToCharArray();
-                for (int i = 0; i < digObj.Length; i++)
+                char[] maxWholeDigits = Math.Floor(maxValue).ToString(CultureInfo.InvariantCulture).ToCharArray();
+                for (int i = 0; i < maxWholeDigits.Length; i++)
                 {
                     StringPicker onePicker;
                     if (i == 0)
                     {
-                        onePicker = new StringPicker(ctx, 0, digObj[i] - '0');
+                        onePicker = new StringPicker(ctx, 0, maxWholeDigits[i] - '0');
                     }
                     else
                     {
@@ -185,14 +184,14 @@ namespace DradaVia.OvaGraphMobile.Droid
             }
             else
             {
-                char[] wholeObj = wholeStr.ToCharArray();
+                char[] wholeDigits = wholeStr.ToCharArray();
                 // Digits are placed from the right, and wheels left over on the left are set to
                 // zero, e.g. 7 on three wheels gives 0, 0, 7.
-                for (int i = wholePickers.Count - 1, d = wholeObj.Length - 1; i >= 0; i--)
+                for (int i = wholePickers.Count - 1, d = wholeDigits.Length - 1; i >= 0; i--)
                 {
                     if (d >= 0)
                     {
-                        wholePickers[i].StringValue = wholeObj[d].ToString();
+                        wholePickers[i].StringValue = wholeDigits[d].ToString();
                         d--;
                     }
                     else
@@ -213,29 +212,29 @@ namespace DradaVia.OvaGraphMobile.Droid
         /// </summary>
         private double AssembleNumericValue()
         {
-            var temp = new StringBuilder();
+            var numberText = new StringBuilder();
 
             double retVal = Double.NaN;
             foreach (var onePicker in wholePickers)
             {
-                temp.Append(onePicker.StringValue);
+                numberText.Append(onePicker.StringValue);
             }
             if (fractionalPickers.Count > 0)
             {
-                temp.Append(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
+                numberText.Append(CultureInfo.CurrentCulture.NumberFormat.NumberDecimalSeparator);
 
                 foreach (var onePicker in fractionalPickers)
                 {
-                    temp.Append(onePicker.StringValue);
+                    numberText.Append(onePicker.StringValue);
                 }
             }
             try
             {
-                retVal = double.Parse(temp.ToString());
+                retVal = double.Parse(numberText.ToString());
             }
             catch (Exception ex)
             {
-                AppDebug.Event("exception", ex.Message, temp.ToString());
+                AppDebug.Event("exception", ex.Message, numberText.ToString());
                 AppDebug.Exception(ex);
                 retVal = double.NaN;
             }

@@ -99,7 +99,7 @@ namespace DradaVia.OvaGraphMobile.Droid
             {
                 // Level 21 added the callback-taking RemoveAllCookies; older devices only have the
                 // obsolete synchronous call.
-                if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
+                if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
                 {
                     Android.Webkit.CookieManager.Instance.RemoveAllCookies(null);
                 }
@@ -178,7 +178,7 @@ namespace DradaVia.OvaGraphMobile.Droid
 
         public void SetStatusBarColor(Xamarin.Forms.Color color)
         {
-            if ((int)Android.OS.Build.VERSION.SdkInt >= 21)
+            if (Android.OS.Build.VERSION.SdkInt >= BuildVersionCodes.Lollipop)
             {
                 color.ToAndroid();
             }

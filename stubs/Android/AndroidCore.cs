@@ -282,6 +282,8 @@ namespace Android.OS
 
     public enum BuildVersionCodes
     {
+        Lollipop = 21,
+        O = 26,
         R = 30
     }
 

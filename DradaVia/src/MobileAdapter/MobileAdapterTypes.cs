@@ -63,7 +63,7 @@ namespace DradaVia.MobileAdapter
     /// </summary>
     public interface IMobileAdapterAudio
     {
-        void InitializeAudio(System.EventHandler onBeginInteruption = null, System.EventHandler onEndInteruption = null);
+        void InitializeAudio(System.EventHandler onBeginInterruption = null, System.EventHandler onEndInterruption = null);
         void SetAudioSensitivity(float sensitivity);
         System.Threading.Tasks.Task<bool> CheckMicPermission();
         bool AdapterMightBeConnected();

@@ -46,7 +46,7 @@ namespace DradaVia.OvaGraphMobile
 
     public static void AppendAllText(string path, string contents)
     {
-      s_fileInterface.ApependAllText(path, contents);
+      s_fileInterface.AppendAllText(path, contents);
     }
   }
 }

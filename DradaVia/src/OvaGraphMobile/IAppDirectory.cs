@@ -25,6 +25,6 @@ namespace DradaVia.OvaGraphMobile
     bool Rename(string oldName, string newName);
     string ReadAllText(string path);
     void WriteAllText(string path, string contents);
-    void ApependAllText(string path, string contents);
+    void AppendAllText(string path, string contents);
   }
 }
