@@ -461,15 +461,12 @@ Device.StartTimer(TimeSpan.FromMilliseconds(5000),
                 // Example: 5000 and 9000 give 2000.
                 double offsetADC = (Math.Abs(adc[1] - adc[0])) / 2;
 
-                double reportingADC = offsetADC;
-
-                double calADC = reportingADC;
                 double sensorSlope = LookupSensorSlope(offsetADC, SensorType);
                 // Dividing by the interpolated slope gives the calibrated value. Example: oral adc
                 // 1639 gives slope 65.56 and a value of 25.0.
-                double slopeCorrectedSensorValue = offsetADC / sensorSlope + 0.0;
+                double slopeCorrectedSensorValue = offsetADC / sensorSlope;
 
-                DradaVia.Utils.AppDebug.Info("Values: ADC:{0:0} CAL:{1:0} TYPE:{2} VALUE:{3:0.0}", offsetADC, calADC, SensorType, slopeCorrectedSensorValue);
+                DradaVia.Utils.AppDebug.Info("Values: ADC:{0:0} CAL:{1:0} TYPE:{2} VALUE:{3:0.0}", offsetADC, offsetADC, SensorType, slopeCorrectedSensorValue);
                 DradaVia.MobileAdapter.SampleSmoother.TimedValue smoothedResult = m_smoother.AddPoint(ElapsedSeconds(m_ticksReset, Environment.TickCount),slopeCorrectedSensorValue);
                 // The smoother can return null while it is still collecting points; nothing is
                 // raised or passed on until it returns a value.

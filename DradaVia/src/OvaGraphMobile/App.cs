@@ -28,12 +28,12 @@ namespace DradaVia.OvaGraphMobile
             switch (Device.RuntimePlatform)
             {
                 case Device.iOS:
-                    OvaGraphRestInterface.ParentDevice = "3";
+                    OvaGraphRestInterface.ParentDevice = Constants.DEF_IOS_DEVICE;
                     OvaGraphRestInterface.ApiKey = "YOUR_IOS_API_KEY";
                     OvaGraphRestInterface.PublicKey = "YOUR_IOS_PUBLIC_KEY";
                     break;
                 case Device.Android:
-                    OvaGraphRestInterface.ParentDevice = "5";
+                    OvaGraphRestInterface.ParentDevice = Constants.DEF_ANDROID_DEVICE;
                     OvaGraphRestInterface.ApiKey = "YOUR_ANDROID_API_KEY";
                     OvaGraphRestInterface.PublicKey = "YOUR_ANDROID_PUBLIC_KEY";
                     break;

@@ -109,10 +109,10 @@ namespace DradaVia.OvaGraphMobile
     {
       List<Account> accounts = null;
       // A missing or empty value gives null rather than an empty list.
-      var storgeStr = await Xamarin.Essentials.SecureStorage.GetAsync("accounts");
-      if (!String.IsNullOrEmpty(storgeStr))
+      var storageStr = await Xamarin.Essentials.SecureStorage.GetAsync("accounts");
+      if (!String.IsNullOrEmpty(storageStr))
       {
-        accounts = JsonConvert.DeserializeObject<List<Account>>(storgeStr);
+        accounts = JsonConvert.DeserializeObject<List<Account>>(storageStr);
       }
       return accounts;
     }

@@ -79,8 +79,6 @@ namespace DradaVia.OvaGraphMobile
         protected override void OnBindingContextChanged ()
         {
             base.OnBindingContextChanged ();
-            // The binding context is read here but not used.
-            var vm = BindingContext;
         }
 
         protected override void OnAppearing ()

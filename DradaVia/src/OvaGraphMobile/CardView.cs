@@ -257,7 +257,6 @@ namespace DradaVia.OvaGraphMobile
         protected override void OnBindingContextChanged ()
         {
             base.OnBindingContextChanged ();
-            var vm = BindingContext;
         }
 
 

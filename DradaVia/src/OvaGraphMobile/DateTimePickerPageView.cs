@@ -139,19 +139,4 @@ namespace DradaVia.OvaGraphMobile
         public static BindableProperty HelpProperty = BindableProperty.Create("Help", typeof(string), typeof(DateTimePickerPageView), string.Empty, BindingMode.OneWay, null,
             null, (bindable, oldValue, newValue) => ((DateTimePickerPageView)bindable).Help = (string)newValue, null, null);
     }
-
-    /// <summary>
-    /// Holds the value and mode for the picker; Mode is fixed at construction.
-    /// </summary>
-    public class DateTimePickerView : View
-    {
-        public DateTime Value { get; set; }
-        public DateTimePickerMode Mode { get; private set; }
-
-        public DateTimePickerView(DateTime value, DateTimePickerMode mode)
-        {
-            Value = value;
-            Mode = mode;
-        }
-    }
 }

@@ -2,12 +2,13 @@ using System;
 using System.Globalization;
 using Xamarin.Forms;
 using DradaVia.OvaGraphApi.Enums;
+using DradaVia.OvaGraphApi.Models;
 
 namespace DradaVia.OvaGraphMobile
 {
 	internal static class TimedIntDisplayModel
 	{
-		public static OvaGraphApi.Models.TimedIntValue FromDisplayValue(string displayValue)
+		public static TimedIntValue FromDisplayValue(string displayValue)
 		{
 			//parts 0 is integer value
 			//parts 1 is time - if it exists
@@ -29,14 +30,14 @@ namespace DradaVia.OvaGraphMobile
 			// with the other left at its sentinel (Int32.MinValue or DateTime.MinValue).
 			if (value == Int32.MinValue && time == DateTime.MinValue)
 				return null;
-			return new OvaGraphApi.Models.TimedIntValue
+			return new TimedIntValue
 			{
 				Value = value,
 				Time = time
 			};
 		}
 
-		public static string ToDisplayValue(OvaGraphApi.Models.TimedIntValue value)
+		public static string ToDisplayValue(TimedIntValue value)
 		{
 			System.Text.StringBuilder tb = new System.Text.StringBuilder();
 			// The sentinel check keeps an unset value from printing; the time is appended only
@@ -54,7 +55,7 @@ namespace DradaVia.OvaGraphMobile
 
 	internal class BBTPlusTimeDisplayModel
 	{
-		public static OvaGraphApi.Models.TimedDoubleValue FromDisplayValue(string displayValue)
+		public static TimedDoubleValue FromDisplayValue(string displayValue)
 		{
 			//parts 0 is decimal value
 			//parts 1 is time - if it exists
@@ -69,14 +70,14 @@ namespace DradaVia.OvaGraphMobile
 				time = DateTime.MinValue;
 			if (Double.IsNaN(value) && time == DateTime.MinValue)
 				return null;
-			return new OvaGraphApi.Models.TimedDoubleValue
+			return new TimedDoubleValue
 			{
 				Value = OvaGraphApi.Utility.TemperatureUtility.ConvertToTempTypeIfNecessary(value, TempType.Celsius),
 				Time = time
 			};
 		}
 
-		public static string ToDisplayValue(OvaGraphApi.Models.TimedDoubleValue value, TemperatureUnits tempType)
+		public static string ToDisplayValue(TimedDoubleValue value, TemperatureUnits tempType)
 		{
 			System.Text.StringBuilder tb = new System.Text.StringBuilder();
 			if (value != null && !Double.IsNaN(value.Value))
@@ -126,7 +127,7 @@ namespace DradaVia.OvaGraphMobile
 		public static string[] DisplayChoices()
 		{
 			var returnValue = new System.Collections.Generic.List<string>();
-			foreach (OvaGraphApi.Models.FertilityCode fc in Enum.GetValues(typeof(OvaGraphApi.Models.FertilityCode))) {
+			foreach (FertilityCode fc in Enum.GetValues(typeof(FertilityCode))) {
 				var s = ToDisplayValue(fc);
 				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
@@ -140,11 +141,11 @@ namespace DradaVia.OvaGraphMobile
 		/// ToDisplayValue gives String.Empty for NoFertilityReading, an empty string maps to
 		/// NoFertilityReading rather than EnumMinValue.
 		/// </summary>
-		public static OvaGraphApi.Models.FertilityCode FromDisplayValue(string displayValue)
+		public static FertilityCode FromDisplayValue(string displayValue)
 		{
-			var returnValue = OvaGraphApi.Models.FertilityCode.EnumMinValue;
+			var returnValue = FertilityCode.EnumMinValue;
 
-			foreach (OvaGraphApi.Models.FertilityCode value in Enum.GetValues(typeof(OvaGraphApi.Models.FertilityCode)))
+			foreach (FertilityCode value in Enum.GetValues(typeof(FertilityCode)))
 			{
 				// Matching is exact and case-sensitive against the same strings ToDisplayValue
 				// produces, so any label change must keep the two in step; the first member with
@@ -159,7 +160,7 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue;
 		}
 
-		public static string ToDisplayValue(OvaGraphApi.Models.FertilityCode value)
+		public static string ToDisplayValue(FertilityCode value)
 		{
 			// Members not listed here return null, which keeps them out of the choices and never
 			// matches a non-null input.
@@ -167,39 +168,39 @@ namespace DradaVia.OvaGraphMobile
 
 			switch (value)
 			{
-				case OvaGraphApi.Models.FertilityCode.NoSelection:
+				case FertilityCode.NoSelection:
 					displayValue = "- no selection -";
 					break;
 				
-				case OvaGraphApi.Models.FertilityCode.White:
+				case FertilityCode.White:
 					displayValue = "White";
 					break;
 
-				case OvaGraphApi.Models.FertilityCode.LightBlue:
+				case FertilityCode.LightBlue:
 					displayValue = "Light Blue";
 					break;
 
-				case OvaGraphApi.Models.FertilityCode.MediumBlue:
+				case FertilityCode.MediumBlue:
 					displayValue = "Medium Blue";
 					break;
 
-				case OvaGraphApi.Models.FertilityCode.DarkBlue:
+				case FertilityCode.DarkBlue:
 					displayValue = "Dark Blue";
 					break;
 
-				case OvaGraphApi.Models.FertilityCode.Yellow:
+				case FertilityCode.Yellow:
 					displayValue = "Yellow";
 					break;
 
-				case OvaGraphApi.Models.FertilityCode.Pink:
+				case FertilityCode.Pink:
 					displayValue = "Pink";
 					break;
 
-				case OvaGraphApi.Models.FertilityCode.Purple:
+				case FertilityCode.Purple:
 					displayValue = "Purple";
 					break;
 
-				case OvaGraphApi.Models.FertilityCode.NoFertilityReading:
+				case FertilityCode.NoFertilityReading:
 					displayValue = String.Empty;
 					break;
 
@@ -218,7 +219,7 @@ namespace DradaVia.OvaGraphMobile
 		public static string[] DisplayChoices()
 		{
 			var returnValue = new System.Collections.Generic.List<string>();
-			foreach (OvaGraphApi.Models.VaginalSensation vs in Enum.GetValues(typeof(OvaGraphApi.Models.VaginalSensation))) {
+			foreach (VaginalSensation vs in Enum.GetValues(typeof(VaginalSensation))) {
 				var s = ToDisplayValue(vs);
 				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
@@ -227,13 +228,13 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue.ToArray();
 		}
 
-		public static OvaGraphApi.Models.VaginalSensation FromDisplayValue(string displayValue)
+		public static VaginalSensation FromDisplayValue(string displayValue)
 		{
 			// A null input matches the first member whose display text is null, so it may return
 			// that member instead of EnumMinValue.
-			var returnValue = OvaGraphApi.Models.VaginalSensation.EnumMinValue;
+			var returnValue = VaginalSensation.EnumMinValue;
 
-			foreach (OvaGraphApi.Models.VaginalSensation value in Enum.GetValues(typeof(OvaGraphApi.Models.VaginalSensation)))
+			foreach (VaginalSensation value in Enum.GetValues(typeof(VaginalSensation)))
 			{
 				if (displayValue == ToDisplayValue(value))
 				{
@@ -245,25 +246,25 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue;
 		}
 
-		public static string ToDisplayValue(OvaGraphApi.Models.VaginalSensation value)
+		public static string ToDisplayValue(VaginalSensation value)
 		{
 			string displayValue = null;
 
 			switch (value)
 			{
-				case OvaGraphApi.Models.VaginalSensation.Dry:
+				case VaginalSensation.Dry:
 					displayValue = "Dry";
 					break;
 					
-				case OvaGraphApi.Models.VaginalSensation.Sticky:
+				case VaginalSensation.Sticky:
 					displayValue = "Sticky";
 					break;
 
-				case OvaGraphApi.Models.VaginalSensation.Wet:
+				case VaginalSensation.Wet:
 					displayValue = "Wet";
 					break;
 
-				case OvaGraphApi.Models.VaginalSensation.Slippery:
+				case VaginalSensation.Slippery:
 					displayValue = "Slippery";
 					break;
 
@@ -282,7 +283,7 @@ namespace DradaVia.OvaGraphMobile
 		public static string[] DisplayChoices()
 		{
 			var returnValue = new System.Collections.Generic.List<string>();
-			foreach (OvaGraphApi.Models.CervicalFluidType cf in Enum.GetValues(typeof(OvaGraphApi.Models.CervicalFluidType))) {
+			foreach (CervicalFluidType cf in Enum.GetValues(typeof(CervicalFluidType))) {
 				var s = ToDisplayValue(cf);
 				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
@@ -291,11 +292,11 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue.ToArray();
 		}
 
-		public static OvaGraphApi.Models.CervicalFluidType FromDisplayValue(string displayValue)
+		public static CervicalFluidType FromDisplayValue(string displayValue)
 		{
-			var returnValue = OvaGraphApi.Models.CervicalFluidType.EnumMinValue;
+			var returnValue = CervicalFluidType.EnumMinValue;
 
-			foreach (OvaGraphApi.Models.CervicalFluidType value in Enum.GetValues(typeof(OvaGraphApi.Models.CervicalFluidType)))
+			foreach (CervicalFluidType value in Enum.GetValues(typeof(CervicalFluidType)))
 			{
 				if (displayValue == ToDisplayValue(value))
 				{
@@ -307,25 +308,25 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue;
 		}
 
-		public static string ToDisplayValue(OvaGraphApi.Models.CervicalFluidType cfType)
+		public static string ToDisplayValue(CervicalFluidType cfType)
 		{
 			string displayValue = null;
 
 			switch (cfType)
 			{
-				case OvaGraphApi.Models.CervicalFluidType.Dry:
+				case CervicalFluidType.Dry:
 					displayValue = "Dry";
 					break;
 					
-				case OvaGraphApi.Models.CervicalFluidType.Sticky:
+				case CervicalFluidType.Sticky:
 					displayValue = "Sticky";
 					break;
 
-				case OvaGraphApi.Models.CervicalFluidType.Creamy:
+				case CervicalFluidType.Creamy:
 					displayValue = "Creamy";
 					break;
 
-				case OvaGraphApi.Models.CervicalFluidType.Watery:
+				case CervicalFluidType.Watery:
 					// The label differs from the member name; FromDisplayValue relies on this
 					// exact text to map back to Watery.
 					displayValue = "Watery/Egg White";
@@ -346,7 +347,7 @@ namespace DradaVia.OvaGraphMobile
 		public static string[] DisplayChoices()
 		{
 			var returnValue = new System.Collections.Generic.List<string>();
-			foreach (OvaGraphApi.Models.CervicalPosition cf in Enum.GetValues(typeof(OvaGraphApi.Models.CervicalPosition))) {
+			foreach (CervicalPosition cf in Enum.GetValues(typeof(CervicalPosition))) {
 				var s = ToDisplayValue(cf);
 				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
@@ -355,11 +356,11 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue.ToArray();
 		}
 
-		public static OvaGraphApi.Models.CervicalPosition FromDisplayValue(string displayValue)
+		public static CervicalPosition FromDisplayValue(string displayValue)
 		{
-			var returnValue = OvaGraphApi.Models.CervicalPosition.EnumMinValue;
+			var returnValue = CervicalPosition.EnumMinValue;
 
-			foreach (OvaGraphApi.Models.CervicalPosition value in Enum.GetValues(typeof(OvaGraphApi.Models.CervicalPosition)))
+			foreach (CervicalPosition value in Enum.GetValues(typeof(CervicalPosition)))
 			{
 				if (displayValue == ToDisplayValue(value))
 				{
@@ -371,21 +372,21 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue;
 		}
 
-		public static string ToDisplayValue(OvaGraphApi.Models.CervicalPosition cfType)
+		public static string ToDisplayValue(CervicalPosition cfType)
 		{
 			string displayValue = null;
 
 			switch (cfType)
 			{
-				case OvaGraphApi.Models.CervicalPosition.Low:
+				case CervicalPosition.Low:
 					displayValue = "Low";
 					break;
 					
-				case OvaGraphApi.Models.CervicalPosition.Mid:
+				case CervicalPosition.Mid:
 					displayValue = "Mid";
 					break;
 
-				case OvaGraphApi.Models.CervicalPosition.High:
+				case CervicalPosition.High:
 					displayValue = "High";
 					break;
 
@@ -404,7 +405,7 @@ namespace DradaVia.OvaGraphMobile
 		public static string[] DisplayChoices()
 		{
 			var returnValue = new System.Collections.Generic.List<string>();
-			foreach (OvaGraphApi.Models.CervicalOpening value in Enum.GetValues(typeof(OvaGraphApi.Models.CervicalOpening))) {
+			foreach (CervicalOpening value in Enum.GetValues(typeof(CervicalOpening))) {
 				var s = ToDisplayValue(value);
 				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
@@ -413,11 +414,11 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue.ToArray();
 		}
 
-		public static OvaGraphApi.Models.CervicalOpening FromDisplayValue(string displayValue)
+		public static CervicalOpening FromDisplayValue(string displayValue)
 		{
-			var returnValue = OvaGraphApi.Models.CervicalOpening.EnumMinValue;
+			var returnValue = CervicalOpening.EnumMinValue;
 
-			foreach (OvaGraphApi.Models.CervicalOpening value in Enum.GetValues(typeof(OvaGraphApi.Models.CervicalOpening)))
+			foreach (CervicalOpening value in Enum.GetValues(typeof(CervicalOpening)))
 			{
 				if (displayValue == ToDisplayValue(value))
 				{
@@ -429,21 +430,21 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue;
 		}
 
-		public static string ToDisplayValue(OvaGraphApi.Models.CervicalOpening value)
+		public static string ToDisplayValue(CervicalOpening value)
 		{
 			string displayValue = null;
 
 			switch (value)
 			{
-				case OvaGraphApi.Models.CervicalOpening.Closed:
+				case CervicalOpening.Closed:
 					displayValue = "Closed";
 					break;
 					
-				case OvaGraphApi.Models.CervicalOpening.Partial:
+				case CervicalOpening.Partial:
 					displayValue = "Partial";
 					break;
 
-				case OvaGraphApi.Models.CervicalOpening.Open:
+				case CervicalOpening.Open:
 					displayValue = "Open";
 					break;
 
@@ -463,7 +464,7 @@ namespace DradaVia.OvaGraphMobile
 		{
 			var returnValue = new System.Collections.Generic.List<string>();
 			// NOTE:  Descending order of values per QB-40
-			foreach (OvaGraphApi.Models.CervicalSoftness cs in new OvaGraphApi.Models.CervicalSoftness[] { OvaGraphApi.Models.CervicalSoftness.Firm, OvaGraphApi.Models.CervicalSoftness.Medium, OvaGraphApi.Models.CervicalSoftness.Soft }) {
+			foreach (CervicalSoftness cs in new CervicalSoftness[] { CervicalSoftness.Firm, CervicalSoftness.Medium, CervicalSoftness.Soft }) {
 				var s = ToDisplayValue(cs);
 				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
@@ -472,11 +473,11 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue.ToArray();
 		}
 
-		public static OvaGraphApi.Models.CervicalSoftness FromDisplayValue(string displayValue)
+		public static CervicalSoftness FromDisplayValue(string displayValue)
 		{
-			var returnValue = OvaGraphApi.Models.CervicalSoftness.EnumMinValue;
+			var returnValue = CervicalSoftness.EnumMinValue;
 
-			foreach (OvaGraphApi.Models.CervicalSoftness value in Enum.GetValues(typeof(OvaGraphApi.Models.CervicalSoftness)))
+			foreach (CervicalSoftness value in Enum.GetValues(typeof(CervicalSoftness)))
 			{
 				if (displayValue == ToDisplayValue(value))
 				{
@@ -488,21 +489,21 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue;
 		}
 
-		public static string ToDisplayValue(OvaGraphApi.Models.CervicalSoftness cfType)
+		public static string ToDisplayValue(CervicalSoftness cfType)
 		{
 			string displayValue = null;
 
 			switch (cfType)
 			{
-				case OvaGraphApi.Models.CervicalSoftness.Soft:
+				case CervicalSoftness.Soft:
 					displayValue = "Soft";
 					break;
 					
-				case OvaGraphApi.Models.CervicalSoftness.Medium:
+				case CervicalSoftness.Medium:
 					displayValue = "Medium";
 					break;
 
-				case OvaGraphApi.Models.CervicalSoftness.Firm:
+				case CervicalSoftness.Firm:
 					displayValue = "Firm";
 					break;
 
@@ -523,7 +524,7 @@ namespace DradaVia.OvaGraphMobile
 		public static string[] DisplayChoices()
 		{
 			var returnValue = new System.Collections.Generic.List<string>();
-			foreach (OvaGraphApi.Models.TrinaryType value in Enum.GetValues(typeof(OvaGraphApi.Models.TrinaryType))) {
+			foreach (TrinaryType value in Enum.GetValues(typeof(TrinaryType))) {
 				var s = ToDisplayValue(value);
 				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
@@ -532,11 +533,11 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue.ToArray();
 		}
 
-		public static OvaGraphApi.Models.TrinaryType FromDisplayValue(string displayValue)
+		public static TrinaryType FromDisplayValue(string displayValue)
 		{
-			var returnValue = OvaGraphApi.Models.TrinaryType.EnumMinValue;
+			var returnValue = TrinaryType.EnumMinValue;
 
-			foreach (OvaGraphApi.Models.TrinaryType value in Enum.GetValues(typeof(OvaGraphApi.Models.TrinaryType)))
+			foreach (TrinaryType value in Enum.GetValues(typeof(TrinaryType)))
 			{
 				if (displayValue == ToDisplayValue(value))
 				{
@@ -548,17 +549,17 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue;
 		}
 
-		public static string ToDisplayValue(OvaGraphApi.Models.TrinaryType cfType)
+		public static string ToDisplayValue(TrinaryType cfType)
 		{
 			string displayValue = null;
 
 			switch (cfType)
 			{
-				case OvaGraphApi.Models.TrinaryType.Yes:
+				case TrinaryType.Yes:
 					displayValue = "Yes";
 					break;
 
-				case OvaGraphApi.Models.TrinaryType.No:
+				case TrinaryType.No:
 					displayValue = "No";
 					break;
 
@@ -575,7 +576,7 @@ namespace DradaVia.OvaGraphMobile
 		public static string[] DisplayChoices()
 		{
 			var returnValue = new System.Collections.Generic.List<string>();
-			foreach (OvaGraphApi.Models.TrinaryType value in Enum.GetValues(typeof(OvaGraphApi.Models.TrinaryType))) {
+			foreach (TrinaryType value in Enum.GetValues(typeof(TrinaryType))) {
 				var s = ToDisplayValue(value);
 				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
@@ -584,11 +585,11 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue.ToArray();
 		}
 
-		public static OvaGraphApi.Models.TrinaryType FromDisplayValue(string displayValue)
+		public static TrinaryType FromDisplayValue(string displayValue)
 		{
-			var returnValue = OvaGraphApi.Models.TrinaryType.EnumMinValue;
+			var returnValue = TrinaryType.EnumMinValue;
 
-			foreach (OvaGraphApi.Models.TrinaryType value in Enum.GetValues(typeof(OvaGraphApi.Models.TrinaryType)))
+			foreach (TrinaryType value in Enum.GetValues(typeof(TrinaryType)))
 			{
 				if (displayValue == ToDisplayValue(value))
 				{
@@ -600,17 +601,17 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue;
 		}
 
-		public static string ToDisplayValue(OvaGraphApi.Models.TrinaryType cfType)
+		public static string ToDisplayValue(TrinaryType cfType)
 		{
 			string displayValue = null;
 
 			switch (cfType)
 			{
-				case OvaGraphApi.Models.TrinaryType.Yes:
+				case TrinaryType.Yes:
 					displayValue = "Positive";
 					break;
 					
-				case OvaGraphApi.Models.TrinaryType.No:
+				case TrinaryType.No:
 					displayValue = "Negative";
 					break;
 
@@ -627,7 +628,7 @@ namespace DradaVia.OvaGraphMobile
 		public static string[] DisplayChoices()
 		{
 			var returnValue = new System.Collections.Generic.List<string>();
-			foreach (OvaGraphApi.Models.TrinaryType value in Enum.GetValues(typeof(OvaGraphApi.Models.TrinaryType))) {
+			foreach (TrinaryType value in Enum.GetValues(typeof(TrinaryType))) {
 				var s = ToDisplayValue(value);
 				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
@@ -636,11 +637,11 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue.ToArray();
 		}
 
-		public static OvaGraphApi.Models.TrinaryType FromDisplayValue(string displayValue)
+		public static TrinaryType FromDisplayValue(string displayValue)
 		{
-			var returnValue = OvaGraphApi.Models.TrinaryType.EnumMinValue;
+			var returnValue = TrinaryType.EnumMinValue;
 
-			foreach (OvaGraphApi.Models.TrinaryType value in Enum.GetValues(typeof(OvaGraphApi.Models.TrinaryType)))
+			foreach (TrinaryType value in Enum.GetValues(typeof(TrinaryType)))
 			{
 				if (displayValue == ToDisplayValue(value))
 				{
@@ -652,17 +653,17 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue;
 		}
 
-		public static string ToDisplayValue(OvaGraphApi.Models.TrinaryType cfType)
+		public static string ToDisplayValue(TrinaryType cfType)
 		{
 			string displayValue = null;
 
 			switch (cfType)
 			{
-				case OvaGraphApi.Models.TrinaryType.Yes:
+				case TrinaryType.Yes:
 					displayValue = "True";
 					break;
 					
-				case OvaGraphApi.Models.TrinaryType.No:
+				case TrinaryType.No:
 					displayValue = "False";
 					break;
 
@@ -681,7 +682,7 @@ namespace DradaVia.OvaGraphMobile
 		public static string[] DisplayChoices()
 		{
 			var returnValue = new System.Collections.Generic.List<string>();
-			foreach (OvaGraphApi.Models.FerningTest value in Enum.GetValues(typeof(OvaGraphApi.Models.FerningTest))) {
+			foreach (FerningTest value in Enum.GetValues(typeof(FerningTest))) {
 				var s = ToDisplayValue(value);
 				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
@@ -690,11 +691,11 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue.ToArray();
 		}
 
-		public static OvaGraphApi.Models.FerningTest FromDisplayValue(string displayValue)
+		public static FerningTest FromDisplayValue(string displayValue)
 		{
-			var returnValue = OvaGraphApi.Models.FerningTest.EnumMinValue;
+			var returnValue = FerningTest.EnumMinValue;
 
-			foreach (OvaGraphApi.Models.FerningTest value in Enum.GetValues(typeof(OvaGraphApi.Models.FerningTest)))
+			foreach (FerningTest value in Enum.GetValues(typeof(FerningTest)))
 			{
 				if (displayValue == ToDisplayValue(value))
 				{
@@ -706,21 +707,21 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue;
 		}
 
-		public static string ToDisplayValue(OvaGraphApi.Models.FerningTest cfType)
+		public static string ToDisplayValue(FerningTest cfType)
 		{
 			string displayValue = null;
 
 			switch (cfType)
 			{
-				case OvaGraphApi.Models.FerningTest.No:
+				case FerningTest.No:
 					displayValue = "No Ferning";
 					break;
 					
-				case OvaGraphApi.Models.FerningTest.Partial:
+				case FerningTest.Partial:
 					displayValue = "Partial Ferning";
 					break;
 
-				case OvaGraphApi.Models.FerningTest.Full:
+				case FerningTest.Full:
 					displayValue = "Full Ferning";
 					break;
 
@@ -739,7 +740,7 @@ namespace DradaVia.OvaGraphMobile
 		public static string[] DisplayChoices()
 		{
 			var returnValue = new System.Collections.Generic.List<string>();
-			foreach (OvaGraphApi.Models.Menstruation value in Enum.GetValues(typeof(OvaGraphApi.Models.Menstruation))) {
+			foreach (Menstruation value in Enum.GetValues(typeof(Menstruation))) {
 				var s = ToDisplayValue(value);
 				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
@@ -748,11 +749,11 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue.ToArray();
 		}
 
-		public static OvaGraphApi.Models.Menstruation FromDisplayValue(string displayValue)
+		public static Menstruation FromDisplayValue(string displayValue)
 		{
-			var returnValue = OvaGraphApi.Models.Menstruation.EnumMinValue;
+			var returnValue = Menstruation.EnumMinValue;
 
-			foreach (OvaGraphApi.Models.Menstruation value in Enum.GetValues(typeof(OvaGraphApi.Models.Menstruation)))
+			foreach (Menstruation value in Enum.GetValues(typeof(Menstruation)))
 			{
 				if (displayValue == ToDisplayValue(value))
 				{
@@ -764,25 +765,25 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue;
 		}
 
-		public static string ToDisplayValue(OvaGraphApi.Models.Menstruation cfType)
+		public static string ToDisplayValue(Menstruation cfType)
 		{
 			string displayValue = null;
 
 			switch (cfType)
 			{
-				case OvaGraphApi.Models.Menstruation.Spotting:
+				case Menstruation.Spotting:
 					displayValue = "Spotting";
 					break;
 					
-				case OvaGraphApi.Models.Menstruation.Light:
+				case Menstruation.Light:
 					displayValue = "Light";
 					break;
 
-				case OvaGraphApi.Models.Menstruation.Medium:
+				case Menstruation.Medium:
 					displayValue = "Medium";
 					break;
 
-				case OvaGraphApi.Models.Menstruation.Heavy:
+				case Menstruation.Heavy:
 					displayValue = "Heavy";
 					break;
 
@@ -799,7 +800,7 @@ namespace DradaVia.OvaGraphMobile
 		public static string[] DisplayChoices()
 		{
 			var returnValue = new System.Collections.Generic.List<string>();
-			foreach (OvaGraphApi.Models.DiagnosticTests value in Enum.GetValues(typeof(OvaGraphApi.Models.DiagnosticTests))) {
+			foreach (DiagnosticTests value in Enum.GetValues(typeof(DiagnosticTests))) {
 				var s = ToDisplayValue(value);
 				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
@@ -808,11 +809,11 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue.ToArray();
 		}
 
-		public static OvaGraphApi.Models.DiagnosticTests FromDisplayValue(string displayValue)
+		public static DiagnosticTests FromDisplayValue(string displayValue)
 		{
-			var returnValue = OvaGraphApi.Models.DiagnosticTests.EnumMinValue;
+			var returnValue = DiagnosticTests.EnumMinValue;
 
-			foreach (OvaGraphApi.Models.DiagnosticTests value in Enum.GetValues(typeof(OvaGraphApi.Models.DiagnosticTests)))
+			foreach (DiagnosticTests value in Enum.GetValues(typeof(DiagnosticTests)))
 			{
 				if (displayValue == ToDisplayValue(value))
 				{
@@ -824,7 +825,7 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue;
 		}
 
-		public static string ToDisplayValue(OvaGraphApi.Models.DiagnosticTests cfType)
+		public static string ToDisplayValue(DiagnosticTests cfType)
 		{
 			// The enum member name is used as the label, so renaming a member changes the shown
 			// text and stops older text from parsing back.
@@ -832,7 +833,7 @@ namespace DradaVia.OvaGraphMobile
 
 			// EnumMinValue and None are hidden from the choices; an empty string then maps back to
 			// whichever of them comes first in enum order.
-			if (cfType == OvaGraphApi.Models.DiagnosticTests.EnumMinValue || cfType == OvaGraphApi.Models.DiagnosticTests.None)
+			if (cfType == DiagnosticTests.EnumMinValue || cfType == DiagnosticTests.None)
 				displayValue = String.Empty;
 
 			return displayValue;
@@ -844,7 +845,7 @@ namespace DradaVia.OvaGraphMobile
 		public static string[] DisplayChoices()
 		{
 			var returnValue = new System.Collections.Generic.List<string>();
-			foreach (OvaGraphApi.Models.Medications value in Enum.GetValues(typeof(OvaGraphApi.Models.Medications))) {
+			foreach (Medications value in Enum.GetValues(typeof(Medications))) {
 				var s = ToDisplayValue(value);
 				if (String.IsNullOrEmpty(s) == false && !returnValue.Contains(s))
 					returnValue.Add(s);
@@ -853,11 +854,11 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue.ToArray();
 		}
 
-		public static OvaGraphApi.Models.Medications FromDisplayValue(string displayValue)
+		public static Medications FromDisplayValue(string displayValue)
 		{
-			var returnValue = OvaGraphApi.Models.Medications.EnumMinValue;
+			var returnValue = Medications.EnumMinValue;
 
-			foreach (OvaGraphApi.Models.Medications value in Enum.GetValues(typeof(OvaGraphApi.Models.Medications)))
+			foreach (Medications value in Enum.GetValues(typeof(Medications)))
 			{
 				if (displayValue == ToDisplayValue(value))
 				{
@@ -869,11 +870,11 @@ namespace DradaVia.OvaGraphMobile
 			return returnValue;
 		}
 
-		public static string ToDisplayValue(OvaGraphApi.Models.Medications cfType)
+		public static string ToDisplayValue(Medications cfType)
 		{
 			string displayValue = cfType.ToString();
 
-			if (cfType == OvaGraphApi.Models.Medications.EnumMinValue || cfType == OvaGraphApi.Models.Medications.None)
+			if (cfType == Medications.EnumMinValue || cfType == Medications.None)
 				displayValue = String.Empty;
 
 			return displayValue;

@@ -162,13 +162,13 @@ namespace DradaVia.OvaGraphMobile.Pages
                 if (section != null)
                 {
                     // Find a good index
-                    var suggestdIndex = this.SuggestIndexForDate(section.Date);
+                    var suggestedIndex = this.SuggestIndexForDate(section.Date);
                     // Insert needs an index below Count; an index equal to Count means every
                     // existing section is earlier, so the section goes on the end.
-                    if (suggestdIndex < this.Items.Count)
+                    if (suggestedIndex < this.Items.Count)
                     {
                         // Insert at that location
-                        this.Insert(suggestdIndex, section);
+                        this.Insert(suggestedIndex, section);
                     }
                     else
                     {

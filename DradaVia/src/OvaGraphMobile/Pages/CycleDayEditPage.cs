@@ -1392,7 +1392,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                         Name = "Custom Fields"
                     });
 
-                    int customFieldsDistplayed = 0;
+                    int customFieldsDisplayed = 0;
                     List<String> activeCustomFieldIDs = new List<String>();
 
                     foreach (var field in App.LastUserInfo.CustomDataTypes.CustomChartFields)
@@ -1422,7 +1422,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                                 CellTapped = _toggleCellTapped
                             });
 
-                            customFieldsDistplayed++;
+                            customFieldsDisplayed++;
                         }
                     }
 
@@ -1442,7 +1442,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                                     Name = field.ID,
                                     CellTapped = _toggleCellTapped
                                 });
-                                customFieldsDistplayed++;
+                                customFieldsDisplayed++;
                             }
                         }
                     }

@@ -93,7 +93,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 
       // Setup the carousel view...
 
-      var carouselView1 = new Xamarin.Forms.CarouselView {
+      _carouselView = new Xamarin.Forms.CarouselView {
         BindingContext = _viewModel,
         ItemsSource = _viewModel.CycleDaysRoot,
         ItemTemplate = new DataTemplate (typeof (ListView)) {
@@ -109,7 +109,6 @@ namespace DradaVia.OvaGraphMobile.Pages
           }
         }
       };
-      _carouselView = carouselView1;
 
       this.Content = _carouselView;
 

@@ -522,7 +522,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                     var maxVal = 99;
                     // The picker starts at the current value. Values outside 10 to 99 are handled
                     // by NumericPickerPage.
-                    var initVal = (int)m_cycle.UserCycleLength;
+                    var initVal = m_cycle.UserCycleLength;
 
                     NumericPickerPage cyclePickerPage = new NumericPickerPage(minVal, maxVal, initVal)
                     {
@@ -632,7 +632,7 @@ namespace DradaVia.OvaGraphMobile.Pages
             {
                 medsFrame.TappedCommand = new Command(async o =>
                 {
-                    var initVal = (int)m_cycle.MedsStart;
+                    var initVal = m_cycle.MedsStart;
 
                     // Medication start can be chosen from 0 to 7.
                     NumericPickerPage medsStartPickerPage = new NumericPickerPage(0, 7, initVal)
@@ -730,7 +730,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 
             ovFrame.TappedCommand = new Command( async o =>
             {
-                var initVal = (int) m_cycle.RevisedOvulation;
+                var initVal = m_cycle.RevisedOvulation;
 
                 // The ovulation day can be chosen from 0 to 99, independent of the cycle's length.
                 NumericPickerPage ovPickerPage = new NumericPickerPage(0, 99, initVal)
@@ -1172,7 +1172,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 		        daysStack.Children.Add(new Label() {Text = "Updating Readings...", HorizontalTextAlignment = TextAlignment.Center});
 		        // 10000 is passed to the query as a count so that all readings of a cycle are
 		        // returned in one request.
-		        List<ReadingModel> cycleDays = await OvaGraphRestInterface.QueryReadingsForCycleId(m_cycle.Id, AppSettings.OvaGraph.LoginCookie, 10000);
+		        List<ReadingModel> cycleDays = await OvaGraphRestInterface.QueryReadingsForCycleId(m_cycle.Id, AppSettings.OvaGraph.LoginCookie, Constants.DEFAULT_MAX_RECORDS);
 
                 // Both the list-view source and the swipe-view stack are rebuilt from the query
                 // result. Clearing them again here drops the placeholder label and any rows from
@@ -1216,14 +1216,14 @@ namespace DradaVia.OvaGraphMobile.Pages
 
                         myItem.CellTapped += (async(item) =>
                         {
-                            ReadingModel reading2 = item.UserObject;
+                            ReadingModel tappedReading = item.UserObject;
 
                             // The page is opened only when m_editPage is null, so a double tap
                             // cannot push two edit pages. The field is cleared when that page is
                             // popped.
                             if (m_editPage == null)
                             {
-                                m_editPage = new CarouselDataPage(reading2.Date);
+                                m_editPage = new CarouselDataPage(tappedReading.Date);
 
                                 m_editPage.OnDismisalRequested +=
                                     (sender, e) =>

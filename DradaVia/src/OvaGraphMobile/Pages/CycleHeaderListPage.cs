@@ -323,7 +323,6 @@ namespace DradaVia.OvaGraphMobile.Pages
 
                     m_editPage.OnDismisalRequested += async (dismissRequestObject, dismissRequestReason) =>
                     {
-                        var dismissRequest = dismissRequestReason;
                         if (m_editPage != null && m_editPage.ChangedDay)
                         {
                             // Reusing m_firstAppearing as a dirty flag makes the next OnAppearing
@@ -332,7 +331,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                         }
                         await m_editPage.SafeNavPop();
                     };
-                    m_editPage.OnNavigationPopped += (navigationPoppedSender, navicationPoppedEvent) =>
+                    m_editPage.OnNavigationPopped += (navigationPoppedSender, navigationPoppedEvent) =>
                     {
                         // Clearing m_editPage here, rather than on dismissal, also covers a
                         // back-button pop, so later taps can open a new editor.
@@ -407,9 +406,9 @@ namespace DradaVia.OvaGraphMobile.Pages
                                     // ovulation day, so ovulation on day 14 gives 13 days. The
                                     // luteal phase takes the remaining days, so the two phases sum
                                     // to one less than the cycle length.
-                                    int folicularLength = c.RevisedOvulation - 1;
+                                    int follicularLength = c.RevisedOvulation - 1;
                                     int lutealLength = CalcLutealPhase(c);
-                                    stats.AveFollicularLength += folicularLength;
+                                    stats.AveFollicularLength += follicularLength;
                                     stats.AveLutealLength += lutealLength;
                                 }
                             }
@@ -473,7 +472,7 @@ namespace DradaVia.OvaGraphMobile.Pages
             m_dataSection.Clear();
             // The end date runs 30 days past today so that cycles dated slightly ahead, such as
             // the current one, are still returned. The final argument caps the result size.
-            List<CycleModel> cycles = await OvaGraphRestInterface.QueryCyclesForDateSpanAsync(DateUtil.DATETIME_EPOCH, DateTime.Now.AddDays(30.0), AppSettings.OvaGraph.LoginCookie, 10000);
+            List<CycleModel> cycles = await OvaGraphRestInterface.QueryCyclesForDateSpanAsync(DateUtil.DATETIME_EPOCH, DateTime.Now.AddDays(30.0), AppSettings.OvaGraph.LoginCookie, Constants.DEFAULT_MAX_RECORDS);
 
             // The stack is cleared only after the query completes, so the old rows stay visible
             // while the request is pending.

@@ -120,7 +120,7 @@ namespace DradaVia.OvaGraphMobile.Pages
             m_dataSection.Clear();
             // Covers everything from the epoch up to 30 days from now, so current cycles are
             // included. The 10000 is passed as the last argument to the query.
-            var cycleList = await OvaGraphRestInterface.QueryCyclesForDateSpanAsync(DateUtil.DATETIME_EPOCH, DateTime.Now.AddDays(30), AppSettings.OvaGraph.LoginCookie, 10000);
+            var cycleList = await OvaGraphRestInterface.QueryCyclesForDateSpanAsync(DateUtil.DATETIME_EPOCH, DateTime.Now.AddDays(30), AppSettings.OvaGraph.LoginCookie, Constants.DEFAULT_MAX_RECORDS);
             if (cycleList != null)
             {
                 foreach (var cycle in cycleList)
@@ -191,7 +191,6 @@ namespace DradaVia.OvaGraphMobile.Pages
                             m_editPage = new CycleEditPage(i.Cycle);
                             m_editPage.OnDismisalRequested += async (sender, e) =>
                             {
-                                var reason = e;
                                 // A day change on the edit page forces the list to be rebuilt the
                                 // next time this page appears.
                                 if (m_editPage != null && m_editPage.ChangedDay)

@@ -213,18 +213,18 @@ namespace DradaVia.OvaGraphMobile.Pages
             try
             {
                 m_taskBusy = true;
-                bool runImediately = true;
+                bool runImmediately = true;
 
                 if (forceState != TaskState.Unknown)
                 {
                     m_taskState = forceState;
                 }
 
-                // States that set runImediately chain into the next state within the same tick, so
+                // States that set runImmediately chain into the next state within the same tick, so
                 // Init through VolumeCheck can all complete in one second when nothing is wrong.
-                while (runImediately)
+                while (runImmediately)
                 {
-                    runImediately = false;
+                    runImmediately = false;
 
                     switch (m_taskState)
                     {
@@ -244,7 +244,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                             m_adapterStatus.Text = "Init Audio System";
                             m_adapter.SetAudio(true);
                             m_taskState++;
-                            runImediately = true;
+                            runImmediately = true;
                             m_progressBar.Progress = 0;
                             break;
 
@@ -263,7 +263,7 @@ namespace DradaVia.OvaGraphMobile.Pages
 
                             m_adapterStatus.Text = "Microphone permissions ok.";
                             m_taskState++;
-                            runImediately = true;
+                            runImmediately = true;
                             break;
 
                         case TaskState.PluggedCheck:
@@ -271,7 +271,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                             {
                                 m_adapterStatus.Text = "Mobile adapter plugged in.";
                                 m_taskState++;
-                                runImediately = true;
+                                runImmediately = true;
                                 break;
                             }
 
@@ -283,7 +283,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                             {
                                 m_adapterStatus.Text = "Volume Settings OK.";
                                 m_taskState++;
-                                runImediately = true;
+                                runImmediately = true;
                                 break;
                             }
 
@@ -301,10 +301,10 @@ namespace DradaVia.OvaGraphMobile.Pages
                                 if (!AppSettings.OvaGraph.HasDeviceId(m_adapter.ConnectedAdapterSerialNumberString))
                                 {
                                     m_adapterStatus.Text = $"Pairing {m_adapter.ConnectedAdapterSerialNumberString}...";
-                                    // Type "2" is sent as given for this adapter. The page waits
+                                    // The adapter is paired as a mobile adapter device. The page waits
                                     // here, and m_taskBusy keeps later ticks from re-entering
                                     // meanwhile.
-                                    var result = await OvaGraphRestInterface.PairDevicesAsync(new OvaGraphApi.Models.DeviceModel[] { new OvaGraphApi.Models.DeviceModel { Id = m_adapter.ConnectedAdapterSerialNumberString, Type = "2" } }, AppSettings.OvaGraph.LoginCookie);
+                                    var result = await OvaGraphRestInterface.PairDevicesAsync(new OvaGraphApi.Models.DeviceModel[] { new OvaGraphApi.Models.DeviceModel { Id = m_adapter.ConnectedAdapterSerialNumberString, Type = Constants.DEF_MOBILE_ADAPTER_DEVICE } }, AppSettings.OvaGraph.LoginCookie);
                                     if ((result != null) && (result.Count > 0))
                                     {
                                         if (result[0] == OvaGraphRestInterface.PairResult.Success)
@@ -406,9 +406,9 @@ namespace DradaVia.OvaGraphMobile.Pages
 
                         case TaskState.Cancel:
                             m_adapterStatus.Text = "Cancelling reading.";
-                            // runImediately makes Cancel fall straight through to Reset in the
+                            // runImmediately makes Cancel fall straight through to Reset in the
                             // same tick.
-                            runImediately = true;
+                            runImmediately = true;
 
                             RaiseAdapterResult(DateTime.Now, MobileAdapterPageStatus.Cancel);
                             m_taskState++;
@@ -416,9 +416,9 @@ namespace DradaVia.OvaGraphMobile.Pages
 
                         case TaskState.Reset:
                             m_adapterStatus.Text = "Resetting Audio System.";
-                            runImediately = true;
+                            runImmediately = true;
                             m_adapter.SetAudio(false);
-                            // Going to Wait with runImediately set clears the status and button
+                            // Going to Wait with runImmediately set clears the status and button
                             // and then advances to Init.
                             m_taskState = TaskState.Wait;
                             break;

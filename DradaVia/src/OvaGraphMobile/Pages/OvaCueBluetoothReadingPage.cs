@@ -70,7 +70,7 @@ namespace DradaVia.OvaGraphMobile.Pages
         {
             Device.BeginInvokeOnMainThread(async () =>
             {
-                await m_progressBar.ProgressTo((double)current, 100, Easing.CubicOut);
+                await m_progressBar.ProgressTo(current, 100, Easing.CubicOut);
             });
         }
 

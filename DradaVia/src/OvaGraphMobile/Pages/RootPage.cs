@@ -420,8 +420,8 @@ namespace DradaVia.OvaGraphMobile.Pages
                 menuTopX += 20;
             }
 
-            Color tr1 = ColorPalette.GetCurrentColor(ColorType.NavBarText);
-            Color tr2 = Color.FromHex("a9c5c2");
+            Color gradientTopColor = ColorPalette.GetCurrentColor(ColorType.NavBarText);
+            Color gradientBottomColor = Color.FromHex("a9c5c2");
 
             // Vertical gradient: the nav-bar text color at the top fades into the content
             // background from 15% to 85%, then into a fixed tint at the bottom.
@@ -430,8 +430,8 @@ namespace DradaVia.OvaGraphMobile.Pages
                 Spacing = 0,
                 Orientation = StackOrientation.Horizontal,
                 Background = new LinearGradientBrush{StartPoint = new Point(0, 0), EndPoint = new Point(0, 1), GradientStops = new GradientStopCollection{
-                new GradientStop(tr1, 0.05f), new GradientStop(ColorPalette.GetCurrentColor(ColorType.ContentBackground), 0.15f),
-                    new GradientStop(ColorPalette.GetCurrentColor(ColorType.ContentBackground), 0.85f), new GradientStop(tr2, 0.95f)}},
+                new GradientStop(gradientTopColor, 0.05f), new GradientStop(ColorPalette.GetCurrentColor(ColorType.ContentBackground), 0.15f),
+                    new GradientStop(ColorPalette.GetCurrentColor(ColorType.ContentBackground), 0.85f), new GradientStop(gradientBottomColor, 0.95f)}},
                 Children =
                 {
                     new StackLayout
@@ -446,7 +446,7 @@ namespace DradaVia.OvaGraphMobile.Pages
                                 BackgroundColor = ColorPalette.GetCurrentColor(ColorType.ContentBackground),
                                 Margin = 10,
                                 HasShadow = false, 
-                                BorderColor = tr1, 
+                                BorderColor = gradientTopColor, 
                                 CornerRadius = 15,
                                 Content = new FFImageLoading.Forms.CachedImage
                                 {

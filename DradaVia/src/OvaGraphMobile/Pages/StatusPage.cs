@@ -99,11 +99,11 @@ namespace DradaVia.OvaGraphMobile.Pages
             get { return (int)Math.Round(m_progressBar.Progress * MaxProgress); }
             // The animation is not awaited, so reading Progress during the next 100 ms can return
             // an in-between value.
-            set { m_progressBar.ProgressTo((double)value / (double)MaxProgress, 100, Easing.CubicOut); }
+            set { m_progressBar.ProgressTo((double)value / MaxProgress, 100, Easing.CubicOut); }
         }
         public async Task ProgressTo(double current)
         {
-            await m_progressBar.ProgressTo(((double)current / (double)MaxProgress), 100, Easing.CubicOut);
+            await m_progressBar.ProgressTo((current / MaxProgress), 100, Easing.CubicOut);
         }
 
         public string Header
