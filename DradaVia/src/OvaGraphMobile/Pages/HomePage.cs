@@ -622,11 +622,11 @@ namespace DradaVia.OvaGraphMobile.Pages
          }
 
         private ExtendedContentPage m_loginPage = null;
-        private ExtendedContentPage BluetoothDevicesPage = null;
+        private ExtendedContentPage m_bluetoothDevicesPage = null;
 
         private async Task ShowBluetoothListPage()
         {
-            if (BluetoothDevicesPage == null)
+            if (m_bluetoothDevicesPage == null)
             {
                 // The info alert appears when permission is still to be asked for.
                 if (!await PlatformUtils.HasLocationPermission())
@@ -636,12 +636,12 @@ namespace DradaVia.OvaGraphMobile.Pages
 
                 if (await PlatformUtils.RequestLocationPermissionAsync())
                 {
-                    BluetoothDevicesPage = new BluetoothDevicesPage();
-                    BluetoothDevicesPage.OnNavigationPopped += (object sender, EventArgs e) =>
+                    m_bluetoothDevicesPage = new BluetoothDevicesPage();
+                    m_bluetoothDevicesPage.OnNavigationPopped += (object sender, EventArgs e) =>
                     {
-                        BluetoothDevicesPage = null;
+                        m_bluetoothDevicesPage = null;
                     };
-                    await this.Navigation.PushAsync(BluetoothDevicesPage);
+                    await this.Navigation.PushAsync(m_bluetoothDevicesPage);
                 }
                 else
                 {
