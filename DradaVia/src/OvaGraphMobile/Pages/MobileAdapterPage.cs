@@ -301,9 +301,9 @@ namespace DradaVia.OvaGraphMobile.Pages
                                 if (!AppSettings.OvaGraph.HasDeviceId(m_adapter.ConnectedAdapterSerialNumberString))
                                 {
                                     m_adapterStatus.Text = $"Pairing {m_adapter.ConnectedAdapterSerialNumberString}...";
-                                    // The adapter is paired as a mobile adapter device. The page waits
-                                    // here, and m_taskBusy keeps later ticks from re-entering
-                                    // meanwhile.
+                                    // The adapter is paired as a mobile adapter device. The page
+                                    // waits here, and m_taskBusy keeps later ticks from
+                                    // re-entering meanwhile.
                                     var result = await OvaGraphRestInterface.PairDevicesAsync(new OvaGraphApi.Models.DeviceModel[] { new OvaGraphApi.Models.DeviceModel { Id = m_adapter.ConnectedAdapterSerialNumberString, Type = Constants.DEF_MOBILE_ADAPTER_DEVICE } }, AppSettings.OvaGraph.LoginCookie);
                                     if ((result != null) && (result.Count > 0))
                                     {
